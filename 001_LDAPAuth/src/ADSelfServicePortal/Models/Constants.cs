@@ -1,0 +1,45 @@
+using System.Web;
+
+namespace ADSelfServicePortal.Models
+{
+    public static class CaptchaTypes
+    {
+        /// <summary>
+        /// These values are compared as exact strings, so changing one breaks matching against
+        /// stored or posted values.
+        /// </summary>
+        public static readonly string SystemCaptcha = "SystemCaptcha";
+
+        public static readonly string GoogleCaptcha = "GoogleCaptcha";
+    }
+
+    public static class LogType
+    {
+        public static readonly string Success = "Success";
+
+        public static readonly string Failed = "Failed";
+    }
+
+    public static class ExceptionType
+    {
+        /// <summary>
+        /// Labels are stored or compared as text, so keep their spelling stable.
+        /// </summary>
+        public static readonly string SQL = "SQLError";
+
+        public static readonly string License = "LicenseValidationError";
+
+        public static readonly string Controller = "ControllerError";
+
+    }
+
+    public static class ErrorCodes
+    {
+        /// <summary>
+        /// Codes are kept as strings, not integers.
+        /// </summary>
+        public static readonly string ServerError = "500";
+
+        public static readonly string NotFound = "404";
+    }
+}

@@ -1,0 +1,15 @@
+namespace ADSelfServicePortal.Models
+{
+    /// <summary>
+    /// Carries the reason, code and description of a failure for the error page.
+    /// </summary>
+    public class ErrorViewModel
+    {
+        public ErrorViewModel()
+        {
+        }
+        public string ErrorReason { get; set; }
+        public string ErrorCode { get; set; }
+        public string ErrorDescription { get; set; }
+    }
+}

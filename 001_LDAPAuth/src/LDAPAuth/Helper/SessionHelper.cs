@@ -1,0 +1,180 @@
+using System;
+using System.Web;
+using LDAPAuth.Models;
+using ADSelfServicePortal.Models;
+
+namespace LDAPAuth.Helper
+{
+    public class SessionHelper
+    {
+        public static int UserId
+        {
+            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(8840)]);
+            set => HttpContext.Current.Session[SessionKey(8840)] = value;
+        }
+
+        public static string Username
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(6996)]);
+            set => HttpContext.Current.Session[SessionKey(6996)] = value;
+        }
+
+        public static UserRole UserRole
+        {
+            get => (UserRole)HttpContext.Current.Session[SessionKey(7032)];
+            set => HttpContext.Current.Session[SessionKey(7032)] = value;
+        }
+
+        public static string UserDistinguishName
+        {
+            get => (string)(HttpContext.Current.Session[SessionKey(7016)] ?? "");
+            set => HttpContext.Current.Session[SessionKey(7016)] = value;
+        }
+
+        public static string Password
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(10390)]);
+            set => HttpContext.Current.Session[SessionKey(10390)] = value;
+        }
+
+        public static string Guid
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21528)]);
+            set => HttpContext.Current.Session[SessionKey(21528)] = value;
+        }
+        
+        public static string UserPrincipalName
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(7352)]);
+            set => HttpContext.Current.Session[SessionKey(7352)] = value;
+        }
+
+        public static int DCId
+        {
+            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(7082)]);
+            set => HttpContext.Current.Session[SessionKey(7082)] = value;
+        }
+
+        public static DomainControllerType DCType
+        {
+            get => (DomainControllerType)HttpContext.Current.Session[SessionKey(21540)];
+            set => HttpContext.Current.Session[SessionKey(21540)] = value;
+        }
+        
+        public static DateTime? PasswordExpiresOn
+        {
+            get => (DateTime?)HttpContext.Current.Session[SessionKey(21556)];
+            set => HttpContext.Current.Session[SessionKey(21556)] = value;
+        }
+        
+        public static string UserEmail
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21594)]);
+            set => HttpContext.Current.Session[SessionKey(21594)] = value;
+        }
+
+        #region PasswordReset
+        
+        public static int TempDCId
+        {
+            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(21616)]);
+            set => HttpContext.Current.Session[SessionKey(21616)] = value;
+        }
+
+        public static int TempUserId
+        {
+            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(8840)]);
+            set => HttpContext.Current.Session[SessionKey(8840)] = value;
+        }
+
+        public static string TempUserName
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21636)]);
+            set => HttpContext.Current.Session[SessionKey(21636)] = value;
+        }
+
+        public static DomainControllerType TempDCType
+        {
+            get => (DomainControllerType)HttpContext.Current.Session[SessionKey(21656)];
+            set => HttpContext.Current.Session[SessionKey(21656)] = value;
+        }
+
+        #endregion
+
+        #region Captcha
+        
+        public static string CaptchaText
+        {
+            get => HttpContext.Current.Session[SessionKey(7094)]?.ToString();
+            set => HttpContext.Current.Session[SessionKey(7094)] = value;
+        }
+
+        public static string CounterTimeEnd
+        {
+            get => HttpContext.Current.Session[SessionKey(21680)]?.ToString();
+            set => HttpContext.Current.Session[SessionKey(21680)] = value;
+        }
+        
+        public static string CounterTimeStart
+        {
+            get => HttpContext.Current.Session[SessionKey(21712)]?.ToString();
+            set => HttpContext.Current.Session[SessionKey(21712)] = value;
+        }
+
+        public static string DateFormat
+        {
+            get => HttpContext.Current.Session[SessionKey(7120)]?.ToString();
+            set => HttpContext.Current.Session[SessionKey(7120)] = value;
+        }
+
+        public static string RandomEmailNumber
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21748)]);
+            set => HttpContext.Current.Session[SessionKey(21748)] = value;
+        }
+        
+        public static string Language
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21786)]);
+            set => HttpContext.Current.Session[SessionKey(21786)] = value;
+        }
+        
+        public static string LanguagePath
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21806)]);
+            set => HttpContext.Current.Session[SessionKey(21806)] = value;
+        }
+
+        public static string LanguageRlt
+        {
+            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21834)]);
+            set => HttpContext.Current.Session[SessionKey(21834)] = value;
+        }
+
+        #endregion
+
+        public static void Dispose(bool logout = false)
+        {
+            if (logout)
+            {
+                HttpContext.Current.Session.Abandon();
+                HttpContext.Current.Session.Clear();
+                return;
+            }
+
+            for (int i = HttpContext.Current.Session.Contents.Count - 1; i >= 0; i--)
+            {
+                string key = HttpContext.Current.Session.Keys[i];
+                if (key != SessionKey(21806))
+                {
+                    HttpContext.Current.Session.Remove(key);
+                }
+            }
+        }
+
+        private static string SessionKey(int id)
+        {
+            return MZ81hTjVtkrSv8gpH1.TK0vAXbIJPkcP1MGpZ.K4QLMFOiCo(id);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using ADSelfServicePortal.Models;
+using Newtonsoft.Json.Linq;
+using System.Web;
+
+namespace LDAPAuth.Models
+{
+    public class MFATypes
+    {
+        public int MFATypeId { get; set; }
+        public string MFAType { get; set; }
+
+        /// <summary>
+        /// Typed counterpart of MFATypeId and MFAType, so callers can switch on the method without
+        /// parsing the string.
+        /// </summary>
+        public MfaTypes MfaTypeEnum { get; set; }  
+    }
+}

@@ -1,0 +1,88 @@
+using ADSelfServicePortal.Models;
+using LDAPAuth.Models;
+using System.Collections.Generic;
+using System.Web;
+
+namespace LDAPAuth.Models
+{
+    public class UserProfile
+    {
+		
+		
+	public int Id { get; set; }
+        public string Caption { get; set; }
+        public int ADAttributeId { get; set; }
+        /// <summary>
+        /// Typed as ADSection despite the Id suffix.
+        /// </summary>
+        public ADSection SectionId { get; set; }
+        public int DcId { get; set; }
+        public DomainControllerType DomainControllerType { get; set; }
+        public string AttributeName { get; set; }
+        public bool IsEnable { get; set; }
+        public bool IsCustomAttribute { get; set; }
+        public AttributeSettings AttributeSettings { get; set; }
+        public AttributeValidator AttributeValidator { get; set; }
+	
+		/// <summary>
+		/// Creates both nested objects up front so settings and validator are never null on a new
+		/// profile.
+		/// </summary>
+		public UserProfile()
+		{
+            AttributeSettings = new AttributeSettings();
+            AttributeValidator = new AttributeValidator();
+        }
+
+    }
+
+    public class AttributeSettings
+    {
+		
+		
+	public int Id { get; set; }
+        public AttributeInputType AttributeInputType { get; set; }
+        public AttributeConfiguration AttributeConfiguration { get; set; }
+	
+		/// <summary>
+		/// Pre-creates the configuration so callers can set its fields without a null check.
+		/// </summary>
+		public AttributeSettings()
+		{
+            AttributeConfiguration = new AttributeConfiguration();
+        }
+    }
+
+    public class AttributeConfiguration
+    {
+        public bool IsRequired { get; set; }
+        public string DefaultValue { get; set; }
+        public bool IsReadOnly { get; set; }
+        public string HelpText { get; set; }
+        public List<MultiOptions> MultipleOptions { get; set; }
+		
+		/// <summary>
+		/// Starts with an empty list rather than null, so an attribute with no options can be
+		/// enumerated safely.
+		/// </summary>
+		public AttributeConfiguration()
+		{
+            MultipleOptions = new List<MultiOptions>();
+        }
+    }
+
+    public class MultiOptions
+    {
+        public string DisplayText { get; set; }
+        public string Value { get; set; }
+        /// <summary>
+        /// More than one option can be flagged selected; nothing here limits it to one.
+        /// </summary>
+        public bool IsSelected { get; set; }
+		
+		public MultiOptions()
+		{
+        }
+    }
+
+}
