@@ -37,7 +37,7 @@ namespace ADSelfServicePortal.BusinessLayer
 		/// a lone int argument binds to dcId.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public List<UserAccess> GetUsersAccesses(int userId, UserAccesses accessType)
+		public List<UserAccess> GetUsersAccesses(int userId, AccessType accessType)
 		{
 			return _userManager.GetUsersAccesses(userId, accessType);
 		}

@@ -131,7 +131,7 @@ namespace ADSelfServicePortal.DAL
         /// <summary>
         /// Fetch User Accesses by User Id
         /// </summary>
-        public List<UserAccess> GetUsersAccesses(int userId, UserAccesses accessType)
+        public List<UserAccess> GetUsersAccesses(int userId, AccessType accessType)
         {
             List<UserAccess> userAccesses = new List<UserAccess>();
             try

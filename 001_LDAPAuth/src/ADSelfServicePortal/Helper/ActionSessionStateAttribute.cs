@@ -5,7 +5,6 @@ using System.Web.Mvc;
 using System.Web.SessionState;
 using LDAPAuth.Helper;
 using LDAPAuth.Models;
-using ADSelfServicePortal.Defines;
 using ADSelfServicePortal.Models;
 using System.Windows.Forms;
 

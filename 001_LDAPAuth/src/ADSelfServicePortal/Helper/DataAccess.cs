@@ -61,6 +61,29 @@ namespace ADSelfServicePortal.Helper
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int ExecuteNonQuery(string sql, Hashtable hsh) {
+            using (var cmd = GetSqlCommand(sql, hsh))
+            using (var conn = cmd.Connection) {
+                return cmd.ExecuteNonQuery();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static object ExecuteScaler(string sql, Hashtable hsh) {
+            using (var cmd = GetSqlCommand(sql, hsh))
+            using (var conn = cmd.Connection) {
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool HasRecords(string sql, Hashtable hsh) {
+            using (var reader = GetDataReader(sql, hsh)) {
+                return reader.HasRows;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ExecuteDataCommand(string sql, Hashtable hsh) {
             var cmd = GetSqlCommand(sql, hsh);
             var conn = cmd.Connection;

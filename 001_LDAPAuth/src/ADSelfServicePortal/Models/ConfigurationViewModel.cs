@@ -1,7 +1,6 @@
 using LDAPAuth.Models;
 using System.Collections.Generic;
 using System.Web;
-using ADSelfServicePortal.Common;
 
 
 namespace ADSelfServicePortal.Models

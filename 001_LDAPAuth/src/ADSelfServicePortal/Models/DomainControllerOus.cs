@@ -52,3 +52,20 @@ namespace ADSelfServicePortal.Models
         public object data { get; set; }
     }
 }
+
+namespace ADSelfServicePortal.Models
+{
+    /// <summary>
+    /// An OU permission under the names the sign-in check and the OU permission pages use.
+    /// </summary>
+    public class OUPermissionModel : DomainControllerOus
+    {
+        public int DomainControllerId { get => DcId; set => DcId = value; }
+        public string OUName { get => OuName; set => OuName = value; }
+        public string OuDistingusishedName { get => OuDistinguishName; set => OuDistinguishName = value; }
+        public string OUDN { get => OuDistinguishName; set => OuDistinguishName = value; }
+        public string DistinguishedName { get => OuDistinguishName; set => OuDistinguishName = value; }
+        public bool IncludeSubOus { get => IncludeChildOus; set => IncludeChildOus = value; }
+        public bool Recursive { get => IncludeChildOus; set => IncludeChildOus = value; }
+    }
+}

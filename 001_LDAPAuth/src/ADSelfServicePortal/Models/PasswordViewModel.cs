@@ -25,6 +25,18 @@ namespace ADSelfServicePortal.Models
         public List<string> ErrorList { get; set; }
         public bool ValidationError { get; set; }
         public string AuditAction { get; set; }
+        // The names the data layer writes the message key under; callers look its text up from
+        // ErrorCode.
+        public string Message { get => ErrorCode; set => ErrorCode = value; }
+        public string message { get => ErrorCode; set => ErrorCode = value; }
+        public string ErrorMessage { get => ErrorCode; set => ErrorCode = value; }
+        public bool Success { get => IsSuccess; set => IsSuccess = value; }
+
+        public void SetMessage(string key) => ErrorCode = key;
+
+        public string GetMessage() => ErrorCode;
+
+        public void SetResult(string key) => SetMessage(key);
         /// <summary>
         /// ErrorList starts empty rather than null, so callers can add errors or count them without
         /// a null check.

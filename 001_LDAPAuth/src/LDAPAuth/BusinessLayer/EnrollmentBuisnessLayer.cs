@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.Mvc;
-using LDAPAuth.Common.Models;
 using LDAPAuth.Models;
 using LDAPAuth.DAL;
 using DAT.Common.Models;

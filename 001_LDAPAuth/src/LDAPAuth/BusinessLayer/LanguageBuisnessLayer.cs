@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using LDAPAuth.Common.Models;
 using LDAPAuth.Models;
 using LDAPAuth.DAL;
 using ADSelfServicePortal.Models;

@@ -417,5 +417,13 @@ namespace LDAPAuth.DAL
             return subOUFound;
         }
         #endregion 
+    
+        private static void SetStatus(StatusModel status, bool isSuccess) => status.IsSuccess = isSuccess;
+
+        private static void SetStatus(StatusModel status, string messageKey) => status.message = messageKey;
+
+        private static bool IsStatusSuccess(StatusModel status) => status.IsSuccess;
+
+        private static string GetStatusMessage(StatusModel status) => status.message;
     }
 }

@@ -292,7 +292,7 @@ namespace LDAPAuth.DAL
                     // encrypt it again before storing.
                     dcData.Password = SecurePassword.Encrypt(dcData.Password);
                     dcData.Action = dcData.ControllerType == DomainControllerType.LocalDc ? "AddDC" : "AddOfficeDomainDC";
-                    base.SaveLogs((dcData.ControllerType == DomainControllerType.LocalDc ? AuditAction.AddDC : AuditAction.AddOfficeDomain), dcData.runningUser, true, new { data = dcData }, data: "", userRole: 0);
+                    base.SaveLogs((dcData.ControllerType == DomainControllerType.LocalDc ? AuditAction.AddDC : AuditAction.AddOfficeDomain), dcData.Action, true, new { data = dcData }, userName: "", userRole: 0);
                     return dcData;
                 }
             }
@@ -306,7 +306,7 @@ namespace LDAPAuth.DAL
             // SaveLogs, the value is encrypted a second time.
             dcData.Password = SecurePassword.Encrypt(dcData.Password);
             dcData.Action = dcData.ControllerType == DomainControllerType.LocalDc ? "AddFailureDC" : "AddFailureOfficeDomainDC";
-            base.SaveLogs((dcData.ControllerType == DomainControllerType.LocalDc ? AuditAction.AddDC : AuditAction.AddOfficeDomain), dcData.runningUser, false, new { data = dcData }, data: "", userRole: 0);
+            base.SaveLogs((dcData.ControllerType == DomainControllerType.LocalDc ? AuditAction.AddDC : AuditAction.AddOfficeDomain), dcData.Action, false, new { data = dcData }, userName: "", userRole: 0);
             return dcData;
         }
     }

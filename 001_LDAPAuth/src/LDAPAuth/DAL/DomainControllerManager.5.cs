@@ -1,4 +1,4 @@
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,11 +6,9 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using ADSelfServicePortal.Models;
-using ADSelfServicePortal.Models.Shared;
 using LDAPAuth.Models;
 using ADSelfServicePortal.DAL;
 using DAT.Common.Models;
-using DAT.Common.Utilities;
 using ADSelfServicePortal.Helper;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations;
@@ -255,14 +253,12 @@ namespace LDAPAuth.DAL
 
             try
             {
-                // The duplicate check only runs when the credentials count as modified; an
-                // unchanged edit goes straight to the update.
-                if(PsCommands.PreviewModified(dcData.Credentials))
+                // Another domain controller with the same domain is a clash.
                 {
                     var param = new Hashtable();
 
                     param.Add(DbParam.DomainControllerId, dcData.Id);
-                    param.Add(DbParam.DomainControllerName, dcData.Credentials.DomainController);
+                    param.Add(DbParam.DomainControllerName, dcData.Domain);
 
                     Hashtable htparam = param;
 
@@ -280,20 +276,18 @@ namespace LDAPAuth.DAL
 
                 using (SqlConnection sqlCon = new SqlConnection(_connectionString))
                 {
-                    // The seven placeholders are bound below in the same order as the names listed
-                    // here; adding or reordering a column means changing both together.
-                    string sqlStatement = string.Format("{0}@p0, {1}@p1, {2}@p2, {3}@p3, {4}@p4, {5}@p5, {6}@p6", DbOps.UpdateDomainControllerRecord, DbParam.DomainControllerTitle, DbParam.NetbiosName, DbParam.PingStatus, DbParam.EmailSentCount, DbParam.LastUpdated, DbParam.DomainControllerId);
+                    // The placeholders are the procedure's arguments in its order.
+                    string sqlStatement = string.Format("{0} @p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7", DbOps.UpdateDomainControllerRecord);
 
                     SqlCommand sqlCmd = new SqlCommand(sqlStatement, sqlCon);
-                    sqlCmd.Parameters.AddWithValue("@p0", Convert.ToString(dcData.Credentials.DomainController) ?? string.Empty);
-                    sqlCmd.Parameters.AddWithValue("@p1", Convert.ToString(dcData.Title) ?? string.Empty);
-                    sqlCmd.Parameters.AddWithValue("@p2", Convert.ToString(dcData.Credentials.Netbios) ?? string.Empty);
-                    sqlCmd.Parameters.AddWithValue("@p3", Convert.ToString(dcData.Ping) ?? string.Empty);
-                    sqlCmd.Parameters.AddWithValue("@p4", Convert.ToString(dcData.RecordsEmailCount) ?? string.Empty);
-                    // The timestamp is sent as text in the local server time using the shared full
-                    // date format, not as a typed DateTime.
-                    sqlCmd.Parameters.AddWithValue("@p5", DateTime.Now.ToString(Literal.FullDateTimeFormat));
-                    sqlCmd.Parameters.AddWithValue("@p6", dcData.Id.ToString());
+                    sqlCmd.Parameters.AddWithValue("@p0", dcData.Id);
+                    sqlCmd.Parameters.AddWithValue("@p1", dcData.Domain ?? string.Empty);
+                    sqlCmd.Parameters.AddWithValue("@p2", dcData.DCName ?? string.Empty);
+                    sqlCmd.Parameters.AddWithValue("@p3", dcData.UserName ?? string.Empty);
+                    sqlCmd.Parameters.AddWithValue("@p4", Helper.SecurePassword.Encrypt(dcData.Password ?? string.Empty));
+                    sqlCmd.Parameters.AddWithValue("@p5", dcData.DisplayName ?? string.Empty);
+                    sqlCmd.Parameters.AddWithValue("@p6", dcData.SecurityType ?? string.Empty);
+                    sqlCmd.Parameters.AddWithValue("@p7", dcData.Configurations ?? string.Empty);
 
                     sqlCon.Open();
 
@@ -353,61 +347,21 @@ namespace LDAPAuth.DAL
                     {
                         while (dr.Read())
                         {
-                            // Rows are matched on their setting id; an id with no case here is
-                            // skipped, and a setting missing from the table keeps its default
-                            // value.
-                            switch (dr.GetValue(dr.GetOrdinal("SettingId")).ToString())
-                            {
-                                case AdminConfigType.ActiveDirectory:
-                                    // The stored number is cast straight to the enum, so a value
-                                    // with no named member passes through unchecked.
-                                    aCon.ActiveDirectory = (ActiveDirectoryCons)Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.BackgroundScan:
-                                    aCon.BackgroundScanDisabled = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.BackgroundScanValue:
-                                    aCon.BackgoundScanValue = Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.Domain:
-                                    aCon.Domain = dr.GetValue(dr.GetOrdinal("SettingValue")).ToString();
-                                    break;
-                                case AdminConfigType.EmailNotification:
-                                    aCon.EmailNotification = Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.EmailNotifyingDays:
-                                    aCon.EmailNotifyingDays = Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.EnableAudit:
-                                    aCon.EnableAudit = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.FIDOEnabled:
-                                    aCon.FIDOEnabled = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.GoogleAuthenticatorEnabled:
-                                    aCon.GoogleAuthenticatorEnabled = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.LogoImageChanged:
-                                    aCon.LogoImageChanged = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.PCRsEnabled:
-                                    aCon.PCRsEnabled = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.TfaEnabled:
-                                    aCon.TfaEnabled = Convert.ToBoolean(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.ResetPasswords:
-                                    aCon.ResetPasswords = Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.UsersNeverLoggedOnDays:
-                                    aCon.UsersNeverLoggedOnDays = Convert.ToInt32(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                                case AdminConfigType.AdminAuthSettings:
-                                    // The auth settings are stored as JSON text; invalid JSON
-                                    // throws, which lands in the catch and leaves Success false.
-                                    aCon.AdminAuthSettings = JsonConvert.DeserializeObject<AdminAuthSettings>(dr.GetValue(dr.GetOrdinal("SettingValue")).ToString());
-                                    break;
-                            }
+                            // One row holds the whole configuration; the admin auth
+                            // settings are stored as JSON text.
+                            aCon.Id = Convert.ToInt32(dr["Id"]);
+                            aCon.UserName = dr["UserName"].ToString();
+                            aCon.Password = dr["Password"].ToString();
+                            aCon.FirstLogin = Convert.ToInt32(dr["FirstLogin"]);
+                            aCon.IsEnable = Convert.ToBoolean(dr["IsEnable"]);
+                            aCon.CaptchaOnLogin = Convert.ToInt32(dr["CaptchaOnLogin"]);
+                            aCon.CaptchaOnReset = Convert.ToInt32(dr["CaptchaOnReset"]);
+                            aCon.CaptchaConfiguration = dr["CaptchaConfiguration"].ToString();
+                            aCon.RestrictAccess = Convert.ToInt32(dr["RestrictAccess"]);
+                            aCon.Access2IPs = dr["Access2IPs"].ToString();
+                            aCon.DateTimeFormat = dr["DateTimeFormat"].ToString();
+                            aCon.PasswordExpiryConfig = dr["PasswordExpiryConfig"].ToString();
+                            aCon.AdminAuthSettings = JsonConvert.DeserializeObject<AdminAuthSettings>(dr["AdminAuthSettings"].ToString());
                         }
                         dr.Close();
 

@@ -68,7 +68,7 @@ namespace LDAPAuth.DAL
             {
                 using (var con = new SqlConnection(_connectionString))
                 {
-                    var sqlQuery = StringConstants._changeAdminSpecificSettingsQuery + adminConfiguration.AdminId + StringConstants._withAdminColumn + adminConfiguration.RestrictLanguage?.Replace("'", "''") + StringConstants._whereAdminIdColumnCondition + adminConfiguration.Id;
+                    var sqlQuery = StringConstants._changeAdminSpecificSettingsQuery + adminConfiguration.RestrictAccess + StringConstants._withAdminColumn + adminConfiguration.Access2IPs?.Replace("'", "''") + StringConstants._whereAdminIdColumnCondition + adminConfiguration.Id;
                     var cmd = new SqlCommand(sqlQuery, con);
                     con.Open();
                     using (cmd)
@@ -217,6 +217,14 @@ namespace LDAPAuth.DAL
         }
 
         #endregion
+
+        /// <summary>
+        /// Fills the account the change is made for, from the signed-in admin when none is given.
+        /// </summary>
+        private static void SetProperties(AdminConfiguration adminConfiguration, string ntAccount)
+        {
+            adminConfiguration.NTAccount = string.IsNullOrEmpty(ntAccount) ? SessionWrapper.UserName : ntAccount;
+        }
 
         public bool UpdateLastLoginIP(int adminId, string ipAddress)
         {

@@ -23,7 +23,7 @@ namespace LDAPAuth.DAL
     /// Every public method logs a failure as an SQL error and returns whatever it had built, so
     /// callers never see an exception.
     /// </summary>
-    public class DomainControllerManager : ADSelfServicePortal.DAL.BusinessManagerBase
+    public partial class DomainControllerManager : ADSelfServicePortal.DAL.BusinessManagerBase
 
     {
 
@@ -654,6 +654,10 @@ namespace LDAPAuth.DAL
 
         }
 
+    
+        /// <summary>
+        /// A name to check for duplicates must be given.
+        /// </summary>
+        private static bool UsernameCheck(string name, string domain) => !string.IsNullOrWhiteSpace(name);
     }
-
 }

@@ -167,7 +167,7 @@ namespace LDAPAuth.DAL
                 Hashtable parameters = new Hashtable()
                 {
                     { "77yy77ykOO-_ve-_tyVr355P355P355z", userDto.MFAType },
-                    { "77yy77ykOO-_ve-_tyVr355kOc2z", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateTimeFormat) },
+                    { "77yy77ykOO-_ve-_tyVr355kOc2z", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateFormat) },
                     { "77yy77ykOO-_ve-_tyc2761Oc2768Oc278Oe-_screv73vv70x", userDto.Id },
                     { "77yy77ykOO-_ve-_tyc2761Oc2776Oc277", userDto.MfaEnabledForUser }
                 };
@@ -210,7 +210,7 @@ namespace LDAPAuth.DAL
                     using (SqlCommand command = new SqlCommand(commandText, connection))
                     {
                         command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr55P355ON", userId);
-                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr355kOc2z", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateTimeFormat));
+                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr355kOc2z", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateFormat));
                         if (updateColumn == "77yy77ykOO-_ve-_tyVr355P355P355z" && SessionHelper.PasswordExpiresOn != null)
                         {
                             command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr355P355P355z", SessionHelper.PasswordExpiresOn);
@@ -253,7 +253,7 @@ namespace LDAPAuth.DAL
                     using (SqlCommand command = new SqlCommand(commandText, connection))
                     {
                         command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr55P355ON", userId);
-                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyU577yNOAktr", blockedUntil.ToString(LDAPAuth.Helper.SessionHelper.DateTimeFormat));
+                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyU577yNOAktr", blockedUntil.ToString(LDAPAuth.Helper.SessionHelper.DateFormat));
 
                         connection.Open();
                         using (SqlCommand cmd = command)
@@ -322,7 +322,7 @@ namespace LDAPAuth.DAL
                     using (SqlCommand command = new SqlCommand(spName, connection))
                     {
                         command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyU177yNO--_ve-_vWU477-9", LDAPAuth.Helper.SessionHelper.UserPrincipalName);
-                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr355kOc2", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateTimeFormat));
+                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyVr355kOc2", DateTime.Now.ToString(LDAPAuth.Helper.SessionHelper.DateFormat));
 
                         if (isUnlockAccount)
                         {

@@ -5,7 +5,7 @@ using System;
 using System.Collections;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Runtime.CompilerServices;
 
 
@@ -73,7 +73,7 @@ namespace LDAPAuth.DAL
                             Action = objSqlDataReader["Action"].ToString(),
                             Description = objSqlDataReader["Description"].ToString(),
                             Timestamp = (DateTime)objSqlDataReader["Timestamp"],
-                            TimestampString = ((DateTime)objSqlDataReader["Timestamp"]).ToCustomDateString(unlocksTimestamp: true)
+                            TimestampString = ((DateTime)objSqlDataReader["Timestamp"]).ToCustomDateString(showTime: true)
                         });
                     }
                 }
@@ -95,7 +95,7 @@ namespace LDAPAuth.DAL
                         || string.Equals(pgDto.SortOrder, "descending", StringComparison.OrdinalIgnoreCase) ? "desc" : "asc";
                     // The sort string is built from the fixed field name and one of two fixed
                     // orders, so Dynamic LINQ never parses caller text.
-                    errorlogsList.ErrorLogs = errorlogsList.ErrorLogs.OrderBy(sortField + " " + sortOrder).ToList();
+                    errorlogsList.ErrorLogs = errorlogsList.ErrorLogs.AsQueryable().OrderBy(sortField + " " + sortOrder).ToList();
                 }
 
                 // Paging 

@@ -10,7 +10,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using ExceptionType = ADSelfServicePortal.Models.ExceptionType;
 
 namespace LDAPAuth.DAL
@@ -324,7 +324,7 @@ namespace LDAPAuth.DAL
                         users.ForEach(user =>
                         {
                             var accesses =
-                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.UserAccesses.ProfileUpdate);
+                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.AccessType.ProfileUpdate);
                             accesses.ForEach(a =>
                             {
                                 if (a.Timestamp >= paginationDto.StartDate && a.Timestamp <= paginationDto.EndDate)
@@ -346,7 +346,7 @@ namespace LDAPAuth.DAL
                         users.ForEach(user =>
                         {
                             var accesses =
-                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.UserAccesses.PasswordChange);
+                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.AccessType.ChangePassword);
                             accesses.ForEach(a =>
                             {
                                 if (a.Timestamp >= paginationDto.StartDate && a.Timestamp <= paginationDto.EndDate)
@@ -368,7 +368,7 @@ namespace LDAPAuth.DAL
                         users.ForEach(user =>
                         {
                             var accesses =
-                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.UserAccesses.AccountUnlock);
+                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.AccessType.AccountUnlock);
                             accesses.ForEach(a =>
                             {
                                 if (a.Timestamp >= paginationDto.StartDate && a.Timestamp <= paginationDto.EndDate)
@@ -390,7 +390,7 @@ namespace LDAPAuth.DAL
                         users.ForEach(user =>
                         {
                             var accesses =
-                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.UserAccesses.PasswordReset);
+                                _userBusinessLayer.GetUsersAccesses(user.Id, ADSelfServicePortal.Models.AccessType.ResetPassword);
                             accesses.ForEach(a =>
                             {
                                 if (a.Timestamp >= paginationDto.StartDate && a.Timestamp <= paginationDto.EndDate)
@@ -466,7 +466,7 @@ namespace LDAPAuth.DAL
                 if (sortField == "timestamp")
                 {
                     reportList.UserReports =
-                        reportList.UserReports.OrderBy("Timestamp " + SafeSortOrder(paginationDto.SortOrder))
+                        reportList.UserReports.AsQueryable().OrderBy("Timestamp " + SafeSortOrder(paginationDto.SortOrder))
                             .ToList();
                 }
 
@@ -531,7 +531,7 @@ namespace LDAPAuth.DAL
                 if (paginationDto.SortField == "timestamp")
                 {
                     auditLogList.AuditLogs = auditLogList.AuditLogs
-                        .OrderBy("Timestamp " + SafeSortOrder(paginationDto.SortOrder)).ToList();
+                        .AsQueryable().OrderBy("Timestamp " + SafeSortOrder(paginationDto.SortOrder)).ToList();
                 }
 
                 // StartPage is a row offset here too. Paging follows the search filter, but

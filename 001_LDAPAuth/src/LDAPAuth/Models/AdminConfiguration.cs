@@ -34,6 +34,10 @@ namespace LDAPAuth.Models
         public string PasswordExpiryConfig { get; set; }
 
         public AdminAuthSettings AdminAuthSettings { get; set; }
+        /// <summary>
+        /// The account the change is made for, kept with the audit entry.
+        /// </summary>
+        public string NTAccount { get; set; }
     }
 
     public class LoginAttribute
@@ -66,6 +70,7 @@ namespace LDAPAuth.Models
         public bool DefaultAdminEnabled { get; set; }
         public int DcId { get; set; }
         public string SecurityGroupName { get; set; }
+        public string Culture { get; set; }
     }
 
 

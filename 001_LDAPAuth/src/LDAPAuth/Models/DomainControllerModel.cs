@@ -39,6 +39,17 @@ namespace LDAPAuth.Models
         public string ErrorMessage { get; set; }
         public bool DcAlreadyExist { get; set; }
         public  DomainControllerType ControllerType { get; set; }
+        public DomainControllerType Type { get => ControllerType; set => ControllerType = value; }
+        public new string Message { get => ErrorMessage; set => ErrorMessage = value; }
+        public new bool Success { get => IsSuccess; set => IsSuccess = value; }
+        /// <summary>
+        /// What AddDcRecord did: Exists, AddDC, AddOfficeDomainDC or their failures.
+        /// </summary>
+        public string Action { get; set; }
+        // The names the duplicate check reads and writes.
+        public string AdminUserName { get => DisplayName; set => DisplayName = value; }
+        public int DcId { get => Id; set => Id = value; }
+        public bool? IsDuplicateDC { get => DcAlreadyExist; set => DcAlreadyExist = value == true; }
 
     }
 }

@@ -13,6 +13,9 @@ namespace LDAPAuth.Models
         /// </summary>
         public int? AttributeId { get; set; }
         public int Office365AttributeId { get; set; }
+        public int MfaAttributeID { get => Office365AttributeId; set => Office365AttributeId = value; }
+        public string Attribute { get; set; }
+        public bool IsActive { get; set; }
     }
 
     public class MFAQuestionAttribute

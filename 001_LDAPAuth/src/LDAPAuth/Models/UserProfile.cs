@@ -23,6 +23,20 @@ namespace LDAPAuth.Models
         public bool IsCustomAttribute { get; set; }
         public AttributeSettings AttributeSettings { get; set; }
         public AttributeValidator AttributeValidator { get; set; }
+        // The names the custom attribute procedures take the same values under.
+        public int DomainControllerId { get => DcId; set => DcId = value; }
+        public ADSection UserProfileSectionId { get => SectionId; set => SectionId = value; }
+        public string DisplayName { get => Caption; set => Caption = value; }
+        public string ADAttributeName { get => AttributeName; set => AttributeName = value; }
+        public bool IsRequired { get => AttributeSettings.AttributeConfiguration.IsRequired; set => AttributeSettings.AttributeConfiguration.IsRequired = value; }
+        public bool IsAttributeAddedFromAD { get; set; }
+        public bool CanUserUpdate { get; set; }
+        public bool CanUserView { get; set; }
+        public bool CanSuperAdminUpdate { get; set; }
+        public bool CanSuperAdminView { get; set; }
+        public int MaxCharacter { get; set; }
+        public int MinCharacter { get; set; }
+        public bool ModifyAttribute { get; set; }
 	
 		/// <summary>
 		/// Creates both nested objects up front so settings and validator are never null on a new

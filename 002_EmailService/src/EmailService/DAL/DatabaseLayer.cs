@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Reflection;
 using LDAPAuth.Helper;
 using EmailService.Model;
+using LDAPAuth.Models;
 using ADSelfServicePortal.Helper;
 using Newtonsoft.Json;
 

@@ -280,7 +280,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                     {
                         // This makes one access lookup per user, so the cost grows with the number
                         // of users. A user can add several rows, one for each matching access.
-                        var accessedOns = _userBL.GetUsersAccesses(user.Id, UserAccesses.ProfileUpdate);
+                        var accessedOns = _userBL.GetUsersAccesses(user.Id, AccessType.ProfileUpdate);
                         accessedOns.ForEach((accessedOn) =>
                         {
                             var timeStamp = accessedOn.Timestamp;
@@ -304,7 +304,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                     {
                         // The lookup is the same as in the profile update report; only the access
                         // kind differs.
-                        var accessedOns = _userBL.GetUsersAccesses(user.Id, UserAccesses.PasswordChange);
+                        var accessedOns = _userBL.GetUsersAccesses(user.Id, AccessType.ChangePassword);
                         accessedOns.ForEach((accessedOn) =>
                         {
                             var timeStamp = accessedOn.Timestamp;
@@ -328,7 +328,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                     {
                         // This looks up access entries of the account unlock kind, although the
                         // report type is named UnlockAccount.
-                        var accessedOns = _userBL.GetUsersAccesses(user.Id, UserAccesses.AccountUnlock);
+                        var accessedOns = _userBL.GetUsersAccesses(user.Id, AccessType.AccountUnlock);
                         accessedOns.ForEach((accessedOn) =>
                         {
                             var timeStamp = accessedOn.Timestamp;
@@ -350,7 +350,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                     auditLogs.Description = auditLogs.Description.Replace("{ReportType}", ReportType.PasswordReset.ToString());
                     users.ForEach((user) =>
                     {
-                        var accessedOns = _userBL.GetUsersAccesses(user.Id, UserAccesses.PasswordReset);
+                        var accessedOns = _userBL.GetUsersAccesses(user.Id, AccessType.ResetPassword);
                         accessedOns.ForEach((accessedOn) =>
                         {
                             var timeStamp = accessedOn.Timestamp;

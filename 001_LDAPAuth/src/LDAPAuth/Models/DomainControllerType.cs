@@ -1,4 +1,4 @@
-namespace EmailService.Model
+namespace LDAPAuth.Models
 {
     #region DomainControllerType
     /// <summary>
