@@ -43,6 +43,30 @@ namespace ADSelfServicePortal.DAL
             _auditLogBL = new AuditLogBusinessLayer();
             _generalHelper = new GeneralHelper();
         }
+        protected string ConnectionString => _connectionString;
+
+        /// <summary>
+        /// The connection of a command made with GetSqlCommand; Dispose closes it.
+        /// </summary>
+        private SqlConnection _connection;
+
+        protected void GetConnection()
+        {
+            _connection = new SqlConnection(_connectionString);
+            _connection.Open();
+        }
+
+        protected SqlCommand GetSqlCommand(string procedureName)
+        {
+            return new SqlCommand(procedureName, _connection) { CommandType = System.Data.CommandType.StoredProcedure };
+        }
+
+        protected void Dispose()
+        {
+            _connection?.Dispose();
+            _connection = null;
+        }
+
         protected readonly string _connectionString;
         protected readonly ErrorLogsBusinessLayer _exceptionLogsBL;
         protected readonly AuditLogBusinessLayer _auditLogBL;

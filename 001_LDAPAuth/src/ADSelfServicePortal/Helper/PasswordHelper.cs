@@ -35,6 +35,11 @@ namespace ADSelfServicePortal.Helper
         /// </summary>
         /// <param name="password"></param>
         /// <returns></returns>
+        public static bool PopulateApplyValidator(string applyValidator)
+        {
+            return applyValidator == "1" || string.Equals(applyValidator, "true", StringComparison.OrdinalIgnoreCase);
+        }
+
         public static string SecurePasswordString(string password)
         {
             int index;

@@ -35,6 +35,10 @@ namespace ADSelfServicePortal.Models
     public static class AuditAction
     {
         public static readonly string AddDC = @"AddDC";
+        /// <summary>
+        /// The profile settings' audit table keys its actions by number.
+        /// </summary>
+        public static readonly int AddProfileSetting = 1;
         public static readonly string AddOfficeDomain = @"AddOfficeDomain";
         public static readonly string AdminLogin = @"AdminLogin";
         public static readonly string EditDC = @"EditDC";
