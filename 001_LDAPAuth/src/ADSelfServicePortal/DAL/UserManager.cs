@@ -139,6 +139,7 @@ namespace ADSelfServicePortal.DAL
                 using (SqlConnection myConnection = new SqlConnection(_connectionString))
                 {
                     SqlCommand oCmd = new SqlCommand("Select hours=DATEADD(hour, @offsetval, created), * from UserAccess where DomainUserId=" + userId.ToString() + " and AccessId=" + Convert.ToInt32(accessType).ToString() + " order by created desc", myConnection);
+                    oCmd.Parameters.AddWithValue("@offsetval", 0);
                     myConnection.Open();
                     using (oCmd)
                     {
@@ -177,6 +178,7 @@ namespace ADSelfServicePortal.DAL
                 using (SqlConnection myConnection = new SqlConnection(_connectionString))
                 {
                     SqlCommand oCmd = new SqlCommand("Select hours=DATEADD(hour, @offsetval, Timestamp),* from UserFailedLoginAttempts where DomainUserId=" + userId.ToString() + " order by id desc", myConnection);
+                    oCmd.Parameters.AddWithValue("@offsetval", 0);
                     myConnection.Open();
                     using (oCmd)
                     {

@@ -21,7 +21,7 @@ namespace LDAPAuth.DAL
     /// </summary>
     public class UserLogsManager : BusinessManagerBase
     {
-        private readonly UserBusinessLayer _userBusinessLayer;
+        private readonly UserBusinessLayer _userBusinessLayer = new UserBusinessLayer();
 
         /// <summary>
         /// Returns true only when the insert runs without an exception. The timestamp is local
@@ -35,6 +35,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = connection.CreateCommand())
                     {
+                        command.CommandText = "SP_AddUserLogs";
                         command.Parameters.AddWithValue("@userId", userLog.UserId);
                         command.Parameters.AddWithValue("@action", userLog.Action);
                         command.Parameters.AddWithValue("@description", userLog.Description);
@@ -74,6 +75,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = connection.CreateCommand())
                     {
+                        command.CommandText = "SP_AddUserAccessLogs";
                         command.Parameters.AddWithValue("@userId", userId);
                         command.Parameters.AddWithValue("@accessId", accessId);
                         command.Parameters.AddWithValue("@timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -1,0 +1,55 @@
+#!/usr/bin/env bash
+# Setup shared by the start scripts, the tests and CI: starts MariaDB on 127.0.0.1:3306 with its data
+# in run/, loads the schema afresh and writes the installation's configuration for this machine, as
+# an installer would (Mono registry values, Database\Venom.luci, Config\appConfig.xml), every password
+# encrypted through the project's own SecurePassword. Needs the portal built (its bin/LDAPAuth.dll).
+#   scripts/setup.sh          start MariaDB if needed, reload the schema, write the configuration
+#   scripts/setup.sh stop     stop MariaDB
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+RUN="$ROOT/run"
+export MONO_REGISTRY_PATH="$RUN/registry" MONO_IOMAP=all
+DB_NAME=selfservice DB_USER=portal DB_PASSWORD=portal-db-password
+SOCKET="$RUN/mariadb.sock"
+WEBROOT="$ROOT/001_LDAPAuth/src/LDAPAuth"
+
+db() { mariadb --no-defaults --socket="$SOCKET" -uroot "$@"; }
+
+if [ "${1:-}" = stop ]; then
+  [ -S "$SOCKET" ] && mariadb-admin --no-defaults --socket="$SOCKET" -uroot shutdown || true
+  exit 0
+fi
+
+mkdir -p "$RUN"
+if ! mariadb-admin --no-defaults --socket="$SOCKET" -uroot ping >/dev/null 2>&1; then
+  if [ ! -d "$RUN/mariadb/mysql" ]; then
+    mariadb-install-db --no-defaults --datadir="$RUN/mariadb" --user=root --auth-root-authentication-method=normal \
+      --skip-test-db >"$RUN/mariadb-install.log" 2>&1
+  fi
+  mariadbd --no-defaults --datadir="$RUN/mariadb" --socket="$SOCKET" --pid-file="$RUN/mariadb.pid" --user=root \
+    --port=3306 --bind-address=127.0.0.1 --skip-name-resolve --lower-case-table-names=0 \
+    --sql-mode=STRICT_TRANS_TABLES,NO_BACKSLASH_ESCAPES,NO_ENGINE_SUBSTITUTION --log-error="$RUN/mariadb.log" &
+  for _ in $(seq 60); do mariadb-admin --no-defaults --socket="$SOCKET" -uroot ping >/dev/null 2>&1 && break; sleep 0.5; done
+fi
+
+db -e "DROP DATABASE IF EXISTS $DB_NAME; CREATE DATABASE $DB_NAME CHARACTER SET utf8mb4;
+  CREATE USER IF NOT EXISTS '$DB_USER'@'127.0.0.1' IDENTIFIED BY '$DB_PASSWORD';
+  GRANT ALL ON $DB_NAME.* TO '$DB_USER'@'127.0.0.1';"
+db "$DB_NAME" < "$WEBROOT/Database/schema.sql"
+
+# The configuration an installation holds, encrypted by the project's own code.
+PORTAL_DIR="$RUN/portal/" SERVICE_DIR="$RUN/service"
+mkdir -p "$PORTAL_DIR/Database" "$SERVICE_DIR/Config"
+ENCRYPTED=$(csharp -r:"$WEBROOT/bin/LDAPAuth.dll" -e "
+  print(LDAPAuth.Helper.SecurePassword.Encrypt(\"$DB_PASSWORD\"));
+  var portal = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\Venom\\VenomMFA\");
+  portal.SetValue(\"InstallationPath\", \"$PORTAL_DIR\");
+  var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\AD Self Service Portal\");
+  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");")
+cat > "$PORTAL_DIR/Database/Venom.luci" <<XML
+<ArrayOfSettings><Developer><Server>127.0.0.1</Server><User>$DB_USER</User><Database>$DB_NAME</Database><Password>$ENCRYPTED</Password></Developer></ArrayOfSettings>
+XML
+cat > "$SERVICE_DIR/Config/appConfig.xml" <<XML
+<AppSettings><DBServer>127.0.0.1</DBServer><Database>$DB_NAME</Database><DBUsername>$DB_USER</DBUsername><DBPassword>$ENCRYPTED</DBPassword></AppSettings>
+XML
+echo "setup: MariaDB on 127.0.0.1:3306, database $DB_NAME, configuration under $RUN"

@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds everything, runs the setup (MariaDB, schema, configuration) and the tests.
+set -uo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+cd "$ROOT"
+export MONO_REGISTRY_PATH="$ROOT/run/registry" MONO_IOMAP=all
+dotnet build tests/LDAPAuth.Tests -v q -nologo || exit 1
+bash scripts/setup.sh || exit 1
+dotnet test tests/LDAPAuth.Tests --no-build "$@"

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using System.Web;
+using System.Web.SessionState;
+
+namespace LDAPAuth.Tests
+{
+    /// <summary>
+    /// What a request of the portal gives the data layer: an HTTP context with a session, and the
+    /// web root as the folder its message files are read from. The database is the one
+    /// scripts/setup.sh configured.
+    /// </summary>
+    public static class Portal
+    {
+        public static readonly string WebRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "001_LDAPAuth", "src", "LDAPAuth"));
+
+        public static HttpContext Request(string userName = "admin")
+        {
+            Directory.SetCurrentDirectory(WebRoot + Path.DirectorySeparatorChar);
+            var context = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()));
+            var session = new HttpSessionStateContainer(Guid.NewGuid().ToString(), new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
+            SessionStateUtility.AddHttpSessionStateToContext(context, session);
+            HttpContext.Current = context;
+            context.Session["username"] = userName;
+            return context;
+        }
+
+        /// <summary>A name no other test uses.</summary>
+        public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+    }
+}
