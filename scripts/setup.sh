@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
-# Setup shared by the start scripts, the tests and CI: starts MariaDB on 127.0.0.1:3306 with its data
-# in run/, loads the schema afresh and writes the installation's configuration for this machine, as
-# an installer would (Mono registry values, Database\Venom.luci, Config\appConfig.xml), every password
-# encrypted through the project's own SecurePassword. Needs the portal built (its bin/LDAPAuth.dll).
-#   scripts/setup.sh          start MariaDB if needed, reload the schema, write the configuration
-#   scripts/setup.sh stop     stop MariaDB
+# Setup shared by the start scripts, the tests and CI: starts MariaDB on 127.0.0.1:3306 and slapd on
+# 127.0.0.1:389 with their data in run/, loads the schema and the directory's fixture afresh and
+# writes the installation's configuration for this machine, as an installer would (Mono registry
+# values, Database\Venom.luci, Config\appConfig.xml), every password encrypted through the project's
+# own SecurePassword. Needs the portal built (its bin/LDAPAuth.dll).
+#   scripts/setup.sh          start what is not running, reload the data, write the configuration
+#   scripts/setup.sh stop     stop MariaDB and slapd
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN="$ROOT/run"
@@ -17,6 +18,7 @@ db() { mariadb --no-defaults --socket="$SOCKET" -uroot "$@"; }
 
 if [ "${1:-}" = stop ]; then
   [ -S "$SOCKET" ] && mariadb-admin --no-defaults --socket="$SOCKET" -uroot shutdown || true
+  [ -f "$RUN/slapd.pid" ] && kill "$(cat "$RUN/slapd.pid")" 2>/dev/null || true
   exit 0
 fi
 
@@ -37,19 +39,30 @@ db -e "DROP DATABASE IF EXISTS $DB_NAME; CREATE DATABASE $DB_NAME CHARACTER SET 
   GRANT ALL ON $DB_NAME.* TO '$DB_USER'@'127.0.0.1';"
 db "$DB_NAME" < "$WEBROOT/Database/schema.sql"
 
+# The directory: slapd with a fresh copy of the fixture.
+[ -f "$RUN/slapd.pid" ] && kill "$(cat "$RUN/slapd.pid")" 2>/dev/null && sleep 0.5 || true
+rm -rf "$RUN/slapd-data" && mkdir -p "$RUN/slapd-data"
+sed -e "s#@RUN@#$RUN#g" -e "s#@LDAP@#$ROOT/stubs/ldap#g" "$ROOT/stubs/ldap/slapd.conf" > "$RUN/slapd.conf"
+slapd -f "$RUN/slapd.conf" -h "ldap://127.0.0.1:389/"
+PWDLASTSET=$(( ($(date +%s) + 11644473600) * 10000000 ))
+for _ in $(seq 40); do ldapsearch -x -H ldap://127.0.0.1:389 -b "" -s base >/dev/null 2>&1 && break; sleep 0.25; done
+sed "s/@PWDLASTSET@/$PWDLASTSET/" "$ROOT/stubs/ldap/fixture.ldif" |
+  ldapadd -x -H ldap://127.0.0.1:389 -D "cn=admin,dc=corp,dc=local" -w admin-directory-password >/dev/null
+
 # The configuration an installation holds, encrypted by the project's own code.
 PORTAL_DIR="$RUN/portal/" SERVICE_DIR="$RUN/service"
 mkdir -p "$PORTAL_DIR/Database" "$SERVICE_DIR/Config"
-ENCRYPTED=$(csharp -r:"$WEBROOT/bin/LDAPAuth.dll" -e "
+ENCRYPTED=$(set +o pipefail; csharp -r:"$WEBROOT/bin/LDAPAuth.dll" -e "
   print(LDAPAuth.Helper.SecurePassword.Encrypt(\"$DB_PASSWORD\"));
   var portal = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\Venom\\VenomMFA\");
   portal.SetValue(\"InstallationPath\", \"$PORTAL_DIR\");
   var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\AD Self Service Portal\");
-  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");")
+  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");" 2>/dev/null | head -1) || true
+[ -n "$ENCRYPTED" ] || { echo "setup: could not write the configuration" >&2; exit 1; }
 cat > "$PORTAL_DIR/Database/Venom.luci" <<XML
 <ArrayOfSettings><Developer><Server>127.0.0.1</Server><User>$DB_USER</User><Database>$DB_NAME</Database><Password>$ENCRYPTED</Password></Developer></ArrayOfSettings>
 XML
 cat > "$SERVICE_DIR/Config/appConfig.xml" <<XML
 <AppSettings><DBServer>127.0.0.1</DBServer><Database>$DB_NAME</Database><DBUsername>$DB_USER</DBUsername><DBPassword>$ENCRYPTED</DBPassword></AppSettings>
 XML
-echo "setup: MariaDB on 127.0.0.1:3306, database $DB_NAME, configuration under $RUN"
+echo "setup: MariaDB on 127.0.0.1:3306 (database $DB_NAME), slapd on 127.0.0.1:389 (dc=corp,dc=local), configuration under $RUN"

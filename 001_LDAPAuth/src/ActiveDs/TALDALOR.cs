@@ -1,19 +1,13 @@
 using ActiveDs;
-using ADSelfService.Helpers;
-using ADSelfService.Models;
 using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
 using System.Windows.Forms;
-using ADSelfService.Models;
-using ADSelfService.Helpers;
 
 namespace ActiveDs
 {
