@@ -4,8 +4,11 @@
 # writes the installation's configuration for this machine, as an installer would (Mono registry
 # values, Database\Venom.luci, Config\appConfig.xml), every password encrypted through the project's
 # own SecurePassword. Needs the portal built (its bin/LDAPAuth.dll).
+# It also starts the SMTP catcher on 127.0.0.1:2525 (mail lands in run/mail), with a certificate made
+# here and trusted by Mono through cert-sync in run/xdg (processes run with XDG_CONFIG_HOME=run/xdg),
+# and copies the Office 365 tenant file to run/tenant.json (O365_TENANT).
 #   scripts/setup.sh          start what is not running, reload the data, write the configuration
-#   scripts/setup.sh stop     stop MariaDB and slapd
+#   scripts/setup.sh stop     stop MariaDB, slapd and the SMTP catcher
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN="$ROOT/run"
@@ -19,6 +22,7 @@ db() { mariadb --no-defaults --socket="$SOCKET" -uroot "$@"; }
 if [ "${1:-}" = stop ]; then
   [ -S "$SOCKET" ] && mariadb-admin --no-defaults --socket="$SOCKET" -uroot shutdown || true
   [ -f "$RUN/slapd.pid" ] && kill "$(cat "$RUN/slapd.pid")" 2>/dev/null || true
+  [ -f "$RUN/smtp.pid" ] && kill "$(cat "$RUN/smtp.pid")" 2>/dev/null || true
   exit 0
 fi
 
@@ -49,6 +53,23 @@ for _ in $(seq 40); do ldapsearch -x -H ldap://127.0.0.1:389 -b "" -s base >/dev
 sed "s/@PWDLASTSET@/$PWDLASTSET/" "$ROOT/stubs/ldap/fixture.ldif" |
   ldapadd -x -H ldap://127.0.0.1:389 -D "cn=admin,dc=corp,dc=local" -w admin-directory-password >/dev/null
 
+# The SMTP catcher, with a certificate for localhost that Mono trusts.
+export XDG_CONFIG_HOME="$RUN/xdg"
+if [ ! -f "$RUN/smtp/server.pem" ]; then
+  mkdir -p "$RUN/smtp"
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Local mail CA" -keyout "$RUN/smtp/ca.key" \
+    -out "$RUN/smtp/ca.pem" -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign" 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$RUN/smtp/server.key" -out "$RUN/smtp/server.csr" 2>/dev/null
+  openssl x509 -req -in "$RUN/smtp/server.csr" -CA "$RUN/smtp/ca.pem" -CAkey "$RUN/smtp/ca.key" -CAcreateserial -days 3650 \
+    -extfile <(printf "subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth") -out "$RUN/smtp/server.pem" 2>/dev/null
+  cert-sync --quiet --user "$RUN/smtp/ca.pem" >/dev/null
+fi
+[ -f "$RUN/smtp.pid" ] && kill "$(cat "$RUN/smtp.pid")" 2>/dev/null || true
+rm -rf "$RUN/mail"
+python3 "$ROOT/stubs/smtp/catcher.py" 2525 "$RUN/mail" "$RUN/smtp/server.pem" "$RUN/smtp/server.key" >"$RUN/smtp.log" 2>&1 &
+echo $! > "$RUN/smtp.pid"
+cp "$ROOT/stubs/PowerShell/tenant.json" "$RUN/tenant.json"
+
 # The configuration an installation holds, encrypted by the project's own code.
 PORTAL_DIR="$RUN/portal/" SERVICE_DIR="$RUN/service"
 mkdir -p "$PORTAL_DIR/Database" "$SERVICE_DIR/Config"
@@ -65,4 +86,4 @@ XML
 cat > "$SERVICE_DIR/Config/appConfig.xml" <<XML
 <AppSettings><DBServer>127.0.0.1</DBServer><Database>$DB_NAME</Database><DBUsername>$DB_USER</DBUsername><DBPassword>$ENCRYPTED</DBPassword></AppSettings>
 XML
-echo "setup: MariaDB on 127.0.0.1:3306 (database $DB_NAME), slapd on 127.0.0.1:389 (dc=corp,dc=local), configuration under $RUN"
+echo "setup: MariaDB on 127.0.0.1:3306 (database $DB_NAME), slapd on 127.0.0.1:389 (dc=corp,dc=local), SMTP catcher on 127.0.0.1:2525 (run/mail), configuration under $RUN"

@@ -71,7 +71,7 @@ namespace ADSelfServicePortal.BusinessLayer
 
                 // The licensing class is created late-bound from its CLSID, so the COM component
                 // must be registered on the server.
-                var type1 = Type.GetTypeFromCLSID(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
+                var type1 = ElvoTra.LicensingClass.FromClsid(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
                 licensing = (Licensing)Activator.CreateInstance(type1);
 
                 licensing.Company = licenseActivation.Company;
@@ -98,7 +98,7 @@ namespace ADSelfServicePortal.BusinessLayer
             try
             {
                 UserBusinessLayer userBusinessLayer = new UserBusinessLayer();
-                var type = Type.GetTypeFromCLSID(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
+                var type = ElvoTra.LicensingClass.FromClsid(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
                 var licensing1 = (Licensing)Activator.CreateInstance(type);
 
                 licensing.OldLicenseKey = licensing1.GetLicenseKey(GetServerGuid());
@@ -145,7 +145,7 @@ namespace ADSelfServicePortal.BusinessLayer
             try
             {
                 UserBusinessLayer userBusinessLayer = new UserBusinessLayer();
-                var type = Type.GetTypeFromCLSID(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
+                var type = ElvoTra.LicensingClass.FromClsid(new Guid(Models.HCAdminLicenseClassId.LicensingGuidClassId));
                 Licensing licensing = (Licensing)Activator.CreateInstance(type);
 
                 // Details are filled only when the check returns exactly 1. Otherwise only

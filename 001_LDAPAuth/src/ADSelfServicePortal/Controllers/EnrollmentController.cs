@@ -231,7 +231,7 @@ namespace ADSelfServicePortal.Controllers
             {
                 if (!enrollmentDto.IsEnrolled)
                 {
-                    var licensingObj = (Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BE263F30-179D-4FED-8F3E-E541CC803802")));
+                    var licensingObj = (Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("BE263F30-179D-4FED-8F3E-E541CC803802")));
                     licensingObj.CheckLicenseKey((string)_licenseBusinessLayer.GetServerGuid());
 
                     LicenseActivation licence = (LicenseActivation)_licenseBusinessLayer.GetLicensingDemoDetails();

@@ -43,3 +43,24 @@ namespace ADSelfServicePortal.Models
         public static readonly string NotFound = "404";
     }
 }
+
+namespace ADSelfServicePortal.Models
+{
+    /// <summary>
+    /// The licensing component's class id and the prefix of the server details it is given.
+    /// </summary>
+    public static class HCAdminLicenseClassId
+    {
+        public static readonly string LicensingGuidClassId = "ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19";
+
+        public static readonly string NewLicenseKeyOnDemoTempUpdate = "Self Service Portal ";
+    }
+
+    public static class ADSelfService
+    {
+        /// <summary>
+        /// The registry key below HKLM where the portal keeps its installation values.
+        /// </summary>
+        public static readonly string AppRegistryParentKeyPath = LDAPAuth.Helper.Constant.AppReg;
+    }
+}

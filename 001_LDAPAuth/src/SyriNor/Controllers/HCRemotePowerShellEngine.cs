@@ -1,4 +1,3 @@
-using SyriNor.DirSync;
 using System;
 using System.Collections.Generic;
 using System.Management.Automation;

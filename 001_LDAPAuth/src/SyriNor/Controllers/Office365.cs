@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Linq.Dynamic;
 using System.Security;
 using System.Security.Principal;
 using System.Security.AccessControl;
@@ -18,7 +17,7 @@ using System.Collections;
 
 namespace SyriNor.Controllers
 {
-    public class Office365
+    public class Office365 : IDisposable
     {
         private HCRemotePowerShellEngine pse;
         private string strO365Username;

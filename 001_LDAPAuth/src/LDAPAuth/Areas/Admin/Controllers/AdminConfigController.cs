@@ -926,7 +926,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             LicenseActivation licenseDetails;
             // The licensing component is created from its COM class id. Each path that releases it
             // does so with Marshal.ReleaseComObject.
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licensing.CheckLicenseKey(_licenseBL.GetServerGuid());
             // A key of "-1" is treated as already activated and redirects away from the demo view.
             if (licensing.GetLicenseKey(_licenseBL.GetServerGuid()).ToUpper() == "-1")
@@ -934,7 +934,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 return RedirectToAction("ActivatedLicense", "AdminConfig");
             }
             licenseDetails = _licenseBL.GetLicensingDemoDetails();
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             licenseDetails.IsDemoLicense = true;
             return PartialView("MyDevicesInfo", licenseDetails);
         }
@@ -957,7 +957,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 AuditLogs(AuditAction.ActivateLicense, result.ErrorReason ?? "", true, new { licenseDetails });
                 return RedirectToAction("ActivatedLicense", "AdminConfig");
             }
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licensing.CheckLicenseKey(_licenseBL.GetServerGuid());
             ViewBag.ErrorReason = result.ErrorReason;
             // Only a non-blank ErrorReason flags the key as invalid for the view.
@@ -966,7 +966,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             demoDetails = _licenseBL.GetLicensingDemoDetails();
             demoDetails.IsDemoLicense = true;
             AuditLogs(AuditAction.ActivateLicense, result.ErrorReason ?? "", false, new { licenseDetails });
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             return PartialView(demoDetails);
         }
 
@@ -980,7 +980,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             ElvoTra.Licensing licensing;
             LicenseActivation licenseDetails;
             string keyOnline;
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licenseDetails = new LicenseActivation();
             licensing.CheckLicenseKey(_licenseBL.GetServerGuid());
             keyOnline = licensing.GetLicenseKey(_licenseBL.GetServerGuid());
@@ -991,7 +991,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             {
                 ViewBag.ExceedCount = true;
                 licenseDetails = _licenseBL.GetLicensingDemoDetails();
-                Marshal.ReleaseComObject(licensing);
+                ElvoTra.LicensingClass.Release(licensing);
                 return PartialView("MyDevicesInfo", licenseDetails);
             }
             // Reached only when the key is "-1" and the licence is locally activated, so the
@@ -999,7 +999,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             if (keyOnline.ToUpper() == "-1" && !string.IsNullOrEmpty(keyOnline))
             {
                 LicenseDetail activeLicense = _licenseBL.GetLicenseDetails();
-                Marshal.ReleaseComObject(licensing);
+                ElvoTra.LicensingClass.Release(licensing);
                 return PartialView("ActivatedLicense", activeLicense);
             }
             ViewBag.ExceedCount = false;
@@ -1011,7 +1011,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 return PartialView("MyDevicesInfo", licenseDetails);
             }
             licenseDetails = _licenseBL.GetLicensingDemoDetails();
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             return PartialView("MyDevicesInfo", licenseDetails);
         }
 
@@ -1023,11 +1023,11 @@ namespace LDAPAuth.Areas.Admin.Controllers
         public ActionResult DeactivateLicense()
         {
             ElvoTra.Licensing licensing;
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licensing.DeactivateLicenseKey(_licenseBL.GetServerGuid());
             // The audit entry counts as successful only when the component reports no error text.
             AuditLogs(AuditAction.DeactivateLicense, licensing.ErrorReason ?? "", string.IsNullOrWhiteSpace(licensing.ErrorReason), null);
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             return RedirectToAction("ActivatedLicense", "AdminConfig");
         }
 
@@ -1039,11 +1039,11 @@ namespace LDAPAuth.Areas.Admin.Controllers
         public ActionResult UpgradeLicense()
         {
             ElvoTra.Licensing licensing;
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licensing.RefreshLicenseKey(_licenseBL.GetServerGuid());
             // Success is judged the same way as for deactivation: a blank ErrorReason.
             AuditLogs(AuditAction.UpgradeLicense, licensing.ErrorReason ?? "", string.IsNullOrWhiteSpace(licensing.ErrorReason), null);
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             return RedirectToAction("ActivatedLicense", new { InValidLicensing = true });
         }
 
@@ -1057,11 +1057,11 @@ namespace LDAPAuth.Areas.Admin.Controllers
             string ipAddress;
             ElvoTra.Licensing licensing;
             ipAddress = _generalHelper.GetIpAddress();
-            licensing = (ElvoTra.Licensing)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
+            licensing = (ElvoTra.Licensing)Activator.CreateInstance(ElvoTra.LicensingClass.FromClsid(new Guid("ACB954F0-D2F2-42B3-B3C0-3FF2D0A29E19")));
             licensing.ActivateLicenseKey(_licenseBL.GetServerGuid(), "LICENSE_KEY_PLACEHOLDER " + ipAddress, "");
             // Success is judged from the component's ErrorReason after the activation call.
             AuditLogs(AuditAction.ActivateLicenseKey, licensing.ErrorReason ?? "", string.IsNullOrWhiteSpace(licensing.ErrorReason), null);
-            Marshal.ReleaseComObject(licensing);
+            ElvoTra.LicensingClass.Release(licensing);
             return RedirectToAction("ActivatedLicense", "AdminConfig");
         }
 

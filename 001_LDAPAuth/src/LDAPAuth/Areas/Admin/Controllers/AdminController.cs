@@ -410,7 +410,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             {
                 if (vs_Res.AdminConfiguration.FirstLogin == 1)
                 {
-                    var type = Marshal.GetTypeFromCLSID(guidValue);
+                    var type = ElvoTra.LicensingClass.FromClsid(guidValue);
                     instance = (ElvoTra.Licensing)Activator.CreateInstance(type);
                     instance.CheckLicenseKey(_licenseBL.GetServerGuid());
                     key = instance.GetLicenseKey(_licenseBL.GetServerGuid());
@@ -535,7 +535,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             int rec_no1 = 0;
             try
             {
-                var type = Marshal.GetTypeFromCLSID(new Guid("270673B2-7DB1-2dD2-8C37-E273FE7BBC84"));
+                var type = ElvoTra.LicensingClass.FromClsid(new Guid("270673B2-7DB1-2dD2-8C37-E273FE7BBC84"));
                 var instance = (ElvoTra.Licensing)Activator.CreateInstance(type);
                 var licensingBL = new ADSelfServicePortal.BusinessLayer.LicencingBusinessLayer();
                 instance.CheckLicenseKey(licensingBL.GetServerGuid());
