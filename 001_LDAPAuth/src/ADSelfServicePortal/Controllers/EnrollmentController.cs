@@ -1,6 +1,5 @@
 using ADSelfServicePortal.BusinessLayer;
 using ADSelfServicePortal.Helper;
-using ADSelfServicePortal.HelperDto;
 using ADSelfServicePortal.Models;
 using ADSelfServicePortal.Utility;
 using Google.Authenticator;

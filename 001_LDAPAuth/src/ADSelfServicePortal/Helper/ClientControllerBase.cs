@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ComponentModel;
 using System.Drawing;
 using System.Web;
@@ -203,5 +204,179 @@ namespace ADSelfServicePortal.Helper
                     break;
             }
         }
-    }
+    
+        #region The signed-in user's session and directory, as the controllers use them
+
+        protected const string PrincipalLoginName = "userPrincipalName";
+        protected const string ObjectClassUser = "user";
+        protected const string SAMAccountName = "sAMAccountName";
+        protected const string LdapPath = "LDAP://{0}/{1}";
+        protected readonly string _ldapPrefix = "LDAP://";
+        protected readonly string _softwareRegistryPath = Constant.AppReg;
+
+        /// <summary>The user a reset or unlock has validated.</summary>
+        protected User _userDetails => SessionHelper.UserProfile;
+
+        /// <summary>Sign-in restrictions are checked against the directory by this controller.</summary>
+        protected ClientControllerBase _loginBL => this;
+
+        protected int GetCurrentSessionUserId() => SessionHelper.UserId;
+
+        protected string GetCurrentSessionUserName() => SessionHelper.UserPrincipalName;
+
+        protected int GetDomainId() => SessionHelper.DCId;
+
+        /// <summary>The signed-in user's domain controller, or the one a reset or unlock started on.</summary>
+        protected int GetDirectoryId() => SessionHelper.DCId == 0 ? SessionHelper.TempDCId : SessionHelper.DCId;
+
+        protected int GetUserDomain() => GetDirectoryId();
+
+        protected int GetDefaultDomainOfComputer() => _dcBL.GetDomainControllersList().FirstOrDefault(dc => dc.IsDefault == 1)?.Id ?? 0;
+
+        /// <summary>The user principal name of the user being verified, or of the signed-in user.</summary>
+        protected string GetUserName() => SessionHelper.UserProfile?.UserPrincipalName ?? SessionHelper.UserPrincipalName;
+
+        protected string GetUserNameForClient() => GetUserName();
+
+        protected string GetPrincipalNameForClient() => GetUserName();
+
+        protected DomainControllerType GetDomainControllerType() => _dcBL.GetDomain(GetDirectoryId()).ControllerType;
+
+        protected DomainControllerType DomainType => _dcBL.GetDomain(GetDomainId()).ControllerType;
+
+        protected string GetSessionExpiryTime() => SessionHelper.CaptchaExpiryTime;
+
+        protected string GetEmailOtp() => (string)Session["MailCode"];
+
+        /// <summary>A number the domain controller's policies set.</summary>
+        protected int GetIntSetting(string name)
+        {
+            DCConfigurations configurations = _dcBL.GetDomain(GetDirectoryId()).EmailServer;
+            return name == "MaxAttributeQuestions" && configurations?.MFA != null ? configurations.MFA.ADQuestions : 0;
+        }
+
+        /// <summary>An attribute of the user being verified, read from the directory.</summary>
+        protected string GetUserAttributeValue(string attribute)
+        {
+            DomainControllerModel dc = _dcBL.GetDomain(GetDirectoryId());
+            SetSecureFlags(dc.SecurityType?.ToUpper());
+            using (var entry = new DirectoryEntry(string.Format(LdapPath, dc.DCName, _userDetails.DistinguishedName), dc.UserName, dc.Password, OAuthType))
+            {
+                return entry.Properties[attribute]?.Value?.ToString();
+            }
+        }
+
+        /// <summary>The domain controller's address already names its port.</summary>
+        protected string GetLDAPPort() => string.Empty;
+
+        protected static string GetSha256FromString(string value)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value ?? string.Empty)).Select(b => b.ToString("x2")));
+            }
+        }
+
+        protected void LogException(Exception exception)
+        {
+            _eLogsBL.AddError(ExceptionType.Controller, string.Format("{0}: {1}", GetType().Name, exception.Message));
+        }
+
+        protected void LogOffUser() => System.Web.Security.FormsAuthentication.SignOut();
+
+        protected static bool IsEnrolled(string optInState) => optInState == "in";
+
+        /// <summary>Where a user who is not enrolled yet enrols.</summary>
+        protected string ADBrowserUrl(DomainControllerModel domainController) => Url.Action("Index", "Enrollment");
+
+        /// <summary>A user of the domain gets the client role, on that domain controller.</summary>
+        protected void SetRoleSession(DomainControllerBusinessLayer dcBL, string domainName, string accessGroup)
+        {
+            DomainControllerModel dc = dcBL.GetDomainControllersList().FirstOrDefault(d => d.Domain == domainName);
+            if (dc != null)
+            {
+                SetDomainControllerIdInSession(dc.Id);
+            }
+            SetPublicVariablesByRoles(UserRole.Client);
+        }
+
+        protected void SetLoggedInInSession(string userName)
+        {
+            SessionHelper.LoggedIn = userName;
+            SetUserNameInSession(userName);
+        }
+
+        protected void SetUserNameInSession(string userName)
+        {
+            SessionHelper.Username = userName;
+            Session[SessionNames.Username] = userName;
+        }
+
+        protected void SetAdminPasswordInSession(string password) => SessionHelper.Password = password;
+
+        /// <summary>When the signed-in user's password expires, read from the directory.</summary>
+        protected void SetPasswordExpiresOnInSession(string password)
+        {
+            SessionHelper.PasswordExpiresOn = GetUserProfile().PasswordExpiresOn;
+        }
+
+        protected void SetUserPasswordExpiresOnInSession(DateTime? passwordExpiresOn) => SessionHelper.PasswordExpiresOn = passwordExpiresOn;
+
+        protected void SetSessionVariablesForLogIn(string distinguishedName, string userName, string password)
+        {
+            SessionHelper.UserDistinguishName = distinguishedName;
+            Session[SessionNames.Name] = distinguishedName;
+            SetLoggedInInSession(userName);
+            SetAdminPasswordInSession(password);
+        }
+
+        protected void SetPublicVariablesByRoles(UserRole role, UserRole defaultRole = UserRole.Client)
+        {
+            SessionHelper.UserRole = role == UserRole.None ? defaultRole : role;
+            Session[SessionNames.UserRole] = SessionHelper.UserRole;
+        }
+
+        protected void SetDomainControllerIdInSession(int domainControllerId)
+        {
+            SessionHelper.DCId = domainControllerId;
+            SessionHelper.DCType = _dcBL.GetDomain(domainControllerId).ControllerType;
+        }
+
+        /// <summary>A domain controller that is not configured can't be used.</summary>
+        protected void ValidateTheDomainConnection(DomainControllerModel domainController)
+        {
+            if (domainController == null || domainController.Id == 0)
+            {
+                throw new ArgumentException("The domain controller is not configured.");
+            }
+        }
+
+        /// <summary>Whether the directory has the account disabled.</summary>
+        public bool IsUserLoginRestricted(string samAccountName)
+        {
+            DomainControllerModel dc = _dcBL.GetDomain(GetDomainId());
+            using (var entry = new DirectoryEntry(_ldapPrefix + dc.DCName, dc.UserName, dc.Password, OAuthType))
+            using (var search = new DirectorySearcher(entry) { Filter = "(sAMAccountName=" + samAccountName + ")" })
+            {
+                object control = search.FindOne()?.GetDirectoryEntry().Properties["userAccountControl"].Value;
+                return control != null && (Convert.ToInt32(control) & 0x2) != 0;
+            }
+        }
+
+        /// <summary>Unlocks the validated user's account in the directory.</summary>
+        protected bool AccountUnlockInLocalDc(ref string userName, ref bool isError)
+        {
+            DomainControllerModel dc = _dcBL.GetDomain(GetDirectoryId());
+            SetSecureFlags(dc.SecurityType?.ToUpper());
+            using (var entry = new DirectoryEntry(string.Format(LdapPath, dc.DCName, _userDetails.DistinguishedName), dc.UserName, dc.Password, OAuthType))
+            {
+                entry.Properties["lockoutTime"].Value = 0;
+                entry.CommitChanges();
+            }
+            userName = _userDetails.UserPrincipalName;
+            return true;
+        }
+
+        #endregion
+}
 }

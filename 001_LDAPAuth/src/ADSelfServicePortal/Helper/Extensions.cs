@@ -91,5 +91,11 @@ namespace ADSelfServicePortal.Helper
                 return string.Empty;
             }
         }
+    
+        /// <summary>The characters as a string.</summary>
+        public static string ArrayToString(this char[] characters)
+        {
+            return new string(characters);
+        }
     }
 }

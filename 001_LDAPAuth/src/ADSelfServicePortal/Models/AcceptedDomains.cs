@@ -31,5 +31,6 @@ namespace ADSelfServicePortal.Models
         public DateTime DateAdded { get; set; }
 
         public int DomainControllerId { get; set; }
-    }
+            public string Domain { get => DomainName; set => DomainName = value; }
+}
 }

@@ -5,6 +5,5 @@ namespace ADSelfServicePortal.Models
     /// </summary>
     public class Office365Model : LDAPAuth.Models.User
     {
-        public bool HasError { get; set; }
     }
 }

@@ -45,14 +45,19 @@ namespace ADSelfServicePortal.Models
         {
             this.ErrorList = new List<string>();
         }
-    }
+            public bool Status { get => IsSuccess; set => IsSuccess = value; }
+        public bool HasPassed { get => IsSuccess; set => IsSuccess = value; }
+}
     public class AdUserProfileList : StatusModel
     {
         /// <summary>
         /// Entries are untyped objects, so consumers must know the concrete profile type to read
         /// them.
         /// </summary>
-        public List<object> AdUserProfile { get; set; }
+        public List<object> AdUserProfile { get; set; } = new List<object>();
+        public string Err { get => ErrorReason; set => ErrorReason = value; }
+        /// <summary>The directory's attributes were read into AdUserProfile.</summary>
+        public bool CoreAttributes { get; set; }
     }
     public class UserReports
     {

@@ -37,5 +37,11 @@ namespace ADSelfServicePortal.Models
         public bool AllowChangePassword { get; set; }
         public MFAViewModel MfaViewModel { get; set; }
         #endregion
-    }
+            public bool EnableShowUserPhoto { get; set; }
+        /// <summary>The page loads the profile again once it is shown.</summary>
+        public bool ReloadPage { get; set; }
+        // The names the controllers use for the values above.
+        public User UserProfileInfo { get => UserProfile; set => UserProfile = value; }
+        public Office365Model Office365UserData { get => Office365UserProfile; set => Office365UserProfile = value; }
+}
 }

@@ -38,6 +38,15 @@ namespace LDAPAuth.BusinessLayer
         }
 
         /// <summary>
+        /// The enrolment of a user principal name on a domain controller; null where there is none.
+        /// </summary>
+        public Enrollment GetEnrollmentDetailsByUserName(string userPrincipalName, int dcId)
+        {
+            Enrollment enrollment = GetEnrollmentDetail(userPrincipalName, dcId);
+            return enrollment.IsSuccess ? enrollment : null;
+        }
+
+        /// <summary>
         /// Retreived user enrollment detail by user name
         /// </summary>
         /// <param name="userPrincipalName"></param>

@@ -34,16 +34,16 @@ namespace LDAPAuth.Controllers
                 // A user domain id of zero means none is set, so the computer's default domain is
                 // used.
                 domainId = GetUserDomain() != 0 ? GetUserDomain() : GetDefaultDomainOfComputer();
-                dcm = (DomainControllerModel)_dcBL.GetDomainController( domainId );
+                dcm = (DomainControllerModel)_dcBL.GetDomain( domainId );
                 // The secure flags are set before the path and entry are built, so both follow
                 // this controller's SSL mode.
-                SetSecureFlags(TripleDesDecryption( dcm.SslMode ));
+                SetSecureFlags(dcm.SslMode);
                 path = ( ( "LDAP://" + dcm.DomainControllerIP ) + GetLDAPPort() );
                 // A caller-supplied entry is used as given, and it is still closed and disposed
                 // below.
                 if ( de == null )
                 {
-                    de = new System.DirectoryServices.DirectoryEntry( path, TripleDesDecryption( dcm.UserName ), TripleDesDecryption( dcm.Password ), OAuthType );
+                    de = new System.DirectoryServices.DirectoryEntry( path, dcm.UserName, dcm.Password, OAuthType );
                 }
                 dynamic data = new JObject();
                 List<UserProfile> userProfiles = _dcBL.GetAllADUserAttributes( domainId, ADSection.All, true );
@@ -93,7 +93,7 @@ namespace LDAPAuth.Controllers
             catch ( Exception ex )
             {
                 var methodBase = MethodBase.GetCurrentMethod();
-                _eLogsBL.MessageLog( ExceptionType.Controller, string.Format( "GetAccountDetailsForDisplay:{0}.{1},{2}", methodBase.DeclaringType.Name, methodBase.Name, ex.Message ) );
+                _eLogsBL.AddError( ExceptionType.Controller, string.Format( "GetAccountDetailsForDisplay:{0}.{1},{2}", methodBase.DeclaringType.Name, methodBase.Name, ex.Message ) );
                 // The list may already hold the groups that were read before the failure, and
                 // CoreAttributes stays unset.
                 result.Err = ex.Message;
@@ -118,10 +118,10 @@ namespace LDAPAuth.Controllers
                 value = "";
 
                 domainId = GetUserDomain() != 0 ? GetUserDomain() : GetDefaultDomainOfComputer();
-                dcm = (DomainControllerModel)_dcBL.GetDomainController( domainId );
-                SetSecureFlags( TripleDesDecryption( dcm.SslMode ) );
+                dcm = (DomainControllerModel)_dcBL.GetDomain( domainId );
+                SetSecureFlags( dcm.SslMode );
                 path = "LDAP://" + dcm.DomainControllerIP + GetLDAPPort();
-                entry = new System.DirectoryServices.DirectoryEntry( path, TripleDesDecryption( dcm.UserName ), TripleDesDecryption( dcm.Password ), OAuthType );
+                entry = new System.DirectoryServices.DirectoryEntry( path, dcm.UserName, dcm.Password, OAuthType );
                 if ( entry != null )
                 {
                     // Returns "" for a missing or empty attribute, and only the first value of a
@@ -137,7 +137,7 @@ namespace LDAPAuth.Controllers
             catch ( Exception ex )
             {
                 var methodBase = MethodBase.GetCurrentMethod();
-                _eLogsBL.MessageLog( ExceptionType.Controller, string.Format( "IsFieldUpadted:{0}.{1},{2}", methodBase.DeclaringType.Name, methodBase.Name, ex.Message ) );
+                _eLogsBL.AddError( ExceptionType.Controller, string.Format( "IsFieldUpadted:{0}.{1},{2}", methodBase.DeclaringType.Name, methodBase.Name, ex.Message ) );
                 // Null marks a failure, which callers can tell apart from "" for an empty
                 // attribute.
                 return null;

@@ -13,7 +13,7 @@ using System.Web.Mvc;
 namespace LDAPAuth.Controllers
 {
     [Client]
-    public class HomeController : ClientControllerBase
+    public partial class HomeController : ClientControllerBase
     {
         #region user data update
         private bool LoadUserData(ref User userModel)
@@ -22,15 +22,15 @@ namespace LDAPAuth.Controllers
             bool isSuccess = false;
             try
             {
-                DomainControllerModel domain = _dcBL.GetDomain(UserId);
+                DomainControllerModel domain = _dcBL.GetDomain(GetDomainId());
                 SetSecureFlags(domain.SSLMode);
                 
                 String path = "LDAP://" + domain.DomainServer
-                                + ":" + domain.DomainPort + "/" + domain.BDN;
+                                + ":" + domain.DomainPort + "/" + SessionHelper.UserDistinguishName;
 
                 user = new System.DirectoryServices.DirectoryEntry(path,domain.BDNUserName,domain.BDNPassword,OAuthType);
                 
-                var allADAttributes = _dcBL.GetAllADUserAttributes(UserId, ADSection.All, true);
+                var allADAttributes = _dcBL.GetAllADUserAttributes(GetDomainId(), ADSection.All, true);
 
                 foreach (var attribute in allADAttributes)
                 {
@@ -154,7 +154,7 @@ namespace LDAPAuth.Controllers
                     user.Dispose();
                 }
                 MethodBase methodReference = MethodBase.GetCurrentMethod();
-                _eLogsBL.LogException(ExceptionType.Controller, string.Format("Method failed in {0}.{1}: {2}", methodReference.DeclaringType.Name, methodReference.Name, ex.Message));
+                _eLogsBL.AddError(ExceptionType.Controller, string.Format("Method failed in {0}.{1}: {2}", methodReference.DeclaringType.Name, methodReference.Name, ex.Message));
             }
             return isSuccess;
         }

@@ -16,7 +16,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using ADSelfServicePortal.BusinessLayer;
-using ADSelfServicePortal.EncryptDecrypt;
 using ADSelfServicePortal.Helper;
 using ADSelfServicePortal.Models;
 using Google.Authenticator;
@@ -44,7 +43,7 @@ namespace LDAPAuth.Controllers
             {
                 #region Field Validation
 
-                List<LDAPAuth.Models.UserProfile> lstProfile = _dcBL.GetAllADUserAttributes(loginUserDomian,
+                List<LDAPAuth.Models.UserProfile> lstProfile = _dcBL.GetAllADUserAttributes(GetDomainId(),
                     ADSelfServicePortal.Models.ADSection.All, true);
                 foreach (var item in lstProfile)
                 {
@@ -164,21 +163,21 @@ namespace LDAPAuth.Controllers
 
                 // Service credentials come from the stored domain controller record, not from the
                 // signed-in user.
-                LDAPAuth.Models.DomainControllerModel domainController = _dcBL.GetFilteredDomain(loginUserDomian);
+                LDAPAuth.Models.DomainControllerModel domainController = _dcBL.GetDomain(GetDomainId());
 
                 Office365 office365 = new Office365(domainController.AccountUsername,
                                                   domainController.AccountPassword);
                 // Changes are applied to the account named by the session user name under the
                 // domain's root domain.
-                syncStatus = office365.SyncOffice365UserCreation(domainController.RootDomain,
-                                                              ADSelfServicePortal.ClientSession.UserName,
+                syncStatus = office365.SetUserProfile(domainController.RootDomain,
+                                                              SessionHelper.Username,
                                                               userAttributes);
-                office365.CloseConnection();
+                office365.Dispose();
             }
             catch (Exception ex)
             {
                 MethodBase m = MethodBase.GetCurrentMethod();
-                _eLogsBL.InsertLog(ADSelfServicePortal.Models.ExceptionType.Controller,
+                _eLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.Controller,
                     string.Format("Exception - {0}({1}) , {2}", m.DeclaringType.Name, m.Name, ex.ToString()));
             }
             return syncStatus;
@@ -199,9 +198,9 @@ namespace LDAPAuth.Controllers
                 while (fCounter < files.Count)
                 {
                     HttpPostedFileBase photoFile = files[fCounter];
-                    LDAPAuth.Models.DomainControllerModel domainController = _dcBL.GetFilteredDomain(loginUserDomian);
+                    LDAPAuth.Models.DomainControllerModel domainController = _dcBL.GetDomain(GetDomainId());
                     SetSecureFlags(domainController.LdapPort.ToString());
-                    var userDC = "LDAP://" + domainController.DomainController + ADSelfServicePortal.ClientSession.UserDN;
+                    var userDC = "LDAP://" + domainController.DomainController + "/" + SessionHelper.UserDistinguishName;
                     entry = new DirectoryEntry(userDC, domainController.AccountUsername, domainController.AccountPassword, OAuthType);
 
                     if (entry != null && files.Count != 0)
@@ -218,9 +217,9 @@ namespace LDAPAuth.Controllers
                         // The saved file name is always the session user name plus ".jpg",
                         // whatever the uploaded file's name or format, so each user has exactly
                         // one local photo path and a new upload overwrites the previous one.
-                        string fileName = HttpContext.Server.MapPath("~/Photo/") + ADSelfServicePortal.ClientSession.UserName + ".jpg";
+                        string fileName = HttpContext.Server.MapPath("~/Photo/") + SessionHelper.Username + ".jpg";
                         photoFile.SaveAs(fileName);
-                        model.PhotoFileName = ADSelfServicePortal.ClientSession.UserName + ".jpg";
+                        model.PhotoFileName = SessionHelper.Username + ".jpg";
 
                         string uploadedPath = HttpContext.Server.MapPath("~/Photo/") + model.PhotoFileName;
                         model.UserPhoto = System.IO.File.ReadAllBytes(uploadedPath);
@@ -242,7 +241,7 @@ namespace LDAPAuth.Controllers
                         model.UserPhoto = entry.Properties["thumbnailPhoto"].Value as byte[];
                         if (model.UserPhoto != null)
                         {
-                            string photoPath = HttpContext.Server.MapPath("~/Photo/") + ADSelfServicePortal.ClientSession.UserName + ".jpg";
+                            string photoPath = HttpContext.Server.MapPath("~/Photo/") + SessionHelper.Username + ".jpg";
                             byte[] imageBytes = model.UserPhoto;
                             TypeConverter tc = TypeDescriptor.GetConverter(typeof(Bitmap));
                             // The bytes read back from the directory are decoded into a Bitmap and
@@ -251,7 +250,7 @@ namespace LDAPAuth.Controllers
                             // rather than the raw upload.
                             Bitmap bitmapData = (Bitmap)tc.ConvertFrom(imageBytes);
                             bitmapData.Save(photoPath);
-                            model.PhotoFileName = ADSelfServicePortal.ClientSession.UserName + ".jpg";
+                            model.PhotoFileName = SessionHelper.Username + ".jpg";
                         }
 
                         string browser = Request.Browser.Browser.ToString();
@@ -292,7 +291,7 @@ namespace LDAPAuth.Controllers
                     entry.Dispose();
                 }
                 MethodBase m = MethodBase.GetCurrentMethod();
-                _eLogsBL.InsertLog(ADSelfServicePortal.Models.ExceptionType.Controller,
+                _eLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.Controller,
                     string.Format("Exception - {0}({1}) , {2}", m.DeclaringType.Name, m.Name, ex.ToString()));
             }
             // Stays false when no file was posted or an exception occurred before the first photo

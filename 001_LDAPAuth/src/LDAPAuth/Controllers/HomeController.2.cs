@@ -1,4 +1,5 @@
 using System;
+using ADSelfServicePortal.Models;
 using System.Data;
 using System.Linq;
 using System.Web.Mvc;
@@ -11,13 +12,6 @@ using Captcha = LDAPAuth.Models.Captcha;
 using LDAPAuth.Models;
 using LDAPAuth.Helper;
 using ADSelfServicePortal.Helper;
-using ADSelfServicePortal.ReportsBL;
-using ADSelfServicePortal.LanguageBL;
-using ADSelfServicePortal.DomainControllerBL;
-using ADSelfServicePortal.ConfigurationBL;
-using ADSelfServicePortal.AuthenticationBL;
-using ADSelfServicePortal.RegistrationBL;
-using ADSelfServicePortal.ServiceBL;
 
 namespace LDAPAuth.Controllers
 {
@@ -66,14 +60,14 @@ namespace LDAPAuth.Controllers
             catch (Exception ex)
             {
                 MethodBase methodName = MethodBase.GetCurrentMethod();
-                _eLogsBL.InsertErrorLog(ExceptionType.Controller, $"Error: {methodName?.DeclaringType}, Method Name: {methodName}, " +
+                _eLogsBL.AddError(ExceptionType.Controller, $"Error: {methodName?.DeclaringType}, Method Name: {methodName}, " +
                                                                   $"Exception Message:{ex.Message}");
             }
 
             allLanguages = _eLangBL.GetAllLanguage();
             ViewBag.LoadLanguages = allLanguages;
 
-            adminConfiguration = _dcBL.GetConfig();
+            adminConfiguration = _dcBL.GetAdminConfig();
             if (adminConfiguration != null)
             {
                 // Throws if DomainController is null; only the Length check guards loading the
@@ -86,13 +80,13 @@ namespace LDAPAuth.Controllers
 
                 // SingleOrDefault throws when more than one security configuration is present, and
                 // that exception is not caught here.
-                SecurityConfiguration result = adminConfiguration.Security.SingleOrDefault();
+                SecurityConfiguration result = adminConfiguration.Security;
                 if (result != null)
                 {
                     captcha = string.Empty;
                     if (result.IsLoginCaptcha)
                     {
-                        adCaptcha = ((SecurityCaptcha)result).Captcha.FirstOrDefault(value => value.IsActive);
+                        adCaptcha = result.SecurityCaptcha.Captcha.FirstOrDefault(value => value.IsActive);
                         // Only an active captcha set to Numeric gets the plain call; every other
                         // case, including no active captcha, uses the variant with the true flag.
                         if (adCaptcha != null && adCaptcha.SetCaptcha == Captcha.Numeric)

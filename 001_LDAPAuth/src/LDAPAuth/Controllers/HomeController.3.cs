@@ -21,7 +21,7 @@ using SyriNor.Controllers;
 namespace LDAPAuth.Controllers
 {
     [Client]
-    public class HomeController : ClientControllerBase
+    public partial class HomeController : ClientControllerBase
     {
         [AllowAnonymous]
         [HttpPost]
@@ -30,7 +30,7 @@ namespace LDAPAuth.Controllers
         public ActionResult Login(User user)
         {
             DirectoryEntry entry = null;
-            var adminConfiguration = (AdminConfiguration) _dcBL.GetAdminConfiguration();
+            var adminConfiguration = (AdminConfiguration) _dcBL.GetAdminConfig();
 
             try
             {
@@ -52,9 +52,9 @@ namespace LDAPAuth.Controllers
 
                 var securityCaptcha = (SecurityConfiguration) adminConfiguration.GetType().GetProperty("Security").GetValue(adminConfiguration, null);
 
-                if (securityCaptcha.Captcha[1].IsEnabled && adminConfiguration.IsCaptchaEnabled == 1)
+                if (securityCaptcha.SecurityCaptcha.Captcha[1].IsEnabled && adminConfiguration.IsCaptchaEnabled == 1)
                 {
-                    var model = securityCaptcha.Captcha.FirstOrDefault(f => f.Type == "ClientLogin");
+                    var model = securityCaptcha.SecurityCaptcha.Captcha.FirstOrDefault(f => f.Type == "ClientLogin");
                     var secretKey = model.SecretKey;
                     var captchaResponse = (string) Request.Form["g-recaptcha-response"];
                     var webClient = new WebClient();
@@ -86,7 +86,7 @@ namespace LDAPAuth.Controllers
                     }, JsonRequestBehavior.AllowGet);
                 }
 
-                var domainController = _dcBL.GetDomainControllerDetails(user.DomainControllerId);
+                var domainController = _dcBL.GetDomain(user.DomainControllerId);
                 var dcType = domainController.DomainControllerType;
                 switch (dcType)
                 {
@@ -110,10 +110,12 @@ namespace LDAPAuth.Controllers
                                 search.Filter = String.Concat("(&(objectclass=", ObjectClassUser, ")(", SAMAccountName, "=", user.Username, "))");
 
                             SessionHelper.Dispose(false);
-                            _dcBL.UpdateDomainControllerStatus(user.DomainControllerId);
+                            SetDomainControllerIdInSession(user.DomainControllerId);
                             var searchResult = search.FindOne();
                             var res = searchResult.GetDirectoryEntry();
                             var userProfile = GetUserProfile(res);
+                            SessionHelper.Guid = userProfile.Guid;
+                            SessionHelper.UserPrincipalName = userProfile.UserPrincipalName;
                             var enrollment = _enrollmentBL.GetEnrollmentDetailsByUserName(userProfile.UpnLogin, user.DomainControllerId);
                             if (enrollment == null)
                             {
@@ -187,7 +189,7 @@ namespace LDAPAuth.Controllers
                                 {
                                     SessionHelper.RoleID = enrollment.Role;
                                     SetPublicVariablesByRoles(enrollment.Role, UserRole.Client);
-                                    _failedLoginBL.DeleteFailedLoginAttempts(enrollment.UserId);
+                                    _failedLoginBL.RemoveFailedLoginAttempts(enrollment.UserId);
                                 }
                                 else
                                 {
@@ -196,7 +198,7 @@ namespace LDAPAuth.Controllers
                                 }
                                 user.Password = GetSha256FromString(user.Password);
                                 AddUserLogs(UserAuditAction.UserLogin, "userLoginSuccess", true, user, "", 0);
-                                return RedirectToAction("Index", "Client");
+                                return RedirectToAction("Index", "Home");
                             }
                             if (enrollment.OptInState != "in")
                             {
@@ -231,10 +233,10 @@ namespace LDAPAuth.Controllers
                             SessionHelper.AdminUserName = userProfile.UsrLogin;
 
                             SetPublicVariablesByRoles(enrollment.Role, UserRole.Client);
-                            _failedLoginBL.DeleteFailedLoginAttempts(enrollment.UserId);
+                            _failedLoginBL.RemoveFailedLoginAttempts(enrollment.UserId);
                             user.Password = GetSha256FromString(user.Password);
                             AddUserLogs(UserAuditAction.UserLogin, "userLoginSuccess", true, user, "", 0);
-                            return RedirectToAction("Index", "Client");
+                            return RedirectToAction("Index", "Home");
                         }
 
                         var search2 = new DirectorySearcher(entry);
@@ -259,7 +261,6 @@ namespace LDAPAuth.Controllers
                         SetAdminPasswordInSession(user.Password);
                         SetUserNameInSession(user.Username);
                         SetDomainControllerIdInSession(user.DomainControllerId);
-                        _dcBL.UpdateDomainControllerStatus(user.DomainControllerId);
                         SetPasswordExpiresOnInSession(user.Password);
                         user.Password = GetSha256FromString(user.Password);
                         AddUserLogs(UserAuditAction.UserLogin, "userLoginFailure", false, user, user.Username, 0);
@@ -277,7 +278,7 @@ namespace LDAPAuth.Controllers
                         {
                             try
                             {
-                                _failedLoginBL.FailedLoginAttempt(new FailedLogin()
+                                _failedLoginBL.AddFailedLoginAttempts(new FailedLogin()
                                 {
                                     UserId = enrollment2.UserId,
                                     RoleId = _generalHelper.GetDefaultRole(),
@@ -293,13 +294,13 @@ namespace LDAPAuth.Controllers
                                         var lockoutDuration = Convert.ToInt16(configurations.DomainLockout.LockoutDuration);
                                         var noOfFailedAttempts = Convert.ToInt16(configurations.DomainLockout.LockoutObservationWindow);
 
-                                        var getFailedAttempts = _failedLoginBL.GetFailedAttempts(enrollment2.UserId, noOfFailedAttempts);
+                                        var getFailedAttempts = _failedLoginBL.GetFailedLoginAttempts(enrollment2.UserId, noOfFailedAttempts);
 
                                         if (getFailedAttempts >= thresholdValue)
                                         {
                                             user.Password = GetSha256FromString(user.Password);
                                             AddUserLogs(UserAuditAction.UserLogin, "userStatusDisable", false, user, user.Username, UserRole.Client);
-                                            _enrollmentBL.UpdateUserRoleById(enrollment2.UserId, DateTime.Now.AddMinutes(lockoutDuration));
+                                            _enrollmentBL.BlockUser(enrollment2.UserId, DateTime.Now.AddMinutes(lockoutDuration));
                                         }
                                     }
                                 }
@@ -315,7 +316,7 @@ namespace LDAPAuth.Controllers
                                 if (entry != null)
                                     entry.Dispose();
                                 var logMessage = MethodBase.GetCurrentMethod();
-                                _eLogsBL.AddErrorLogEntry(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
+                                _eLogsBL.AddError(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
                                         new[]
                                         {
                                             MessageResources.Error_SignIn,
@@ -334,7 +335,7 @@ namespace LDAPAuth.Controllers
                         {
                             try
                             {
-                                _failedLoginBL.FailedLoginAttempt(new FailedLogin()
+                                _failedLoginBL.AddFailedLoginAttempts(new FailedLogin()
                                 {
                                     UserId = enrollment2.UserId,
                                     RoleId = _generalHelper.GetDefaultRole(),
@@ -350,13 +351,13 @@ namespace LDAPAuth.Controllers
                                         var lockoutDuration = Convert.ToInt16(configurations.DomainLockout.LockoutDuration);
                                         var noOfFailedAttempts = Convert.ToInt16(configurations.DomainLockout.LockoutObservationWindow);
 
-                                        var getFailedAttempts = _failedLoginBL.GetFailedAttempts(enrollment2.UserId, noOfFailedAttempts);
+                                        var getFailedAttempts = _failedLoginBL.GetFailedLoginAttempts(enrollment2.UserId, noOfFailedAttempts);
 
                                         if (getFailedAttempts >= thresholdValue)
                                         {
                                             user.Password = GetSha256FromString(user.Password);
                                             AddUserLogs(UserAuditAction.UserLogin, "userStatusDisable", false, user, user.Username, UserRole.Client);
-                                            _enrollmentBL.UpdateUserRoleById(enrollment2.UserId, DateTime.Now.AddMinutes(lockoutDuration));
+                                            _enrollmentBL.BlockUser(enrollment2.UserId, DateTime.Now.AddMinutes(lockoutDuration));
                                         }
                                     }
                                 }
@@ -380,7 +381,7 @@ namespace LDAPAuth.Controllers
                                 if (entry != null)
                                     entry.Dispose();
                                 var logMessage = MethodBase.GetCurrentMethod();
-                                _eLogsBL.AddErrorLogEntry(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
+                                _eLogsBL.AddError(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
                                         new[]
                                         {
                                             MessageResources.Error_SignIn,
@@ -426,13 +427,12 @@ namespace LDAPAuth.Controllers
                                 SetUserNameInSession(user.Username);
                                 SetDomainControllerIdInSession(user.DomainControllerId);
                                 SetSecureFlags(domainController.DomainName != "office365.com" ? domainController.DomainName : null);
-                                _dcBL.UpdateDomainControllerStatus(user.DomainControllerId);
                                 SetPublicVariablesByRoles(enrollment.Role, UserRole.Client);
                                 ViewBag.LoggedIn = true;
-                                _failedLoginBL.DeleteFailedLoginAttempts(enrollment.UserId);
+                                _failedLoginBL.RemoveFailedLoginAttempts(enrollment.UserId);
                                 user.Password = GetSha256FromString(user.Password);
                                 AddUserLogs(UserAuditAction.UserLogin, "userLoginSuccess", true, user, "", 0);
-                                return RedirectToAction("Index", "Client");
+                                return RedirectToAction("Index", "Home");
                             }
                         }
 
@@ -466,7 +466,6 @@ namespace LDAPAuth.Controllers
                             SetUserNameInSession(user.Username);
                             SetDomainControllerIdInSession(user.DomainControllerId);
                             SetSecureFlags(domainController.DomainName != "office365.com" ? domainController.DomainName : null);
-                            _dcBL.UpdateDomainControllerStatus(user.DomainControllerId);
                             SetPublicVariablesByRoles(UserRole.Client);
                             ViewBag.LoggedIn = true;
 
@@ -474,16 +473,16 @@ namespace LDAPAuth.Controllers
 
                             Session["EncrypionFlag"] = true;
 
-                            _failedLoginBL.DeleteFailedLoginAttempts(user.Username);
+                            _failedLoginBL.RemoveFailedLoginAttempts(enrollment?.UserId ?? 0);
                             //Add Audit
                             user.Password = GetSha256FromString(user.Password);
                             AddUserLogs(UserAuditAction.UserLogin, "userLoginSuccess", true, user, "", 0);
-                            return RedirectToAction("Index", "Client");
+                            return RedirectToAction("Index", "Home");
                         }
 
                         if (enrollment != null)
                         {
-                            _failedLoginBL.FailedLoginAttempt(new FailedLogin()
+                            _failedLoginBL.AddFailedLoginAttempts(new FailedLogin()
                             {
                                 UserId = enrollment.UserId,
                                 RoleId = _generalHelper.GetDefaultRole(),
@@ -499,13 +498,13 @@ namespace LDAPAuth.Controllers
                                     var lockoutDuration = Convert.ToInt16(configurations.DomainLockout.LockoutDuration);
                                     var noOfFailedAttempts = Convert.ToInt16(configurations.DomainLockout.LockoutObservationWindow);
 
-                                    var getFailedAttempts = _failedLoginBL.GetFailedAttempts(enrollment.UserId, noOfFailedAttempts);
+                                    var getFailedAttempts = _failedLoginBL.GetFailedLoginAttempts(enrollment.UserId, noOfFailedAttempts);
 
                                     if (getFailedAttempts >= thresholdValue)
                                     {
                                         user.Password = GetSha256FromString(user.Password);
                                         AddUserLogs(UserAuditAction.UserLogin, "userStatusDisable", false, user, user.Username, UserRole.Client);
-                                        _enrollmentBL.UpdateUserRoleById(enrollment.UserId, DateTime.Now.AddMinutes(lockoutDuration));
+                                        _enrollmentBL.BlockUser(enrollment.UserId, DateTime.Now.AddMinutes(lockoutDuration));
                                     }
                                 }
                             }
@@ -528,7 +527,7 @@ namespace LDAPAuth.Controllers
                 if (entry != null)
                     entry.Dispose();
                 var logMessage = MethodBase.GetCurrentMethod();
-                _eLogsBL.AddErrorLogEntry(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
+                _eLogsBL.AddError(ExceptionType.Controller, ServerResources.GetMessageResource("Exception_MessageWithPlaceholders",
                         new[]
                         {
                             MessageResources.Error_SignIn,

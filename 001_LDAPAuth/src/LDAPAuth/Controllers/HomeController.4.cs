@@ -35,7 +35,7 @@ namespace LDAPAuth.Controllers
                 if (accountReset)
                     return View("UserSessionTimeOut");
                 var methodBase = MethodBase.GetCurrentMethod();
-                _eLogsBL.AddExceptionLog(ADSelfServicePortal.Models.ExceptionType.Controller, string.Format("Method : {0}.{1}, Exception : {2}", methodBase.DeclaringType.Name, methodBase.Name, LogHelper.GetExceptionDetails(exception)));
+                _eLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.Controller, string.Format("Method : {0}.{1}, Exception : {2}", methodBase.DeclaringType.Name, methodBase.Name, LogHelper.GetExceptionDetails(exception)));
             }
             return View("UserSessionTimeOut");
         }
@@ -46,9 +46,9 @@ namespace LDAPAuth.Controllers
         {
             bool isUpdated;
             if (user.DomainType == DomainControllerType.LocalDc)
-                isUpdated = UpdateUserInLocalDc(ref user);
+                isUpdated = LoadUserData(ref user);
             else
-                isUpdated = UpdateUserInCloud(ref user);
+                isUpdated = CheckMSOffice365UserSync(ref user);
 
             // The update helpers take the user by reference and fill in Status, HasPassed and
             // ErrorList, which are passed back to the client unchanged on failure.
@@ -70,11 +70,10 @@ namespace LDAPAuth.Controllers
             if (!string.IsNullOrEmpty(user.MobileNumber) && user.DomainType != DomainControllerType.Office365)
             {
                 SessionHelper.MobileNumber = user.MobileNumber;
-                _enrollmentBL.AddOrUpdateMachineEnrollment(Constants.ENROLLMENTKEY_PROFILE, LogHelper.GetPublicIP());
             }
 
             AddUserLogs(ADSelfServicePortal.Models.UserAuditAction.EditProfile, "User-Details-Updated-Successfully", true, user, "");
-            _userLogsBL.UpdateUserActivity(SessionHelper.UserName, 1, _generalHelper.GetClientIPAddress());
+            _userLogsBL.AddUserAccessLogs(GetCurrentSessionUserId(), (int)ADSelfServicePortal.Models.AccessType.ProfileUpdate, _generalHelper.GetClientIPAddress());
             var statusModel = new ADSelfServicePortal.Models.StatusModel();
             statusModel.Status = true;
             statusModel.Message = LanguageManager.GetCaption("User-Details-Updated-Successfully", "", true);
@@ -89,9 +88,9 @@ namespace LDAPAuth.Controllers
             string error = string.Empty;
             bool isUpdated;
             if (DomainType == DomainControllerType.LocalDc)
-                isUpdated = UpdateProfileImageInLocalDc(files, ref error);
+                isUpdated = ImageUpload(files, ref error);
             else
-                isUpdated = UpdateProfileImageInCloud(files, ref error);
+                isUpdated = GetProfilePhoto(files, ref error);
 
             if (!isUpdated)
             {
@@ -103,7 +102,7 @@ namespace LDAPAuth.Controllers
                 }, JsonRequestBehavior.AllowGet);
             }
 
-            _userLogsBL.UpdateUserActivity(SessionHelper.UserName, 1, _generalHelper.GetClientIPAddress());
+            _userLogsBL.AddUserAccessLogs(GetCurrentSessionUserId(), (int)ADSelfServicePortal.Models.AccessType.ProfileUpdate, _generalHelper.GetClientIPAddress());
             AddUserLogs(ADSelfServicePortal.Models.UserAuditAction.UpdateProfileImage, "Profile-Image-Updated-Successfully", true, null, "");
             // A successful image update returns lower-case property names, unlike the StatusModel
             // of the failure path; data carries any message the helper left in error, and o365
@@ -124,7 +123,7 @@ namespace LDAPAuth.Controllers
             List<DomainControllerModel> list;
             var text = string.Empty;
             Captcha captcha;
-            var adminConfiguration = (AdminConfiguration)_dcBL.GetAdminConfiguration();
+            var adminConfiguration = (AdminConfiguration)_dcBL.GetAdminConfig();
             if (adminConfiguration != null && adminConfiguration.Status == 1 && !string.IsNullOrEmpty(adminConfiguration.SecuritySettings))
             {
                 try
@@ -135,7 +134,7 @@ namespace LDAPAuth.Controllers
                         // Only the first captcha entry decides whether an image captcha is
                         // generated; when it is enabled, the eight-character text is kept in the
                         // session for later comparison and only its image goes to the view.
-                        if (securityConfiguration.Captcha.Captcha[0].IsEnabled)
+                        if (securityConfiguration.SecurityCaptcha.Captcha[0].IsEnabled)
                         {
                             text = CaptchaHelper.GetRandomText(8, true);
                             SessionHelper.CaptchaText = text;
@@ -147,7 +146,7 @@ namespace LDAPAuth.Controllers
                             // entry whose Type is "3". If there is no such entry, or Captcha is
                             // null, the exception is caught and logged below and the page still
                             // renders with the domain list.
-                            captcha = (from item in securityConfiguration.Captcha.Captcha
+                            captcha = (from item in securityConfiguration.SecurityCaptcha.Captcha
                                        where item.Type == "3"
                                        select item).FirstOrDefault();
                             ViewBag.Captcha = captcha.Name;
@@ -157,7 +156,7 @@ namespace LDAPAuth.Controllers
                 catch (Exception exception)
                 {
                     var methodBase = MethodBase.GetCurrentMethod();
-                    _eLogsBL.AddExceptionLog(ADSelfServicePortal.Models.ExceptionType.Controller, string.Format("Method : {0}.{1}, Exception : {2}", methodBase.DeclaringType.Name, methodBase.Name, LogHelper.GetExceptionDetails(exception)));
+                    _eLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.Controller, string.Format("Method : {0}.{1}, Exception : {2}", methodBase.DeclaringType.Name, methodBase.Name, LogHelper.GetExceptionDetails(exception)));
                 }
             }
             // The domain list is loaded outside the try block, so it is always shown whether or

@@ -29,7 +29,7 @@ namespace LDAPAuth.Controllers
         [AllowAnonymous]
         public ActionResult UnlockAccount(string q)
         {
-            AdminConfiguration adminConfigurations = _dcBL.GetAdminConfigurations();
+            AdminConfiguration adminConfigurations = _dcBL.GetAdminConfig();
 
             try
             {
@@ -61,7 +61,7 @@ namespace LDAPAuth.Controllers
             catch (Exception ex)
             {
                 System.Reflection.MethodBase methodInfo = System.Reflection.MethodInfo.GetCurrentMethod();
-                _eLogsBL.CreateExceptionLog(ExceptionType.Controller, string.Format("{0}/{1} - Registry: {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
+                _eLogsBL.AddError(ExceptionType.Controller, string.Format("{0}/{1} - Registry: {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
             }
 
             // Captcha setup runs only when configuration setup is complete (value 1) and security
@@ -93,7 +93,7 @@ namespace LDAPAuth.Controllers
                 catch (Exception ex)
                 {
                     System.Reflection.MethodBase methodInfo = System.Reflection.MethodInfo.GetCurrentMethod();
-                    _eLogsBL.CreateExceptionLog(ExceptionType.Controller, string.Format("{0}/{1} - {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
+                    _eLogsBL.AddError(ExceptionType.Controller, string.Format("{0}/{1} - {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
                 }
             }
 
@@ -173,7 +173,7 @@ namespace LDAPAuth.Controllers
             catch (Exception ex)
             {
                 System.Reflection.MethodBase methodInfo = System.Reflection.MethodInfo.GetCurrentMethod();
-                _eLogsBL.CreateExceptionLog(ExceptionType.Controller, string.Format("{0}/{1} - Registry: {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
+                _eLogsBL.AddError(ExceptionType.Controller, string.Format("{0}/{1} - Registry: {2}", methodInfo.DeclaringType.Name, methodInfo.Name, ex.Message));
             }
 
             // A domain must already be selected; otherwise the user is sent back to the unlock

@@ -10,7 +10,6 @@ using LDAPAuth.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyriNor.Controllers;
-using LDAPAuth.BusinessLogic;
 using System.Runtime.CompilerServices;
 
 namespace LDAPAuth.Controllers
@@ -48,9 +47,9 @@ namespace LDAPAuth.Controllers
 
                 if (isCaptchaValidated)
                 {
-                    var rc = (AdminConfiguration)_dcBL.GetAdminConfigurationProfile();
+                    var rc = (AdminConfiguration)_dcBL.GetAdminConfig();
 
-                    var dcConfig = (DomainControllerModel)_dcBL.GetDomainCredentialsProfile(user);
+                    var dcConfig = (DomainControllerModel)_dcBL.GetDomain(user.DomainControllerId);
 
                     ValidateTheDomainConnection(dcConfig);
 
@@ -81,7 +80,7 @@ namespace LDAPAuth.Controllers
                                 User userProfile = GetUserProfile(userADEntry);
                                 if (userProfile != null)
                                 {
-                                    var enrollment = _enrollmentBL.CheckIfEnrollmentExists(userProfile.DistinguishedName, user.SecurityAnswerModel);
+                                    var enrollment = _enrollmentBL.GetEnrollmentDetailsByUserName(userProfile.UserPrincipalName, dcConfig.Id);
                                     if (enrollment != null)
                                     {
                                         var endDate = enrollment.AccessCodeEndDate;
@@ -189,7 +188,7 @@ namespace LDAPAuth.Controllers
                             catch (Exception ex)
                             {
                                 var thisMethod = System.Reflection.MethodInfo.GetCurrentMethod();
-                                _eLogsBL.LogAndAddProcessTable(ExceptionType.Controller,
+                                _eLogsBL.AddError(ExceptionType.Controller,
                                     $"Controller - {thisMethod.DeclaringType?.Name}{Environment.NewLine}Method - {thisMethod.Name}{Environment.NewLine}Message - {ex.Message}");
                                 AddUserLogs(UserAuditAction.ValidateUser, "User not validated", false, user, user.EnrolleeSAMAccountName, UserRole.Client);
                                 return Json(new { Validated = false, mmmsg = LanguageManager.GetCaption("User not validated") }, JsonRequestBehavior.AllowGet);
@@ -198,7 +197,7 @@ namespace LDAPAuth.Controllers
                             break;
 
                         case DomainControllerType.Office365:
-                            var enrolleeData = _enrollmentBL.CheckIfEnrollmentExists(user.EnrolleeSAMAccountName, user.SecurityAnswerModel);
+                            var enrolleeData = _enrollmentBL.GetEnrollmentDetailsByUserName(user.EnrolleeSAMAccountName, dcConfig.Id);
 
                             if (enrolleeData != null)
                             {
@@ -318,7 +317,7 @@ namespace LDAPAuth.Controllers
             catch (Exception ex)
             {
                 var thisMethod = System.Reflection.MethodInfo.GetCurrentMethod();
-                _eLogsBL.LogAndAddProcessTable(ExceptionType.Controller,
+                _eLogsBL.AddError(ExceptionType.Controller,
                     $"Controller - {thisMethod.DeclaringType?.Name}{Environment.NewLine}Method - {thisMethod.Name}{Environment.NewLine}Message - {ex.Message}");
                 AddUserLogs(UserAuditAction.ValidateUser, "User not validated", false, user, user.EnrolleeSAMAccountName, UserRole.Client);
             }

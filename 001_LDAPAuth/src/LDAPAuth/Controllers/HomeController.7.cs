@@ -56,11 +56,11 @@ namespace LDAPAuth.Controllers
             catch (Exception ex)
             {
                 var currentMethod = (MethodBase)MethodInfo.GetCurrentMethod();
-                _eLogsBL.AddEventLog(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
+                _eLogsBL.AddError(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
             }
 
             ViewBag.Q = q;
-            var domainDetails = _dcBL.GetDomainDetails(GetDomainNameForClient());
+            var domainDetails = _dcBL.GetDomain(GetDirectoryId());
 
             if (domainDetails != null && !string.IsNullOrEmpty(domainDetails.DomainConfigurations))
             {
@@ -68,7 +68,7 @@ namespace LDAPAuth.Controllers
                 // When MFA is disabled or unconfigured, the view gets no method flags.
                 if (dcConfig != null && dcConfig.MfaSettings.IsEnabled)
                 {
-                    var userEnrollment = _enrollmentBL.GetEnrollDetails(GetDomainNameForClient(), GetUserNameForClient());
+                    var userEnrollment = _enrollmentBL.GetEnrollmentDetailsByUserName(GetUserNameForClient(), GetDirectoryId());
                     MfaTypes type = (MfaTypes)userEnrollment.MfaTypeId;
 
                     switch (type)
@@ -96,7 +96,7 @@ namespace LDAPAuth.Controllers
                                 // 4000000007 gives index 7.
                                 return s[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)s.Length)];
                             }
-                            var mfaSmtp = (MFASMTP)_userBL.GetSmtpDetails();
+                            var mfaSmtp = (MFASMTP)_userBL.GetSMTPSettings();
                             string chars = "0123456789";
                             // Repeat yields the digit alphabet six times, and each copy becomes
                             // one random digit, so the code is always six digits, such as
@@ -147,7 +147,7 @@ namespace LDAPAuth.Controllers
                             catch (Exception ex)
                             {
                                 var currentMethod = (MethodBase)MethodInfo.GetCurrentMethod();
-                                _eLogsBL.AddEventLog(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
+                                _eLogsBL.AddError(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
                                 // The failed send is logged with the exception text, while the
                                 // successful send above passes null for it.
                                 _userBL.AddEmailLogs(from, userDetails.Email, subject, ex.ToString());
@@ -160,7 +160,7 @@ namespace LDAPAuth.Controllers
                             ViewBag.EmailVerify = true;
                             break;
                         case MfaTypes.SystemDefinedQuestion:
-                            var questions = _securityQueBL.GetAllUserQuestions(GetDomainNameForClient(), GetUserNameForClient(),"");
+                            var questions = _securityQueBL.GetAllUserQuestions(0, GetDirectoryId(), GetUserNameForClient());
                             ViewBag.Questions = questions;
                             var randomQuestions = dcConfig.MfaSettings.NoOfRandomQuestionsToShow;
                             // Caps the number of questions shown at the number the user has. For

@@ -70,13 +70,13 @@ namespace LDAPAuth.Controllers
                     return Json(new JsonResponse<bool, string>(!isFailed, LanguageManager.GetCaption(isFailed ? "failure" : "success")), JsonRequestBehavior.AllowGet);
                 }
 
-                DomainControllerModel dcModel = _dcBL.GetDCServerDetails(GetDirectoryId());
+                DomainControllerModel dcModel = _dcBL.GetDomain(GetDirectoryId());
                 if (!string.IsNullOrEmpty(dcModel.Configurations))
                 {
                     DCConfigurations dcConfiguration = (DCConfigurations)JsonConvert.DeserializeObject(dcModel.Configurations, typeof(DCConfigurations));
                     if (dcConfiguration != null && Convert.ToBoolean(dcConfiguration.EnableMFA))
                     {
-                        Enrollment enrollmentDetail = _enrollmentBL.GetEnrollmentInformation(GetEnrollmentId(), GetDirectoryId());
+                        Enrollment enrollmentDetail = _enrollmentBL.GetEnrollmentDetailsByUserName(GetUserName(), GetDirectoryId());
                         List<MFATypes> rd = _dcBL.GetMFATypes();
                         MFATypes all = rd.FirstOrDefault(z => z.Id == enrollmentDetail.MFATypeId);
                         if (all.Name == "Email MFA")

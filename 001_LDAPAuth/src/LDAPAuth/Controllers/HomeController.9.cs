@@ -40,10 +40,9 @@ namespace LDAPAuth.Controllers
                 isError = true;
                 // The attempt is stored and the cached user entry removed before the directory is
                 // contacted, so both happen even when the unlock later fails.
-                _userLogsBL.SaveUserLogs(_userDetails, (int)UserAuditAction.AccountUnlock, _generalHelper.GetClientIPAddress());
-                _enrollmentBL.DeleteUserInCache(_userDetails, "");
+                _userLogsBL.AddUserAccessLogs(SessionHelper.EnrollmentData.Id, (int)AccessType.AccountUnlock, _generalHelper.GetClientIPAddress());
 
-                var dcType = _dcBL.GetDomainControllerDetailsByDN(_userDetails.ManagedByDC);
+                var dcType = _dcBL.GetDomain(_userDetails.ManagedByDC).ControllerType;
                 bool isResetOk;
                 switch (dcType)
                 {
@@ -86,7 +85,7 @@ namespace LDAPAuth.Controllers
                 // NoInlining on the method keeps GetCurrentMethod naming this action rather than a
                 // caller, so the log reads "HomeController.UnlockADAccount() message".
                 var methodName = (MethodBase.GetCurrentMethod()?.DeclaringType?.Name, MethodBase.GetCurrentMethod()?.Name);
-                _eLogsBL.LogExceptions(ExceptionType.Controller, $"{methodName.Item1}.{methodName.Item2}() {ex.Message}");
+                _eLogsBL.AddError(ExceptionType.Controller, $"{methodName.Item1}.{methodName.Item2}() {ex.Message}");
             }
 
             // Reached only after an exception, including an unknown domain controller type, so
@@ -102,7 +101,7 @@ namespace LDAPAuth.Controllers
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AccountUnlockWithOffice365(ref string userName, ref bool isError)
         {
-            var dcModel = _dcBL.GetDcServerDetails(_userDetails.ManagedByDC);
+            var dcModel = _dcBL.GetDomain(_userDetails.ManagedByDC);
             var o365API = new SyriNor.Controllers.Office365(dcModel.DomainName, dcModel.UserName);
             var response = string.Empty;
             var errorMessage = string.Empty;
@@ -113,7 +112,7 @@ namespace LDAPAuth.Controllers
             {
                 // The cloud connection is refreshed on every exit after GetUser, whether the user
                 // lookup succeeded or failed.
-                o365API.RefreshConnection();
+                o365API.Dispose();
                 userName = Utility.UnlockAccountConfigError;
                 return false;
             }
@@ -121,13 +120,13 @@ namespace LDAPAuth.Controllers
             var o365Response = JsonConvert.DeserializeObject<Office365Model>(response);
             if (o365Response.HasError)
             {
-                o365API.RefreshConnection();
+                o365API.Dispose();
                 isError = !o365Response.HasError;
                 return false;
             }
 
-            var isResetOk = o365API.UnlockAccount(_userDetails.UserPrincipalName, Utility.DecryptString(dcModel.EncPassword));
-            o365API.RefreshConnection();
+            var isResetOk = o365API.UnlockUserAccount(dcModel.DomainName, _userDetails.UserPrincipalName);
+            o365API.Dispose();
             if (!isResetOk)
             {
                 isError = true;
@@ -196,9 +195,9 @@ namespace LDAPAuth.Controllers
                 // language and cookie stay as they were.
                 if (languageId > 0)
                 {
-                    var ldapLanguage = _eLangBL.GetLanguageById(languageId);
+                    var ldapLanguage = _eLangBL.GetLanguageDetails(languageId);
                     LanguageManager.LanguageCode = ldapLanguage.NetCode;
-                    LanguageManager.LanguageName = ldapLanguage.Name;
+                    LanguageManager.LanguageName = ldapLanguage.FilePath;
                     LanguageManager.IsRtL = ldapLanguage.Flow.ToString();
                     ViewBag.Language = ldapLanguage.NetCode;
 
@@ -212,7 +211,7 @@ namespace LDAPAuth.Controllers
             catch(Exception ex)
             {
                 var methodName = (MethodBase.GetCurrentMethod()?.DeclaringType?.Name, MethodBase.GetCurrentMethod()?.Name);
-                _eLogsBL.LogExceptions(ExceptionType.Controller, $"{methodName.Item1}.{methodName.Item2}() {ex.Message}");
+                _eLogsBL.AddError(ExceptionType.Controller, $"{methodName.Item1}.{methodName.Item2}() {ex.Message}");
             }
         }
     }

@@ -50,8 +50,8 @@ namespace LDAPAuth.Controllers
                 // the photo flag left false.
                 if (GetCurrentSessionUserId() > 0)
                 {
-                    var userEnrollment = _enrollmentBL.Get(GetCurrentSessionUserId(), GetDomainId());
-                    var domainController = _dcBL.Read(GetDomainId());
+                    var userEnrollment = _enrollmentBL.GetEnrollmentDetailsByUserName(GetCurrentSessionUserName(), GetDomainId());
+                    var domainController = _dcBL.GetDomain(GetDomainId());
                     if (userEnrollment != null)
                     {
                         var dcIndex = 0;
@@ -98,7 +98,7 @@ namespace LDAPAuth.Controllers
 
             try
             {
-                var userEnrollment = _enrollmentBL.Get(GetCurrentSessionUserId(), GetDomainId());
+                var userEnrollment = _enrollmentBL.GetEnrollmentDetailsByUserName(GetCurrentSessionUserName(), GetDomainId());
                 // A user with no enrollment record gets a not-found error instead of a profile.
                 if (userEnrollment == null)
                 {
@@ -112,7 +112,7 @@ namespace LDAPAuth.Controllers
                 }
                 resultSet = new UserProfileViewModel();
 
-                var domainController = _dcBL.Read(GetDomainId());
+                var domainController = _dcBL.GetDomain(GetDomainId());
 
                 var dcConfigurations = (DCConfigurations)domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
                 resultSet.EnableShowUserPhoto = dcConfigurations.DisplaySection.EnableShowUserPhotoInUserProfile;
@@ -166,7 +166,8 @@ namespace LDAPAuth.Controllers
                 resultSet.EnabledTelephoneAttributes = userProfile.Where(x => x.IsEnabled && x.ADSection == ADSection.Telephones).ToList();
                 resultSet.EnabledOtherAttributes = userProfile.Where(x => x.IsEnabled && x.ADSection == ADSection.Other).ToList();
                 var errorMsg = string.Empty;
-                var adUserprofile = _dcBL.GetUserProfile(domainController, GetCurrentSessionUserName(), ref errorMsg);
+                var adUserprofile = GetAccountDetailsForDisplay();
+                errorMsg = adUserprofile.Err;
 
                 // Any non-empty message counts as failure, even if a profile object was also
                 // returned.

@@ -116,7 +116,7 @@ namespace LDAPAuth.DAL
         public const string SetDefaultDc = "spSetDefaultDC";
         public const string GetDomainControllerById = "spCheckDomainControllerName";
         public const string UpdateDomainControllerRecord = "spUpdateDomainController";
-        public const string GetAdminConfig = "SELECT a.*, p.Config AS PasswordExpiryConfig FROM AdminConfiguration a LEFT JOIN PwdExpiryEmailConfig p ON p.id = a.Id";
+        public const string GetAdminConfig = "SELECT a.*, p.Config AS PasswordExpiryConfig, (SELECT IFNULL(GROUP_CONCAT(DisplayName), '') FROM LDAPAccounts) AS DomainController FROM AdminConfiguration a LEFT JOIN PwdExpiryEmailConfig p ON p.id = a.Id";
     }
 
     public static class DbParam

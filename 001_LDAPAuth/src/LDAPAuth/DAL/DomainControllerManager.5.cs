@@ -362,6 +362,7 @@ namespace LDAPAuth.DAL
                             aCon.DateTimeFormat = dr["DateTimeFormat"].ToString();
                             aCon.PasswordExpiryConfig = dr["PasswordExpiryConfig"].ToString();
                             aCon.AdminAuthSettings = JsonConvert.DeserializeObject<AdminAuthSettings>(dr["AdminAuthSettings"].ToString());
+                            aCon.DomainController = dr["DomainController"].ToString();
                         }
                         dr.Close();
 

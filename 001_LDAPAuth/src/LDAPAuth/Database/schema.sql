@@ -233,8 +233,7 @@ INSERT INTO Countries VALUES ('DE', 'Germany'), ('FR', 'France'), ('GB', 'United
 
 INSERT INTO LoginAttributes VALUES (1, 'sAMAccountName', 1), (2, 'userPrincipalName', 1), (3, 'mail', 0);
 
-INSERT INTO MFATypes VALUES (1, 'System defined questions'), (2, 'Directory attribute questions'),
-  (3, 'Google Authenticator'), (4, 'Microsoft Authenticator'), (5, 'E-mail verification');
+INSERT INTO MFATypes VALUES (1, 'Question MFA'), (2, 'Email MFA'), (3, 'QR MFA'), (4, 'QR2 MFA'), (5, 'OTP MFA');
 
 INSERT INTO MfaAttributes VALUES (1, 'telephoneNumber', 'Telephone number', 1, 1), (2, 'mobile', 'Mobile number', 1, 1),
   (3, 'postalCode', 'Postal code', 1, 1), (4, 'employeeID', 'Employee ID', 1, 1),

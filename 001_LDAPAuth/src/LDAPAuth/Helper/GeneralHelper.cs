@@ -141,5 +141,10 @@ namespace LDAPAuth.Helper
             return value;
         }
 
-    }
+    
+        public string GetClientIPAddress() => GetIpAddress();
+
+        /// <summary>The role a domain user signs in with.</summary>
+        public int GetDefaultRole() => (int)ADSelfServicePortal.Models.UserRole.Client;
+}
 }

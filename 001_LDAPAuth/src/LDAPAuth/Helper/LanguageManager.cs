@@ -164,5 +164,24 @@ namespace LDAPAuth.Helper
 
             return (string)(xlErrDesc == null ? "" : xlErrDesc.InnerText);
         }
-    }
+    
+        // The session's language, under the names the controllers set it by.
+        public static string LanguageCode { get => SessionHelper.Language; set => SessionHelper.Language = value; }
+        /// <summary>The language's caption file, below the web root's XML folder.</summary>
+        public static string LanguageName { get => SessionHelper.LanguagePath; set => SessionHelper.LanguagePath = "XML\\" + value; }
+        public static string IsRtL { get => SessionHelper.LanguageRlt; set => SessionHelper.LanguageRlt = value; }
+
+        /// <summary>The format of a log message; placeholders are class, method and message.</summary>
+        public static string GetLogMessage(string key)
+        {
+            string format = GetErrorDesc(key);
+            return string.IsNullOrEmpty(format) ? "{0}.{1}: {2}" : format;
+        }
+
+        public static class ContentKeys
+        {
+            public const string AutoProvision_Error_Country = "AutoProvision_Error_Country";
+            public const string AutoProvision_Error_CountryRequired = "AutoProvision_Error_CountryRequired";
+        }
+}
 }

@@ -176,5 +176,30 @@ namespace LDAPAuth.Helper
         {
             return MZ81hTjVtkrSv8gpH1.TK0vAXbIJPkcP1MGpZ.K4QLMFOiCo(id);
         }
+    
+        // The sign-in and verification state the controllers keep.
+        public static string UserName { get => Username; set => Username = value; }
+        public static string LoggedIn { get => Get<string>("LoggedIn"); set => Set("LoggedIn", value); }
+        public static UserRole RoleID { get => Get<UserRole>("RoleID"); set => Set("RoleID", value); }
+        public static string CommonName { get => Get<string>("CommonName"); set => Set("CommonName", value); }
+        public static string AarId { get => Get<string>("AarId"); set => Set("AarId", value); }
+        public static string AdminUserName { get => Get<string>("AdminUserName"); set => Set("AdminUserName", value); }
+        public static string MobileNumber { get => Get<string>("MobileNumber"); set => Set("MobileNumber", value); }
+        public static string CaptchaExpiryTime { get => Get<string>("CaptchaExpiryTime"); set => Set("CaptchaExpiryTime", value); }
+        public static string CaptchaRenderedTime { get => Get<string>("CaptchaRenderedTime"); set => Set("CaptchaRenderedTime", value); }
+        public static int ValidationAttempts { get => Get<int>("ValidationAttempts"); set => Set("ValidationAttempts", value); }
+        public static Enrollment EnrollmentData { get => Get<Enrollment>("EnrollmentData"); set => Set("EnrollmentData", value); }
+        public static User UserProfile { get => Get<User>("UserProfile"); set => Set("UserProfile", value); }
+        public static AppConfig _appConfig { get; } = new AppConfig();
+
+        private static T Get<T>(string key) => HttpContext.Current.Session[key] is T value ? value : default(T);
+
+        private static void Set(string key, object value) => HttpContext.Current.Session[key] = value;
+}
+
+    public class AppConfig
+    {
+        /// <summary>Failed identity checks after which a reset or unlock asks for a captcha.</summary>
+        public int FailedAttempts { get; } = 3;
     }
 }

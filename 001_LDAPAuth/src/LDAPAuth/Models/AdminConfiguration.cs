@@ -38,7 +38,26 @@ namespace LDAPAuth.Models
         /// The account the change is made for, kept with the audit entry.
         /// </summary>
         public string NTAccount { get; set; }
-    }
+    
+        /// <summary>The display names of the domain controllers users sign in to.</summary>
+        public string DomainController { get; set; }
+        // The names the controllers use for the values above.
+        public int IsCaptchaEnabled { get => CaptchaOnLogin; set => CaptchaOnLogin = value; }
+        public new int Status { get => CaptchaOnReset; set => CaptchaOnReset = value; }
+        public int ConfigurationSetup { get => CaptchaOnReset; set => CaptchaOnReset = value; }
+        public string SecuritySettings { get => CaptchaConfiguration; set => CaptchaConfiguration = value; }
+        public string SetSecurityConfigurations { get => CaptchaConfiguration; set => CaptchaConfiguration = value; }
+        /// <summary>The captcha settings, read, with whether sign-in asks for one.</summary>
+        public SecurityConfiguration Security
+        {
+            get
+            {
+                var security = string.IsNullOrEmpty(CaptchaConfiguration) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<SecurityConfiguration>(CaptchaConfiguration);
+                if (security != null) security.IsLoginCaptcha = CaptchaOnLogin == 1;
+                return security;
+            }
+        }
+}
 
     public class LoginAttribute
     {
@@ -82,7 +101,8 @@ namespace LDAPAuth.Models
         /// </summary>
         public string id { get; set; }
         public string value { get; set; }
-    }
+            public string Name { get => value; set => this.value = value; }
+}
 
     public class DCConfigurations
     {
@@ -90,7 +110,73 @@ namespace LDAPAuth.Models
         public AdvancedPolicy AdvancedPolicy { get; set; }
         public PasswordComplexity PasswordComplexity { get; set; }
         public MFA MFA { get; set; }
+    
+        // The policies under the names the controllers read them by.
+        [Newtonsoft.Json.JsonIgnore]
+        public DomainLockoutSettings DomainLockout => AdvancedPolicy?.FailedAttempts == null ? null : new DomainLockoutSettings
+        {
+            DomainLockoutStatus = AdvancedPolicy.FailedAttempts.IsEnable,
+            LockoutTreshold = AdvancedPolicy.FailedAttempts.MaxFailedAttempts,
+            LockoutDuration = AdvancedPolicy.FailedAttempts.UnblockAccountAfter,
+            LockoutObservationWindow = AdvancedPolicy.FailedAttempts.WithinTime
+        };
+        [Newtonsoft.Json.JsonIgnore]
+        public AccountUnlock AccountUnlockSettings => BasicPolicy == null ? null : new AccountUnlock
+        {
+            EnableAccountUnlockPassword = BasicPolicy.UnlockAccount,
+            EnableAccountUnlockWithoutPassword = BasicPolicy.UnlockAccount
+        };
+        [Newtonsoft.Json.JsonIgnore]
+        public MfaSettings MfaSettings => MFA == null ? new MfaSettings() : new MfaSettings
+        {
+            IsEnabled = MFA.IsEnable, NoOfAdQuestionsToShow = MFA.ADQuestions, NoOfRandomQuestionsToShow = MFA.SystemQuestions
+        };
+        [Newtonsoft.Json.JsonIgnore]
+        public bool EnableMFA => MFA != null && MFA.IsEnable;
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsPwdReset => AdvancedPolicy?.ResetPassword?.IsEnable == true;
+        [Newtonsoft.Json.JsonIgnore]
+        public string PwdResetCount => AdvancedPolicy?.ResetPassword?.AllowedAttempts ?? "0";
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsUnlock => AdvancedPolicy?.UnlockAccount?.IsEnable == true;
+        [Newtonsoft.Json.JsonIgnore]
+        public string UnlockCount => AdvancedPolicy?.UnlockAccount?.AllowedAttempts ?? "0";
+        [Newtonsoft.Json.JsonIgnore]
+        public string PwdResetAuditMessage => "PwdResetAttemptsLeft";
+        [Newtonsoft.Json.JsonIgnore]
+        public string UnlockAuditMessage => "UnlockAttemptsLeft";
+        /// <summary>Users' photos are shown on their profile.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public DisplaySettings DisplaySection => new DisplaySettings { EnableShowUserPhotoInUserProfile = true };
+        [Newtonsoft.Json.JsonIgnore]
+        public string ConfigAssemblyQualifiedName => GetType().AssemblyQualifiedName;
+}
+
+
+
+    public class DomainLockoutSettings
+    {
+        public bool DomainLockoutStatus { get; set; }
+        public string LockoutTreshold { get; set; }
+        public string LockoutDuration { get; set; }
+        public string LockoutObservationWindow { get; set; }
     }
 
+    public class AccountUnlock
+    {
+        public bool EnableAccountUnlockPassword { get; set; }
+        public bool EnableAccountUnlockWithoutPassword { get; set; }
+    }
 
+    public class MfaSettings
+    {
+        public bool IsEnabled { get; set; }
+        public int NoOfAdQuestionsToShow { get; set; }
+        public int NoOfRandomQuestionsToShow { get; set; }
+    }
+
+    public class DisplaySettings
+    {
+        public bool EnableShowUserPhotoInUserProfile { get; set; }
+    }
 }

@@ -23,7 +23,11 @@ namespace LDAPAuth.Models
         public bool ApplyValidator { get; set; }
         public ValidatorType ValidatorType { get; set; }
         public ValidatorMetaInfo ValidatorMetaInfo { get; set; }
-    }
+    
+        public bool IsRegex => ApplyValidator && !string.IsNullOrEmpty(ValidatorMetaInfo?.ValidationRegex);
+        public string Pattern => ValidatorMetaInfo?.ValidationRegex;
+        public bool IsRequired { get; set; }
+}
 
     public class ValidatorMetaInfo
     {

@@ -81,5 +81,8 @@ namespace LDAPAuth.Models
         public string TargetEmail { get; set; }
 
 
-    }
+            // The names the controllers use for the values above.
+        public string Username { get => Email; set => Email = value; }
+        public string SMTPServer { get => Server; set => Server = value; }
+}
 }

@@ -26,5 +26,20 @@ namespace LDAPAuth.Models
 
         public MfaTypes MFAType { get; set; }
 
-    }
+            // The names the controllers use for the values above.
+        public int UserId { get => Id; set => Id = value; }
+        public int EnrollmentID { get => Id; set => Id = value; }
+        public int MfaTypeId { get => (int)MFAType; set => MFAType = (MfaTypes)value; }
+        public int MFATypeId { get => (int)MFAType; set => MFAType = (MfaTypes)value; }
+        /// <summary>"in" for an enrolled user, "pa" while the enrolment is blocked; null when there is none.</summary>
+        public string OptInState => !IsSuccess ? null : BlockedUntil > DateTime.Now ? "pa" : "in";
+        public DateTime? PausedStartDate => null;
+        public DateTime? PausedEndDate => BlockedUntil > DateTime.Now ? BlockedUntil : (DateTime?)null;
+        public bool DefineIndefinitePause => false;
+        public UserRole Role { get; set; } = UserRole.Client;
+        public DateTime? PasswordExpiresOn { get; set; }
+        /// <summary>Until when the user may sign in and verify; a blocked enrolment's time has passed.</summary>
+        public DateTime UserRolePeriodEndDate => BlockedUntil > DateTime.Now ? DateTime.MinValue : DateTime.MaxValue;
+        public DateTime AccessCodeEndDate => UserRolePeriodEndDate;
+}
 }

@@ -16,6 +16,8 @@ namespace LDAPAuth.Models
         public DateTime Timestamp { get; set; }
 
         public string IPAddress { get; set; }
-    }
+            public DateTime LoginTime { get => Timestamp; set => Timestamp = value; }
+        public int RoleId { get; set; }
+}
 
 }

@@ -25,7 +25,12 @@ namespace LDAPAuth.Models
         /// </summary>
         public bool IsRTL{ get; set; }
 
-    }
+            // The names the controllers use for the values above.
+        public int LanguageId { get => Id; set => Id = value; }
+        public string NetCode { get => Language; set => Language = value; }
+        public string Name { get => Language; set => Language = value; }
+        public bool Flow { get => IsRTL; set => IsRTL = value; }
+}
 
     /// <summary>
     /// Represents the office365 Language

@@ -14,5 +14,8 @@ namespace LDAPAuth.Models
         /// parsing the string.
         /// </summary>
         public MfaTypes MfaTypeEnum { get; set; }  
-    }
+            // The names the controllers use for the values above.
+        public int Id { get => MFATypeId; set => MFATypeId = value; }
+        public string Name { get => MFAType; set => MFAType = value; }
+}
 }

@@ -9,7 +9,11 @@ namespace LDAPAuth.Models
     public class SecurityConfiguration
     {
         public SecurityCaptcha SecurityCaptcha { get; set; }
-    }
+    
+        /// <summary>Whether sign-in asks for a captcha; set from the admin configuration.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public bool IsLoginCaptcha { get; set; }
+}
 
     /// <summary>
     /// Configurations for captcha to prevent robotic login
@@ -26,7 +30,18 @@ namespace LDAPAuth.Models
         /// Secret key for the captcha service, which belongs with server-side settings.
         /// </summary>
         public string PrivateKey { get; set; }
-    }
+    
+        public const string Numeric = "Numeric";
+        /// <summary>Numeric, or letters and digits.</summary>
+        public string SetCaptcha { get; set; }
+        // The names the controllers use for the values above.
+        public bool IsActive { get => IsEnabled; set => IsEnabled = value; }
+        public bool IsCaptchaEnable { get => IsEnabled; set => IsEnabled = value; }
+        public string Type { get => CaptchaType; set => CaptchaType = value; }
+        public string Name { get => PublicKey; set => PublicKey = value; }
+        public string SiteKey { get => PublicKey; set => PublicKey = value; }
+        public string SecretKey { get => PrivateKey; set => PrivateKey = value; }
+}
 
     public class SecurityCaptcha
     {
@@ -34,5 +49,11 @@ namespace LDAPAuth.Models
         /// No default is set, so this list stays null until assigned.
         /// </summary>
         public List<Captcha> Captcha { get; set; }
+    }
+
+    public static class CaptchaType
+    {
+        /// <summary>The captcha a third party serves as an image, Google's.</summary>
+        public const string Image = "GCaptcha";
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Runtime.CompilerServices;
@@ -808,5 +809,29 @@ namespace LDAPAuth.Models
                 distinguishedName = value;
             }
         }
-    }
+    
+        // The names the controllers use for the values above.
+        public int DomainControllerId { get => DCid; set => DCid = value; }
+        public DomainControllerType DomainType { get => DomainControllerType; set => DomainControllerType = value; }
+        public string UpnLogin { get => UserPrincipalName; set => UserPrincipalName = value; }
+        public string UsrLogin { get => sAMAccountName; set => sAMAccountName = value; }
+        public string EnrolleeSAMAccountName { get => Username; set => Username = value; }
+        public string Cn { get => DisplayName; set => DisplayName = value; }
+        public string MobileNumber { get => Mobile; set => Mobile = value; }
+        public byte[] UserPhoto { get => ThumbnailPhoto; set => ThumbnailPhoto = value; }
+        public string PhotoFileName { get => ProfilePhotoPath; set => ProfilePhotoPath = value; }
+        public int ManagedByDC { get => DCid; set => DCid = value; }
+        public bool Status { get => IsSuccess; set => IsSuccess = value; }
+        public bool HasPassed { get => IsSuccess; set => IsSuccess = value; }
+        public bool HasError { get; set; }
+        public bool IsError { get => HasError; set => HasError = value; }
+        public List<SecurityQuestion> SecurityAnswerModel { get; set; }
+        public string UMessage { get; set; }
+        public bool AuthenticationCodeIsRequired { get; set; }
+        public string LastPasswordChange { get; set; }
+        /// <summary>
+        /// Until when the identity check of a reset or unlock stays valid; null when it has no end.
+        /// </summary>
+        public DateTime? ExpireDate { get; set; }
+}
 }

@@ -20,5 +20,8 @@ namespace LDAPAuth.Models
         /// </summary>
         public DateTime Timestamp { get; set; } = DateTime.Now;
         public string IpAddress { get; set; }	
-    }
+            // The names the controllers use for the values above.
+        public DateTime? AccessTime { get => Timestamp; set => Timestamp = value ?? DateTime.Now; }
+        public int ActionType { get => (int)AccessId; set => AccessId = (AccessType)value; }
+}
 }

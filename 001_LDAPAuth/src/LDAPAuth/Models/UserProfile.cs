@@ -48,7 +48,22 @@ namespace LDAPAuth.Models
             AttributeValidator = new AttributeValidator();
         }
 
-    }
+    
+        // The names the controllers use for the values above.
+        public string Name { get => AttributeName; set => AttributeName = value; }
+        public string FieldName { get => AttributeName; set => AttributeName = value; }
+        public string MappedUserAttribute { get => AttributeName; set => AttributeName = value; }
+        public string ADAttribute { get => AttributeName; set => AttributeName = value; }
+        public bool IsEnabled { get => IsEnable; set => IsEnable = value; }
+        public ADSection ADSection { get => SectionId; set => SectionId = value; }
+        public ADSection Section { get => SectionId; set => SectionId = value; }
+        /// <summary>Every enabled attribute is managed on the user's profile.</summary>
+        public bool IsManageable => IsEnable;
+        public List<AttributeConfiguration> User_Profile_Attributes => new List<AttributeConfiguration> { AttributeSettings.AttributeConfiguration };
+        public List<AttributeValidator> Validations => new List<AttributeValidator> { AttributeValidator };
+        /// <summary>The level an attribute is read in: the index of its section on the profile page.</summary>
+        public int Level => (int)SectionId;
+}
 
     public class AttributeSettings
     {
@@ -83,7 +98,11 @@ namespace LDAPAuth.Models
 		{
             MultipleOptions = new List<MultiOptions>();
         }
-    }
+    
+        public bool IsMandatory { get => IsRequired; set => IsRequired = value; }
+        /// <summary>The value the directory holds, where a caller has read it.</summary>
+        public string ADValue { get; set; }
+}
 
     public class MultiOptions
     {

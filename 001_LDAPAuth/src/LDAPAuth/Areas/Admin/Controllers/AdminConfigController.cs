@@ -1,6 +1,5 @@
 using ADSelfServicePortal.Helper;
 using ADSelfServicePortal.Models;
-using DAT.Common.Helper;
 using DAT.Common.Models;
 using ElvoTra;
 using LDAPAuth.BusinessLayer;

@@ -8,7 +8,6 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using static LDAPAuth.Controllers.DashboardController;
 
 namespace LDAPAuth.Areas.Admin.Controllers
 {
@@ -30,7 +29,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
         /// constructor during LDAP service bind operations for the purpose of using the 
         /// DirectoryEntry.Password method to set a password.
         ///</summary>
-        PasswordEncodingMethod _passwordEncoding = PasswordEncodingMethod.PasswordEncodingSsha;
+        PasswordEncodingMethod _passwordEncoding = PasswordEncodingMethod.PasswordEncodingSsl;
 
         [HttpGet]
         public ActionResult Index()

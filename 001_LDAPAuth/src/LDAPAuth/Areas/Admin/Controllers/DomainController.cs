@@ -4,7 +4,6 @@ using DAT.Common.Models;
 using SyriNor.Controllers;
 using LDAPAuth.BusinessLayer;
 using LDAPAuth.Controllers;
-using LDAPAuth.Entity;
 using LDAPAuth.Helper;
 using LDAPAuth.Models;
 using Newtonsoft.Json;
