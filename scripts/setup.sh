@@ -47,7 +47,7 @@ db "$DB_NAME" < "$WEBROOT/Database/schema.sql"
 [ -f "$RUN/slapd.pid" ] && kill "$(cat "$RUN/slapd.pid")" 2>/dev/null && sleep 0.5 || true
 rm -rf "$RUN/slapd-data" && mkdir -p "$RUN/slapd-data"
 sed -e "s#@RUN@#$RUN#g" -e "s#@LDAP@#$ROOT/stubs/ldap#g" "$ROOT/stubs/ldap/slapd.conf" > "$RUN/slapd.conf"
-slapd -f "$RUN/slapd.conf" -h "ldap://127.0.0.1:389/"
+slapd -f "$RUN/slapd.conf" -h "ldap://127.0.0.1:389/ ldap://[::1]:389/"
 PWDLASTSET=$(( ($(date +%s) + 11644473600) * 10000000 ))
 for _ in $(seq 40); do ldapsearch -x -H ldap://127.0.0.1:389 -b "" -s base >/dev/null 2>&1 && break; sleep 0.25; done
 sed "s/@PWDLASTSET@/$PWDLASTSET/" "$ROOT/stubs/ldap/fixture.ldif" |
@@ -73,13 +73,19 @@ cp "$ROOT/stubs/PowerShell/tenant.json" "$RUN/tenant.json"
 # The configuration an installation holds, encrypted by the project's own code.
 PORTAL_DIR="$RUN/portal/" SERVICE_DIR="$RUN/service"
 mkdir -p "$PORTAL_DIR/Database" "$SERVICE_DIR/Config"
+DIRECTORY_PASSWORD='Service#Pass1'
 ENCRYPTED=$(set +o pipefail; csharp -r:"$WEBROOT/bin/LDAPAuth.dll" -e "
   print(LDAPAuth.Helper.SecurePassword.Encrypt(\"$DB_PASSWORD\"));
+  print(LDAPAuth.Helper.SecurePassword.Encrypt(\"$DIRECTORY_PASSWORD\"));
   var portal = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\Venom\\VenomMFA\");
   portal.SetValue(\"InstallationPath\", \"$PORTAL_DIR\");
   var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\AD Self Service Portal\");
-  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");" 2>/dev/null | head -1) || true
-[ -n "$ENCRYPTED" ] || { echo "setup: could not write the configuration" >&2; exit 1; }
+  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");" 2>/dev/null | head -2) || true
+DIRECTORY_ENCRYPTED=$(echo "$ENCRYPTED" | sed -n 2p)
+ENCRYPTED=$(echo "$ENCRYPTED" | sed -n 1p)
+[ -n "$DIRECTORY_ENCRYPTED" ] || { echo "setup: could not write the configuration" >&2; exit 1; }
+# The domain controller an installation is set up with: the directory on this machine.
+db "$DB_NAME" -e "CALL spInsLDAPAccounts('localhost', 'localhost', 'portal', '$DIRECTORY_ENCRYPTED', 'Corp', 'SECURE', 1, 1)" >/dev/null
 cat > "$PORTAL_DIR/Database/Venom.luci" <<XML
 <ArrayOfSettings><Developer><Server>127.0.0.1</Server><User>$DB_USER</User><Database>$DB_NAME</Database><Password>$ENCRYPTED</Password></Developer></ArrayOfSettings>
 XML

@@ -314,10 +314,14 @@ namespace ADSelfServicePortal.Helper
 
         protected void SetAdminPasswordInSession(string password) => SessionHelper.Password = password;
 
-        /// <summary>When the signed-in user's password expires, read from the directory.</summary>
+        /// <summary>When the signed-in user's password expires, read from the directory once the
+        /// user's entry is known.</summary>
         protected void SetPasswordExpiresOnInSession(string password)
         {
-            SessionHelper.PasswordExpiresOn = GetUserProfile().PasswordExpiresOn;
+            if (!string.IsNullOrEmpty(SessionHelper.Guid))
+            {
+                SessionHelper.PasswordExpiresOn = GetUserProfile().PasswordExpiresOn;
+            }
         }
 
         protected void SetUserPasswordExpiresOnInSession(DateTime? passwordExpiresOn) => SessionHelper.PasswordExpiresOn = passwordExpiresOn;

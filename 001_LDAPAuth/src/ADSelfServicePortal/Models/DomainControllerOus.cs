@@ -61,7 +61,6 @@ namespace ADSelfServicePortal.Models
     public class OUPermissionModel : DomainControllerOus
     {
         public int DomainControllerId { get => DcId; set => DcId = value; }
-        public string OUName { get => OuName; set => OuName = value; }
         public string OuDistingusishedName { get => OuDistinguishName; set => OuDistinguishName = value; }
         public string OUDN { get => OuDistinguishName; set => OuDistinguishName = value; }
         public string DistinguishedName { get => OuDistinguishName; set => OuDistinguishName = value; }

@@ -28,7 +28,6 @@ namespace ADSelfServicePortal.Models
         // The names the data layer writes the message key under; callers look its text up from
         // ErrorCode.
         public string Message { get => ErrorCode; set => ErrorCode = value; }
-        public string message { get => ErrorCode; set => ErrorCode = value; }
         public string ErrorMessage { get => ErrorCode; set => ErrorCode = value; }
         public bool Success { get => IsSuccess; set => IsSuccess = value; }
 

@@ -23,7 +23,7 @@ namespace LDAPAuth.Controllers
             try
             {
                 DomainControllerModel domain = _dcBL.GetDomain(GetDomainId());
-                SetSecureFlags(domain.SSLMode);
+                SetSecureFlags(domain.SslMode);
                 
                 String path = "LDAP://" + domain.DomainServer
                                 + ":" + domain.DomainPort + "/" + SessionHelper.UserDistinguishName;

@@ -94,7 +94,7 @@ namespace LDAPAuth.Controllers
                     {
                         SetSecureFlags(domainController.DomainName);
 
-                        entry = new DirectoryEntry("LDAP://" + domainController.DomainFqdn, domainController.DomainUsername, domainController.DomainPassword, OAuthType);
+                        entry = new DirectoryEntry("LDAP://" + domainController.DomainFqdn, domainController.DomainUserName, domainController.DomainPassword, OAuthType);
                         bool result;
                         using (var principalContext = new PrincipalContext(ContextType.Domain, domainController.DomainName))
                         {
@@ -247,6 +247,7 @@ namespace LDAPAuth.Controllers
 
                         var searchResult2 = search2.FindOne();
                         var res2 = searchResult2.GetDirectoryEntry();
+                        SetDomainControllerIdInSession(user.DomainControllerId);
                         var userProfile2 = GetUserProfile(res2);
 
                         var enrollment2 = _enrollmentBL.GetEnrollmentDetailsByUserName(userProfile2.UpnLogin, user.DomainControllerId);

@@ -78,7 +78,7 @@ namespace LDAPAuth.Controllers
                     {
                         Enrollment enrollmentDetail = _enrollmentBL.GetEnrollmentDetailsByUserName(GetUserName(), GetDirectoryId());
                         List<MFATypes> rd = _dcBL.GetMFATypes();
-                        MFATypes all = rd.FirstOrDefault(z => z.Id == enrollmentDetail.MFATypeId);
+                        MFATypes all = rd.FirstOrDefault(z => z.Id == enrollmentDetail.MfaTypeId);
                         if (all.Name == "Email MFA")
                         {
                             if (listAllSecQue != null && listAllSecQue.Count > 0)

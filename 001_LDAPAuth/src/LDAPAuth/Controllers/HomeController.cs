@@ -211,6 +211,28 @@ namespace LDAPAuth.Controllers
 
         #endregion
 
+        /// <summary>
+        /// A session without a language gets the cookie's, or the first one, before the action
+        /// runs and again before its page is drawn (signing in starts a new session).
+        /// </summary>
+        protected override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            if (string.IsNullOrEmpty(SessionHelper.Language))
+            {
+                CheckLanguage();
+            }
+            base.OnActionExecuting(filterContext);
+        }
+
+        protected override void OnResultExecuting(ResultExecutingContext filterContext)
+        {
+            if (string.IsNullOrEmpty(SessionHelper.Language))
+            {
+                CheckLanguage();
+            }
+            base.OnResultExecuting(filterContext);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {

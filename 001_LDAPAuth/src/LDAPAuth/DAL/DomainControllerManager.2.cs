@@ -155,7 +155,7 @@ namespace LDAPAuth.DAL
         {
             // The status starts as a failure, with a resource key as its message. It changes only
             // if the procedure confirms success.
-            StatusModel status = new StatusModel { message = "dcEditFailed" };
+            StatusModel status = new StatusModel { Message = "dcEditFailed" };
             try
             {
                 using (SqlConnection sqlconnection = new SqlConnection(_connectionString))
@@ -224,7 +224,7 @@ namespace LDAPAuth.DAL
         public StatusModel UpdateAdUserAttributes(int id, bool isEnabled)
         {
             // The status starts as a failure and stays that way unless the procedure returns 1.
-            StatusModel status = new StatusModel { message = "ADAttributeEditError" };
+            StatusModel status = new StatusModel { Message = "ADAttributeEditError" };
             try
             {
                 using (SqlConnection sqlconnection = new SqlConnection(_connectionString))
@@ -273,7 +273,7 @@ namespace LDAPAuth.DAL
         [MethodImpl(MethodImplOptions.NoInlining)]
         public StatusModel AddCustomADAttribute(Models.UserProfile userProfile)
         {
-            StatusModel status = new StatusModel { message = "Error adding custom attribute." };
+            StatusModel status = new StatusModel { Message = "Error adding custom attribute." };
                 try
                 {
                     Hashtable ht = new Hashtable();
@@ -302,7 +302,7 @@ namespace LDAPAuth.DAL
                         // return.
                         SetStatus(status, true);
                         SetStatus(status, LDAPAuthResources.CustomADAttributeAdded);
-                        SaveLogs(AuditAction.AddCustomAttribute, status.message, true, new { userProfile = userProfile }, String.Empty);
+                        SaveLogs(AuditAction.AddCustomAttribute, status.Message, true, new { userProfile = userProfile }, String.Empty);
                         return status;
                     }
                 }
@@ -326,7 +326,7 @@ namespace LDAPAuth.DAL
         [MethodImpl(MethodImplOptions.NoInlining)]
         public StatusModel UpdateADAttributeDetails(Models.UserProfile userProfile)
         {
-            StatusModel status = new StatusModel { message = "ErrorCustomAttributeEdited" };
+            StatusModel status = new StatusModel { Message = "ErrorCustomAttributeEdited" };
                 try
                 {
                     Hashtable ht = new Hashtable();
@@ -352,7 +352,7 @@ namespace LDAPAuth.DAL
                     {
                         SetStatus(status, true);
                         SetStatus(status, LDAPAuthResources.CustomADAttributeEdited);
-                        SaveLogs(AuditAction.EditCustomAttribute, status.message, true, new { userProfile = userProfile }, String.Empty);
+                        SaveLogs(AuditAction.EditCustomAttribute, status.Message, true, new { userProfile = userProfile }, String.Empty);
                         return status;
                     }
                 }
@@ -420,10 +420,10 @@ namespace LDAPAuth.DAL
     
         private static void SetStatus(StatusModel status, bool isSuccess) => status.IsSuccess = isSuccess;
 
-        private static void SetStatus(StatusModel status, string messageKey) => status.message = messageKey;
+        private static void SetStatus(StatusModel status, string messageKey) => status.Message = messageKey;
 
         private static bool IsStatusSuccess(StatusModel status) => status.IsSuccess;
 
-        private static string GetStatusMessage(StatusModel status) => status.message;
+        private static string GetStatusMessage(StatusModel status) => status.Message;
     }
 }

@@ -192,7 +192,7 @@ namespace LDAPAuth.DAL
                     lstOUPermissions.Add(new OUPermissionModel
                     {
                         DomainControllerId = Convert.ToInt32(dr["DomainControllerId"]),
-                        OUName = dr["OUName"].ToString(),
+                        OuName = dr["OUName"].ToString(),
                         OUDN = dr["OUDN"].ToString(),
                         IncludeSubOus = (bool)dr["IncludeSubOus"],
                         DateAdded = (DateTime)dr["DateAdded"],

@@ -248,7 +248,7 @@ INSERT INTO SecurityQuestions (Question, TypeId, AttributeId, Office365Attribute
   ('What is your mobile number?', 2, 2, 5),
   ('What is your postal code?', 2, 3, 6);
 
-INSERT INTO AdLanguage (Language, FilePath, IsRTL) VALUES ('English', 'en-US/caption.xml', 0);
+INSERT INTO AdLanguage (Language, FilePath, IsRTL) VALUES ('English', 'English\caption.xml', 0);
 
 INSERT INTO Office365Languages VALUES (1, 'en-US', 'English');
 

@@ -66,7 +66,6 @@ namespace LDAPAuth.Models
         public string BDNUserName { get => UserName; set => UserName = value; }
         public string DomainUser { get => UserName; set => UserName = value; }
         public string DomainUserName { get => UserName; set => UserName = value; }
-        public string DomainUsername { get => UserName; set => UserName = value; }
         public string ServiceAccountPassword { get => Password; set => Password = value; }
         public string AccountPassword { get => Password; set => Password = value; }
         public string BDNPassword { get => Password; set => Password = value; }
@@ -79,7 +78,6 @@ namespace LDAPAuth.Models
         public string ADHost { get => DCName; set => DCName = value; }
         public string DomainFqdn { get => DCName; set => DCName = value; }
         public string SslMode { get => SecurityType; set => SecurityType = value; }
-        public string SSLMode { get => SecurityType; set => SecurityType = value; }
         public string Protocol { get => SecurityType; set => SecurityType = value; }
         public string OAuthConnectionDomain { get => SecurityType; set => SecurityType = value; }
         public string SetDomainControllerConfigurations { get => Configurations; set => Configurations = value; }

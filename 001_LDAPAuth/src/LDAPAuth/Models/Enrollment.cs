@@ -30,7 +30,6 @@ namespace LDAPAuth.Models
         public int UserId { get => Id; set => Id = value; }
         public int EnrollmentID { get => Id; set => Id = value; }
         public int MfaTypeId { get => (int)MFAType; set => MFAType = (MfaTypes)value; }
-        public int MFATypeId { get => (int)MFAType; set => MFAType = (MfaTypes)value; }
         /// <summary>"in" for an enrolled user, "pa" while the enrolment is blocked; null when there is none.</summary>
         public string OptInState => !IsSuccess ? null : BlockedUntil > DateTime.Now ? "pa" : "in";
         public DateTime? PausedStartDate => null;

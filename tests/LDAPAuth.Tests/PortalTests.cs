@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using LDAPAuth.BusinessLayer;
+using LDAPAuth.Models;
+using Xunit;
+
+namespace LDAPAuth.Tests
+{
+    /// <summary>
+    /// Signing in and out, over HTTP against the running portal.
+    /// </summary>
+    public class PortalTests
+    {
+        [Fact]
+        public void AdminSignsInReachesTheDashboardAndSignsOut()
+        {
+            using (var browser = new Browser())
+            {
+                Browser.Page signIn = browser.SignInAsAdmin();
+                Assert.Equal(302, signIn.Status);
+                Assert.Contains("/Admin/Admin/Dashboard", signIn.Location);
+
+                Browser.Page dashboard = browser.Get(signIn.Location);
+                Assert.Contains("Signed in as admin", dashboard.Body);
+                Assert.Contains("Corp", dashboard.Body);
+
+                browser.Get("/Admin/Admin/AdminLogout");
+                Assert.Equal("/AdminLogin", browser.Get("/Admin/Admin/Dashboard").Location);
+            }
+        }
+
+        [Fact]
+        public void DomainUserSignsInLandsOnTheHomePageAndSignsOut()
+        {
+            using (var browser = new Browser())
+            {
+                Browser.Page signIn = browser.SignInAsUser("carol", "Carol#Pass1");
+                Assert.Equal("/Home/Index", signIn.Location);
+                Assert.Contains("Welcome carol", browser.Get("/Home/Index").Body);
+
+                Assert.Contains("You are signed out.", browser.Get("/Home/Logout").Body);
+                Assert.Equal("/Home/Login", browser.Get("/Home/UserProfileView").Location);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordsAreRefusedAndAnEnrolledUsersOnesAreCounted()
+        {
+            Portal.Request();
+            var enrollments = new EnrollmentBuisnessLayer();
+            User bob = enrollments.GetEnrollmentDetailsByUserName("bob@corp.local", 1) is Enrollment known
+                ? new User { Id = known.Id }
+                : enrollments.AddEnrollment(new User { UserPrincipalName = "bob@corp.local", Email = "bob@corp.local", DCid = 1, IpAddress = "127.0.0.1", MFAType = ADSelfServicePortal.Models.MfaTypes.SystemDefinedQuestion });
+            var failedLogins = new FailedLoginBusinessLayer();
+            failedLogins.RemoveFailedLoginAttempts(bob.Id);
+
+            using (var browser = new Browser())
+            {
+                Browser.Page user = browser.SignInAsUser("bob", "not-his-password");
+                Assert.Contains("\"invalid\":\"userName_password_null\"", user.Body);
+                Assert.Equal(1, failedLogins.GetFailedLoginAttempts(bob.Id, 15));
+
+                Assert.Contains("\"type\":\"error\"", browser.SignInAsUser("nobody", "x").Body);
+
+                browser.Get("/AdminLogin");
+                Browser.Page admin = browser.Post("/AdminLogin", ("UserName", "admin"), ("Password", "wrong"));
+                Assert.Equal(200, admin.Status);
+                Assert.Contains("The user name or password is wrong.", admin.Body);
+            }
+        }
+
+        [Fact]
+        public void TheLanguageIsChanged()
+        {
+            Portal.Request();
+            var languages = new LanguageBuisnessLayer();
+            string name = Portal.Unique("Language ");
+            languages.AddLanguage(new AdLanguage { Language = name, FilePath = "English\\caption.xml" });
+            int id = languages.GetAllLanguage().Single(l => l.Language == name).Id;
+
+            using (var browser = new Browser())
+            {
+                browser.Get("/Home/Login");
+                Assert.Contains("\"success\":true", browser.Post("/Home/UpdateLanguage", ("languageId", id.ToString())).Body);
+                Assert.Equal(id.ToString(), browser.Cookies.GetCookies(new Uri(Browser.Address))["AppLanguage"].Value);
+                Assert.Contains("Sign in", browser.Get("/Home/Login").Body);
+            }
+        }
+    }
+}
