@@ -1,5 +1,3 @@
-using ZalriVia.adssportal_TestService;
-
 using System.Collections.Generic;
 
 namespace EmailService.Model
