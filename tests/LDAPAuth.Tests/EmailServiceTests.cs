@@ -15,6 +15,7 @@ namespace LDAPAuth.Tests
     /// The e-mail service, started by mono-service as the README starts it, against the portal's
     /// database and the SMTP catcher that scripts/setup.sh started.
     /// </summary>
+    [Collection("Settings")]
     public class EmailServiceTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(Portal.WebRoot, "..", "..", ".."));
@@ -57,7 +58,7 @@ namespace LDAPAuth.Tests
             foreach (string file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string config = Path.Combine(dir, "ServiceLauncher.exe.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "key=\"PlaceHolder\" value=\"[^\"]*\"", "key=\"PlaceHolder\" value=\"" + DateTime.Now.AddSeconds(3).ToString("HH:mm:ss") + "\""));
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "key=\"PlaceHolder\" value=\"[^\"]*\"", "key=\"PlaceHolder\" value=\"" + DateTime.Now.AddSeconds(5).ToString("HH:mm:ss") + "\""));
             string logFile = Path.Combine(Root, "run", "service\\PortalService logs\\MailService_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt");
             int before = File.Exists(logFile) ? File.ReadAllText(logFile).Length : 0;
 
