@@ -124,7 +124,8 @@ namespace System.DirectoryServices
                     Ldap.SetPassword(Connection, Dn, (string)args[0]);
                     return null;
                 case "ChangePassword":
-                    Ldap.SetPassword(Server.Bind(Dn, (string)args[0]), Dn, (string)args[1]);
+                    LdapConnection own = Server.Bind(Dn, (string)args[0]);
+                    try { Ldap.SetPassword(own, Dn, (string)args[1]); } finally { Ldap.Close(own); }
                     return null;
                 default:
                     throw new NotSupportedException(methodName);
@@ -133,11 +134,13 @@ namespace System.DirectoryServices
 
         public void Close() => Dispose();
 
+        ~DirectoryEntry() => Dispose();
+
         public void Dispose()
         {
             if (_connection != null && _connection.Connected)
             {
-                _connection.Disconnect();
+                Ldap.Close(_connection);
             }
             _connection = null;
         }
@@ -377,7 +380,9 @@ namespace System.DirectoryServices
             internal LdapConnection Connect()
             {
                 var connection = new LdapConnection { SecureSocketLayer = Ssl };
+                GC.SuppressFinalize(connection);
                 Run(() => connection.Connect(Host, Port));
+                GC.SuppressFinalize(ConnectionField.GetValue(connection));
                 return connection;
             }
 
@@ -385,11 +390,47 @@ namespace System.DirectoryServices
             internal LdapConnection Bind(string user, string password)
             {
                 LdapConnection connection = Connect();
-                string dn = string.IsNullOrEmpty(user) ? string.Empty : ResolveDn(connection, user)
-                    ?? throw new DirectoryServicesCOMException("The user name or password is incorrect.");
-                Run(() => connection.Bind(3, dn, password ?? string.Empty));
-                return connection;
+                try
+                {
+                    string dn = string.IsNullOrEmpty(user) ? string.Empty : ResolveDn(connection, user)
+                        ?? throw new DirectoryServicesCOMException("The user name or password is incorrect.");
+                    Run(() => connection.Bind(3, dn, password ?? string.Empty));
+                    return connection;
+                }
+                catch
+                {
+                    Close(connection);
+                    throw;
+                }
             }
+        }
+
+        private static readonly System.Reflection.FieldInfo ConnectionField =
+            typeof(LdapConnection).GetField("conn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        /// <summary>
+        /// Disconnects. Novell's own shutdown closes the socket under its reader thread and then aborts
+        /// it, which Mono 6.8 can crash on; so an unbind request goes first and the server's closing
+        /// ends the reader before the disconnect. For the same reason Connect keeps the finalizers
+        /// from shutting down a connection nobody closed.
+        /// </summary>
+        internal static void Close(LdapConnection connection)
+        {
+            const System.Reflection.BindingFlags own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object inner = ConnectionField.GetValue(connection);
+            var reader = inner?.GetType().GetField("reader", own).GetValue(inner) as System.Threading.Thread;
+            var output = inner?.GetType().GetField("out_Renamed", own).GetValue(inner) as System.IO.Stream;
+            if (reader != null && output != null)
+            {
+                try
+                {
+                    output.Write(new byte[] { 0x30, 0x05, 0x02, 0x01, 0x7f, 0x42, 0x00 }, 0, 7);
+                    output.Flush();
+                    reader.Join(5000);
+                }
+                catch (System.IO.IOException) { }
+            }
+            connection.Disconnect();
         }
 
         /// <summary>DN, DOMAIN\user, user@domain or user, as a DN; null where nothing matches.</summary>
