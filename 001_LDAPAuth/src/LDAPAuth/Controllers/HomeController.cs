@@ -116,7 +116,6 @@ namespace LDAPAuth.Controllers
 
                 var dcConfigurations = (DCConfigurations)domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
                 resultSet.EnableShowUserPhoto = dcConfigurations.DisplaySection.EnableShowUserPhotoInUserProfile;
-                SessionHelper.Dispose(true);
                 var dcType = domainController.ServerType;
                 if (dcType == DomainControllerType.LocalDc)
                 {
@@ -166,7 +165,7 @@ namespace LDAPAuth.Controllers
                 resultSet.EnabledTelephoneAttributes = userProfile.Where(x => x.IsEnabled && x.ADSection == ADSection.Telephones).ToList();
                 resultSet.EnabledOtherAttributes = userProfile.Where(x => x.IsEnabled && x.ADSection == ADSection.Other).ToList();
                 var errorMsg = string.Empty;
-                var adUserprofile = GetAccountDetailsForDisplay();
+                var adUserprofile = GetAccountDetailsForDisplay(new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://{0}/{1}", domainController.DCName, SessionHelper.Guid), domainController.UserName, domainController.Password, OAuthType));
                 errorMsg = adUserprofile.Err;
 
                 // Any non-empty message counts as failure, even if a profile object was also

@@ -1,0 +1,59 @@
+using ADSelfServicePortal.Models;
+using LDAPAuth.BusinessLayer;
+using LDAPAuth.Models;
+using Xunit;
+
+namespace LDAPAuth.Tests
+{
+    /// <summary>
+    /// What an enrolled domain user does once signed in, over HTTP against the running portal.
+    /// </summary>
+    public class UserSideTests
+    {
+        static void Enrol(string userPrincipalName)
+        {
+            Portal.Request();
+            var enrollments = new EnrollmentBuisnessLayer();
+            if (enrollments.GetEnrollmentDetailsByUserName(userPrincipalName, 1) == null)
+                enrollments.AddEnrollment(new User { UserPrincipalName = userPrincipalName, Email = userPrincipalName, DCid = 1, IpAddress = "127.0.0.1", MFAType = MfaTypes.SystemDefinedQuestion });
+        }
+
+        [Fact]
+        public void TheProfileShowsTheUsersDirectoryAttributesAndAnEditIsWrittenBack()
+        {
+            Enrol("carol@corp.local");
+            using (var browser = new Browser())
+            {
+                browser.SignInAsUser("carol", "Carol#Pass1");
+                string profile = browser.Get("/Home/UserProfileView").Body;
+                Assert.Contains("<dd id=\"mail\">carol@corp.local</dd>", profile);
+                Assert.Contains("<dd id=\"country\">Norway</dd>", profile);
+                Assert.Contains("<dd id=\"telephone\">+47 22 00 00 03</dd>", profile);
+
+                string department = Portal.Unique("Purchasing ");
+                Browser.Page edit = browser.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Caroline"), ("department", department));
+                Assert.Contains("\"Status\":true", edit.Body);
+                Assert.Contains("<dd id=\"name\">Caroline Clark</dd>", browser.Get("/Home/UserProfileView").Body);
+                browser.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Carol"));
+            }
+        }
+
+        [Fact]
+        public void AfterAPasswordChangeOnlyTheNewPasswordSignsIn()
+        {
+            Enrol("alice@corp.local");
+            using (var browser = new Browser())
+            {
+                browser.SignInAsUser("alice", "Alice#Pass1");
+                Assert.Contains("\"isSuccess\":false", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "not-hers"), ("NewPassword", "Alice#Pass2")).Body);
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "Alice#Pass1"), ("NewPassword", "Alice#Pass2")).Body);
+            }
+            using (var browser = new Browser())
+            {
+                Assert.Null(browser.SignInAsUser("alice", "Alice#Pass1").Location);
+                Assert.Equal("/Home/Index", browser.SignInAsUser("alice", "Alice#Pass2").Location);
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "Alice#Pass2"), ("NewPassword", "Alice#Pass1")).Body);
+            }
+        }
+    }
+}
