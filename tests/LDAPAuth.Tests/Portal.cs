@@ -26,6 +26,15 @@ namespace LDAPAuth.Tests
             return context;
         }
 
+        /// <summary>Enrols a directory user of the domain "Corp", as an enrolment that passed the licence check leaves them.</summary>
+        public static void Enrol(string userPrincipalName)
+        {
+            Request();
+            var enrollments = new LDAPAuth.BusinessLayer.EnrollmentBuisnessLayer();
+            if (enrollments.GetEnrollmentDetailsByUserName(userPrincipalName, 1) == null)
+                enrollments.AddEnrollment(new LDAPAuth.Models.User { UserPrincipalName = userPrincipalName, Email = userPrincipalName, DCid = 1, IpAddress = "127.0.0.1", MFAType = ADSelfServicePortal.Models.MfaTypes.SystemDefinedQuestion });
+        }
+
         /// <summary>A name no other test uses.</summary>
         public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
     }

@@ -1,6 +1,3 @@
-using ADSelfServicePortal.Models;
-using LDAPAuth.BusinessLayer;
-using LDAPAuth.Models;
 using Xunit;
 
 namespace LDAPAuth.Tests
@@ -10,18 +7,10 @@ namespace LDAPAuth.Tests
     /// </summary>
     public class UserSideTests
     {
-        static void Enrol(string userPrincipalName)
-        {
-            Portal.Request();
-            var enrollments = new EnrollmentBuisnessLayer();
-            if (enrollments.GetEnrollmentDetailsByUserName(userPrincipalName, 1) == null)
-                enrollments.AddEnrollment(new User { UserPrincipalName = userPrincipalName, Email = userPrincipalName, DCid = 1, IpAddress = "127.0.0.1", MFAType = MfaTypes.SystemDefinedQuestion });
-        }
-
         [Fact]
         public void TheProfileShowsTheUsersDirectoryAttributesAndAnEditIsWrittenBack()
         {
-            Enrol("carol@corp.local");
+            Portal.Enrol("carol@corp.local");
             using (var browser = new Browser())
             {
                 browser.SignInAsUser("carol", "Carol#Pass1");
@@ -41,7 +30,7 @@ namespace LDAPAuth.Tests
         [Fact]
         public void AfterAPasswordChangeOnlyTheNewPasswordSignsIn()
         {
-            Enrol("alice@corp.local");
+            Portal.Enrol("alice@corp.local");
             using (var browser = new Browser())
             {
                 browser.SignInAsUser("alice", "Alice#Pass1");

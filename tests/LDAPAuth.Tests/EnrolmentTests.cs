@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using ADSelfServicePortal.BusinessLayer;
+using Google.Authenticator;
+using LDAPAuth.Models;
+using Xunit;
+
+namespace LDAPAuth.Tests
+{
+    /// <summary>
+    /// MFA enrolment over HTTP: the licence check in front of a new enrolment, and the codes an
+    /// update is checked with. Apart from the settings tests, as it saves the SMTP settings.
+    /// </summary>
+    [Collection("Settings")]
+    public class EnrolmentTests
+    {
+        static Browser SignedInCarol()
+        {
+            Portal.Enrol("carol@corp.local");
+            var browser = new Browser();
+            browser.SignInAsUser("carol", "Carol#Pass1");
+            return browser;
+        }
+
+        static Browser.Page Enrol(Browser browser, bool isEnrolled, string mfaType, string code) =>
+            browser.Post("/Enrollment/EnrollUser", ("IsEnrolled", isEnrolled.ToString()), ("UpdateMFA", isEnrolled.ToString()), ("EnabledMFAType", mfaType), ("QRCode", code), ("EmailOTP", code));
+
+        [Fact]
+        public void ANewEnrolmentIsRefusedByTheLicence()
+        {
+            using (Browser browser = SignedInCarol())
+            {
+                Assert.Contains("\"ErrorReason\":\"QUOTA_EXCEEDED\"", Enrol(browser, false, "3", new TwoFactorAuthenticator().GetCurrentPIN("carol@corp.local")).Body);
+            }
+        }
+
+        [Fact]
+        public void AnAuthenticatorUpdateTakesOnlyTheCurrentCode()
+        {
+            using (Browser browser = SignedInCarol())
+            {
+                Assert.Contains("\"ErrorReason\":\"INVALID_OTP\"", Enrol(browser, true, "3", "000000").Body);
+                Assert.Contains("\"IsSuccess\":true", Enrol(browser, true, "3", new TwoFactorAuthenticator().GetCurrentPIN("carol@corp.local")).Body);
+            }
+        }
+
+        [Fact]
+        public void TheMailedCodeReachesTheUserAndOnlyItIsTaken()
+        {
+            Portal.Request();
+            new UserBusinessLayer().AddSMTPConfig(new MFASMTP { Server = "localhost", Port = 2525, Email = "portal@corp.local", Password = "Mail#Pass1", IsSSL = true });
+            using (Browser browser = SignedInCarol())
+            {
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Enrollment/SendEmailOTP").Body);
+                string mail = new DirectoryInfo(Path.Combine(Portal.WebRoot, "..", "..", "..", "run", "mail")).GetFiles().OrderBy(f => f.LastWriteTimeUtc)
+                    .Select(f => File.ReadAllText(f.FullName)).Last(m => m.Contains("To: carol@corp.local"));
+                string code = Regex.Match(mail, @"Reset Password is: (\d{6})").Groups[1].Value;
+
+                Assert.Contains("\"ErrorReason\":\"INVALID_EMAIL_OTP\"", Enrol(browser, true, "5", code == "000000" ? "111111" : "000000").Body);
+                Assert.Contains("\"IsSuccess\":true", Enrol(browser, true, "5", code).Body);
+            }
+        }
+    }
+}
