@@ -36,6 +36,20 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void ASecondVisitShowsTheEnrolmentAndUpdatesTheSecurityQuestions()
+        {
+            using (Browser browser = SignedInCarol())
+            {
+                Assert.Contains("Enrolled:", browser.Get("/Enrollment/Index").Body);
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Enrollment/EnrollUser", ("IsEnrolled", "True"), ("UpdateMFA", "True"), ("EnabledMFAType", "1"), ("UpdateSecurityQuestion", "true"),
+                    ("SecurityQuestions[0].Id", "3"), ("SecurityQuestions[0].Answer", "Oslo Cathedral School"), ("SecurityQuestions[1].Id", "1"), ("SecurityQuestions[1].Answer", "Rex")).Body);
+                string page = browser.Get("/Enrollment/Index").Body;
+                Assert.Contains("<option value=\"3\" selected>", page);
+                Assert.Contains("<option value=\"1\" selected>", page);
+            }
+        }
+
+        [Fact]
         public void AnAuthenticatorUpdateTakesOnlyTheCurrentCode()
         {
             using (Browser browser = SignedInCarol())

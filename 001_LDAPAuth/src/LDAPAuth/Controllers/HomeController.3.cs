@@ -227,6 +227,7 @@ namespace LDAPAuth.Controllers
 
                             SetUserPasswordExpiresOnInSession(enrollment.PasswordExpiresOn);
 
+                            SessionHelper.UserId = enrollment.UserId;
                             SessionHelper.RoleID = enrollment.Role;
                             SessionHelper.CommonName = userProfile.Cn;
                             SessionHelper.AarId = userProfile.UpnLogin;
