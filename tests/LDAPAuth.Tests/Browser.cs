@@ -31,6 +31,12 @@ namespace LDAPAuth.Tests
             return Send(new HttpRequestMessage(HttpMethod.Post, path) { Content = new FormUrlEncodedContent(form) });
         }
 
+        public Page PostFile(string path, string name, string fileName, byte[] content)
+        {
+            var form = new MultipartFormDataContent { { new ByteArrayContent(content), name, fileName } };
+            return Send(new HttpRequestMessage(HttpMethod.Post, path) { Content = form });
+        }
+
         private Page Send(HttpRequestMessage request)
         {
             using (HttpResponseMessage response = _client.SendAsync(request).Result)

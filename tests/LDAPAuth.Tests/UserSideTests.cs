@@ -28,6 +28,26 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void ANewPhotoIsStoredInTheDirectoryAndShown()
+        {
+            Portal.Enrol("alice@corp.local");
+            byte[] photo;
+            using (var bitmap = new System.Drawing.Bitmap(4, 4))
+            using (var stream = new System.IO.MemoryStream())
+            {
+                bitmap.SetPixel(1, 2, System.Drawing.Color.FromArgb(System.Environment.TickCount & 0xFFFFFF | unchecked((int)0xFF000000)));
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                photo = stream.ToArray();
+            }
+            using (var browser = new Browser())
+            {
+                browser.SignInAsUser("alice", "Alice#Pass1");
+                Assert.Contains("\"status\":true", browser.PostFile("/Home/UpdateProfileImage", "file", "me.jpg", photo).Body);
+                Assert.Contains("data:image/jpeg;base64," + System.Convert.ToBase64String(photo), browser.Get("/Home/UserProfileView").Body);
+            }
+        }
+
+        [Fact]
         public void AfterAPasswordChangeOnlyTheNewPasswordSignsIn()
         {
             Portal.Enrol("alice@corp.local");

@@ -143,7 +143,7 @@ namespace ADSelfServicePortal.Helper
                         // The file name is built from the user principal name, so the photo for
                         // one account is overwritten on each profile load rather than
                         // accumulating.
-                        string filepath = HttpContext.Server.MapPath(@"~App/Resources/ProfileImages/") + user.UserPrincipalName + "_profile.jpg";
+                        string filepath = HttpContext.Server.MapPath(@"~/App/Resources/ProfileImages/") + user.UserPrincipalName + "_profile.jpg";
                         byte[] dateImg = (byte[])user.ThumbnailPhoto;
                         // The Bitmap converter decodes the raw attribute bytes; Save with no
                         // format argument chooses the encoding itself, independent of the .jpg
