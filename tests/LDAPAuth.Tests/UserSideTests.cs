@@ -51,17 +51,21 @@ namespace LDAPAuth.Tests
         public void AfterAPasswordChangeOnlyTheNewPasswordSignsIn()
         {
             Portal.Enrol("alice@corp.local");
+            string newPassword;
             using (var browser = new Browser())
             {
                 browser.SignInAsUser("alice", "Alice#Pass1");
-                Assert.Contains("\"isSuccess\":false", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "not-hers"), ("NewPassword", "Alice#Pass2")).Body);
-                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "Alice#Pass1"), ("NewPassword", "Alice#Pass2")).Body);
+                newPassword = System.Text.RegularExpressions.Regex.Match(browser.Post("/Password/GeneratePassword", ("PasswordLength", "10"), ("AlphaCharacters", "2"),
+                    ("NumericCharacters", "2"), ("SpecialCharacters", "1"), ("UpperAlphaCharacters", "1")).Body, "\"result\":\"([^\"]+)\"").Groups[1].Value;
+                Assert.Equal(10, newPassword.Length);
+                Assert.Contains("\"isSuccess\":false", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "not-hers"), ("NewPassword", newPassword)).Body);
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "Alice#Pass1"), ("NewPassword", newPassword)).Body);
             }
             using (var browser = new Browser())
             {
                 Assert.Null(browser.SignInAsUser("alice", "Alice#Pass1").Location);
-                Assert.Equal("/Home/Index", browser.SignInAsUser("alice", "Alice#Pass2").Location);
-                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", "Alice#Pass2"), ("NewPassword", "Alice#Pass1")).Body);
+                Assert.Equal("/Home/Index", browser.SignInAsUser("alice", newPassword).Location);
+                Assert.Contains("\"IsSuccess\":true", browser.Post("/Password/ChangePassword", ("DomainControllerType", "1"), ("OldPassword", newPassword), ("NewPassword", "Alice#Pass1")).Body);
             }
         }
     }
