@@ -9,6 +9,7 @@ namespace LDAPAuth.Tests
     /// <summary>
     /// Signing in and out, over HTTP against the running portal.
     /// </summary>
+    [Collection("Bob")]
     public class PortalTests
     {
         [Fact]

@@ -52,6 +52,7 @@ namespace LDAPAuth.Controllers
                     var dcConfig = (DomainControllerModel)_dcBL.GetDomain(user.DomainControllerId);
 
                     ValidateTheDomainConnection(dcConfig);
+                    SessionHelper.TempDCId = dcConfig.Id;
 
                     switch (dcConfig.DomainControllerType)
                     {
@@ -166,6 +167,7 @@ namespace LDAPAuth.Controllers
                                             SessionHelper.ValidationAttempts = 0;
                                             SessionHelper.EnrollmentData = enrollment;
                                             SessionHelper.UserProfile = userProfile;
+                                            SessionHelper.Guid = userProfile.Guid;
                                             AddUserLogs(UserAuditAction.ValidateUser, "User validated", true, user, user.EnrolleeSAMAccountName, UserRole.Client);
 
                                             return Json(new

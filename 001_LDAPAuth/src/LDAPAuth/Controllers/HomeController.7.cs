@@ -166,6 +166,7 @@ namespace LDAPAuth.Controllers
                             // Caps the number of questions shown at the number the user has. For
                             // example, 5 configured with 3 answered shows 3.
                             ViewBag.NoOfQuestions = randomQuestions > questions.Count ? questions.Count : randomQuestions;
+                            Session[SessionKey.RequiredAnswers] = ViewBag.NoOfQuestions;
                             break;
                         case MfaTypes.None:
                             break;

@@ -40,6 +40,7 @@ namespace LDAPAuth.Controllers
                 }
             }
 
+            StoreAnswers();
             if (!string.IsNullOrEmpty(GetUserName()))
             {
                 List<SecurityQuestion> listAllSecQue = _securityQueBL.GetAllSecurityQuestions(2);
@@ -66,6 +67,7 @@ namespace LDAPAuth.Controllers
                     {
                         isFailed = true;
                     }
+                    if (!isFailed) KeepVerifiedUser();
                     AddUserLogs(UserAuditAction.ValidateQuestions, isFailed ? "failure" : "success", !isFailed);
                     return Json(new JsonResponse<bool, string>(!isFailed, LanguageManager.GetCaption(isFailed ? "failure" : "success")), JsonRequestBehavior.AllowGet);
                 }
@@ -108,6 +110,7 @@ namespace LDAPAuth.Controllers
                                         AddUserLogs(UserAuditAction.ValidateQuestions, "failure", false);
                                         return Json(new JsonResponse<bool, string>(false, LanguageManager.GetCaption("failure")), JsonRequestBehavior.AllowGet);
                                     }
+                                    KeepVerifiedUser();
                                     AddUserLogs(UserAuditAction.ValidateQuestions, "success", true);
                                     return Json(new JsonResponse<bool, string>(true, LanguageManager.GetCaption("success")));
                                 }
@@ -163,6 +166,7 @@ namespace LDAPAuth.Controllers
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
                             if (isValid)
                             {
+                                KeepVerifiedUser();
                                 AddUserLogs(UserAuditAction.ValidateQR, "success", true, code);
                                 return Json(new JsonResponse<bool, string>(true, LanguageManager.GetCaption("success")), JsonRequestBehavior.AllowGet);
                             }
@@ -180,6 +184,7 @@ namespace LDAPAuth.Controllers
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
                             if (isValid)
                             {
+                                KeepVerifiedUser();
                                 AddUserLogs(UserAuditAction.ValidateQR, "success", true, code);
                                 return Json(new JsonResponse<bool, string>(true, LanguageManager.GetCaption("success")), JsonRequestBehavior.AllowGet);
                             }
@@ -194,6 +199,7 @@ namespace LDAPAuth.Controllers
                             string otp = (string)Session[SessionKey.Otp];
                             if (GetEmailOtp() == otp)
                             {
+                                KeepVerifiedUser();
                                 AddUserLogs(UserAuditAction.ValidateQR, "success", true, otp);
                                 return Json(new JsonResponse<bool, string>(true, LanguageManager.GetCaption("success")), JsonRequestBehavior.AllowGet);
                             }
@@ -208,6 +214,25 @@ namespace LDAPAuth.Controllers
             }
             AddUserLogs(UserAuditAction.ValidateUser, "invalid_user", false);
             return Json(new JsonResponse<bool, string>(false, LanguageManager.GetCaption("invalid_user")), JsonRequestBehavior.AllowGet);
+        }
+
+        /// <summary>
+        /// The answers the verification page posts go to the session keys VerifyAdQuestions reads.
+        /// </summary>
+        private void StoreAnswers()
+        {
+            foreach (string key in Request.Form.AllKeys.Where(k => k != null && (k.StartsWith(SessionKey.Question) || k.StartsWith(SessionKey.AttributeQuestion)
+                || k.StartsWith(SessionKey.AttributeAnswer) || k == SessionKey.normalEmail || k == SessionKey.Otp)))
+                Session[key] = Request.Form[key];
+        }
+
+        /// <summary>
+        /// Once verified, the user validated before is the one Password/ForgetADPassword acts on.
+        /// </summary>
+        private void KeepVerifiedUser()
+        {
+            SessionHelper.TempUserId = SessionHelper.EnrollmentData.UserId;
+            SessionHelper.TempDCType = GetDomainControllerType();
         }
 
 

@@ -15,7 +15,7 @@ namespace LDAPAuth.DAL
 {
     public class SecurityQuestionManager : BusinessManagerBase
     {
-        protected readonly EnrollmentBuisnessLayer _enrollmentBL;
+        protected readonly EnrollmentBuisnessLayer _enrollmentBL = new EnrollmentBuisnessLayer();
         /// <summary>
         /// Get Questions Details
         /// </summary>
