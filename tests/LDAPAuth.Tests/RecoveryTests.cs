@@ -7,18 +7,24 @@ namespace LDAPAuth.Tests
 {
     /// <summary>
     /// What an enrolled user who cannot sign in does, anonymously over HTTP: reset a forgotten
-    /// password. Apart from the sign-in tests, which count bob's failed logins.
+    /// password, unlock a locked account. Apart from the sign-in tests, which count bob's failed logins.
     /// </summary>
     [Collection("Bob")]
     public class RecoveryTests
     {
+        /// <summary>Enrols the user with two answered security questions.</summary>
+        static void EnrolWithAnswers(string userPrincipalName)
+        {
+            Portal.Enrol(userPrincipalName);
+            int id = new EnrollmentBuisnessLayer().GetEnrollmentDetailsByUserName(userPrincipalName, 1).Id;
+            new SecurityQuestionBuisnessLayer().AddUserSecurityQuestions(new EnrollmentDto { UserId = id, SecurityQuestions = new List<SecurityQuestion>
+                { new SecurityQuestion { Id = 3, Answer = "Riverside" }, new SecurityQuestion { Id = 1, Answer = "Rex" } } });
+        }
+
         [Fact]
         public void AForgottenPasswordIsResetOnceTheSecurityAnswersAreRight()
         {
-            Portal.Enrol("bob@corp.local");
-            int bob = new EnrollmentBuisnessLayer().GetEnrollmentDetailsByUserName("bob@corp.local", 1).Id;
-            new SecurityQuestionBuisnessLayer().AddUserSecurityQuestions(new EnrollmentDto { UserId = bob, SecurityQuestions = new List<SecurityQuestion>
-                { new SecurityQuestion { Id = 3, Answer = "Riverside" }, new SecurityQuestion { Id = 1, Answer = "Rex" } } });
+            EnrolWithAnswers("bob@corp.local");
             string newPassword = Portal.Unique("Bob#");
 
             using (var browser = new Browser())
@@ -37,6 +43,29 @@ namespace LDAPAuth.Tests
             {
                 Assert.Null(browser.SignInAsUser("bob", "Bob#Pass1").Location);
                 Assert.Equal("/Home/Index", browser.SignInAsUser("bob", newPassword).Location);
+            }
+        }
+
+        [Fact]
+        public void ALockedAccountIsUnlockedOnceTheSecurityAnswersAreRight()
+        {
+            EnrolWithAnswers("dave@corp.local");
+            using (var browser = new Browser())
+            {
+                Assert.Null(browser.SignInAsUser("dave", "Dave#Pass1").Location);
+
+                Assert.Contains("<option value=\"1\">Corp</option>", browser.Get("/Home/UnlockAccount?q=lua").Body);
+                Assert.Equal("/Home/UnlockAccount?q=lua", browser.Get("/Home/UnlockADUserAccount?q=lnua").Location);
+                Assert.Contains("name=\"EnrolleeSAMAccountName\"", browser.Get("/Home/UnlockADUserAccount?q=lnua&dc=1").Body);
+                Assert.Contains("\"Validated\":true", browser.Post("/Home/ValidateUser", ("EnrolleeSAMAccountName", "dave"), ("DomainControllerId", "1"), ("isPwdReset", "false")).Body);
+                Assert.Contains("/Home/UnlockADAccount", browser.Get("/Home/VerifyQuestions?q=lnua").Body);
+                Assert.Contains("\"Result\":false", browser.Post("/Home/VerifyAdQuestions", ("Question3", "Hillside"), ("Question1", "Fido")).Body);
+                Assert.Contains("\"Result\":true", browser.Post("/Home/VerifyAdQuestions", ("Question3", "Riverside"), ("Question1", "Rex")).Body);
+                Assert.Contains("\"Success\":true", browser.Post("/Home/UnlockADAccount").Body);
+            }
+            using (var browser = new Browser())
+            {
+                Assert.Equal("/Home/Index", browser.SignInAsUser("dave", "Dave#Pass1").Location);
             }
         }
     }

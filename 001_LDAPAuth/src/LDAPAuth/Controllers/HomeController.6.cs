@@ -168,6 +168,7 @@ namespace LDAPAuth.Controllers
                                             SessionHelper.EnrollmentData = enrollment;
                                             SessionHelper.UserProfile = userProfile;
                                             SessionHelper.Guid = userProfile.Guid;
+                                            userProfile.DCid = dcConfig.Id;
                                             AddUserLogs(UserAuditAction.ValidateUser, "User validated", true, user, user.EnrolleeSAMAccountName, UserRole.Client);
 
                                             return Json(new

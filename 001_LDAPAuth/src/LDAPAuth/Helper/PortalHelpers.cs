@@ -145,8 +145,8 @@ namespace LDAPAuth.Helper
 
     public static class DomainHelper
     {
-        /// <summary>The domain controller the unlock started on, as text; empty where none is chosen.</summary>
-        public static string GetSelectedDomain() => SessionHelper.TempDCId > 0 ? SessionHelper.TempDCId.ToString() : string.Empty;
+        /// <summary>The domain controller chosen on the unlock page (its "dc" parameter); empty where none is chosen.</summary>
+        public static string GetSelectedDomain() => HttpContext.Current.Request.QueryString["dc"] ?? string.Empty;
     }
 
     public static class FilterDescHelper
