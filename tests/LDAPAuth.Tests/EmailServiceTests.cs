@@ -27,7 +27,12 @@ namespace LDAPAuth.Tests
             string subject = Portal.Unique("Password expiry ");
             var settings = new UserBusinessLayer();
             settings.AddSMTPConfig(new MFASMTP { Server = "localhost", Port = 2525, Email = "portal@corp.local", Password = "Mail#Pass1", IsSSL = true });
-            settings.SavePasswordExpiryConfig(1, new PasswordExpiryConfig { IsEnabled = true, SetDays = 7, Subject = subject, EmailBeforePasswordExpire = "Your password expires in Subject." });
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/SavePasswordExpiryConfig", ("adminId", "1"), ("config.IsEnabled", "true"), ("config.SetDays", "7"),
+                    ("config.Subject", subject), ("config.EmailBeforePasswordExpire", "Your password expires in Subject.")).Body);
+            }
             string soon = Enrol(TimeSpan.FromDays(3.1)), later = Enrol(TimeSpan.FromDays(20)), expired = Enrol(TimeSpan.FromDays(-1)), lastDay = Enrol(TimeSpan.FromHours(12));
 
             string log = RunService();

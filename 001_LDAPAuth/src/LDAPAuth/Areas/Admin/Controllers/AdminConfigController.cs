@@ -1061,7 +1061,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             // Success is judged from the component's ErrorReason after the activation call.
             AuditLogs(AuditAction.ActivateLicenseKey, licensing.ErrorReason ?? "", string.IsNullOrWhiteSpace(licensing.ErrorReason), null);
             ElvoTra.LicensingClass.Release(licensing);
-            return RedirectToAction("ActivatedLicense", "AdminConfig");
+            return RedirectToAction("Activation", "AdminConfig");
         }
 
     }
