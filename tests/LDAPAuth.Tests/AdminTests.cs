@@ -39,6 +39,42 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void OuPermissionsDecideWhoSignsInAndTheirSubOusCountOnlyWhenIncluded()
+        {
+            string name = Portal.Unique("Loop ");
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                admin.Post("/Admin/Domain/AddDomain", ("Domain", "127.0.0.1"), ("DCName", "127.0.0.1"), ("UserName", "portal"), ("Password", "Service#Pass1"), ("SecurityType", "SECURE"), ("ControllerType", "1"), ("DisplayName", name));
+                Portal.Request();
+                var domainControllers = new DomainControllerBusinessLayer();
+                int id = domainControllers.GetDomainControllersList().Single(dc => dc.DisplayName == name).Id;
+                try
+                {
+                    Assert.Contains("\"text\":\"Sales\"", admin.Get("/Admin/Domain/GetOUTree?DcId=" + id + "&Id=%23").Body);
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/SaveOUPermission", ("DcId", id.ToString()), ("OuName", "Sales"),
+                        ("OuDistinguishName", "ou=Sales,dc=corp,dc=local"), ("IncludeChildOus", "false")).Body);
+                    using (var user = new Browser())
+                    {
+                        Assert.Contains("\"invalid\":\"ou_not_matching\"", user.SignInAsUser("carol", "Carol#Pass1", id).Body);
+                        Assert.Equal("/Home/Index", user.SignInAsUser("alice", "Alice#Pass1", id).Location);
+                    }
+
+                    Portal.Request();
+                    int permission = domainControllers.GetAllSelectedOusDetails(id, new DAT.Common.Models.PaginationDto { PageSize = 10, SortField = "OuName" }).Single().Id;
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/IncludeSubOus", ("ouPermissionId", permission.ToString()), ("includeSubOUs", "true")).Body);
+                    using (var user = new Browser())
+                        Assert.Equal("/Home/Index", user.SignInAsUser("carol", "Carol#Pass1", id).Location);
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/DeleteOUPermission", ("ouPermissionId", permission.ToString())).Body);
+                }
+                finally
+                {
+                    admin.Post("/Admin/Domain/DeleteDomain", ("dcId", id.ToString()));
+                }
+            }
+        }
+
+        [Fact]
         public void TheSmtpSettingsAreSavedAndATestMailReachesTheCatcher()
         {
             string target = Portal.Unique("test-") + "@corp.local";
