@@ -75,6 +75,43 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void ADomainControllersPoliciesProfileAttributesAndMfaSettingsAreSavedAndShownBack()
+        {
+            string name = Portal.Unique("Policies ");
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                admin.Post("/Admin/Domain/AddDomain", ("Domain", Portal.Unique("p") + ".local"), ("DCName", "localhost"), ("UserName", "portal"), ("Password", "Service#Pass1"), ("SecurityType", "SECURE"), ("ControllerType", "1"), ("DisplayName", name));
+                Portal.Request();
+                string id = new DomainControllerBusinessLayer().GetDomainControllersList().Single(dc => dc.DisplayName == name).Id.ToString();
+                try
+                {
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/UpdateAdvancedPolicy", ("dcId", id), ("advancedPolicy.FailedAttempts.IsEnable", "true"),
+                        ("advancedPolicy.FailedAttempts.MaxFailedAttempts", "3"), ("advancedPolicy.ResetPassword.IsEnable", "true"), ("advancedPolicy.UnlockAccount.IsEnable", "false")).Body);
+                    Assert.Contains("name=\"advancedPolicy.FailedAttempts.MaxFailedAttempts\" value=\"3\"", admin.Get("/Admin/Configuration/AdvancePolicy?dcId=" + id).Body);
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/UpdatePasswordPolicy", ("dcId", id), ("passwordComplexity.MinLength", "12")).Body);
+                    Assert.Contains("name=\"passwordComplexity.MinLength\" value=\"12\"", admin.Get("/Admin/Configuration/PasswordPolicy?dcId=" + id).Body);
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/UpdateMFAPolicy", ("dcId", id), ("multiFactorSettings.IsEnable", "true"), ("multiFactorSettings.EnabledMfaTypeId", "3")).Body);
+                    Assert.Contains("<option value=\"3\" selected>GoogleAuth</option>", admin.Get("/Admin/Configuration/MultiFactorAuthentication?dcId=" + id).Body);
+
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Configuration/AddCustomAttribute", ("Id", "0"), ("DcId", id), ("IsCustomAttribute", "true"),
+                        ("Caption", "Employee number"), ("AttributeName", "employeeNumber"), ("SectionId", "2"), ("IsEnable", "true")).Body);
+                    string attribute = System.Text.RegularExpressions.Regex.Match(admin.Get("/Admin/Configuration/UserProfilePolicy?dcId=" + id).Body,
+                        "employeeNumber\\)</td>\\s*<td><form[^>]*><input type=\"hidden\" name=\"id\" value=\"(\\d+)\"").Groups[1].Value;
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/EditUserAttribute", ("id", attribute), ("isEnabled", "false")).Body);
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Configuration/DeleteUserAttribute", ("id", attribute)).Body);
+                    Assert.DoesNotContain("employeeNumber", admin.Get("/Admin/Configuration/UserProfilePolicy?dcId=" + id).Body);
+
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/EditQuestion", ("questionObj.AttributeId", "1"), ("dcType", "1"), ("questionObj.Attribute", "telephoneNumber"), ("questionObj.IsActive", "true")).Body);
+                }
+                finally
+                {
+                    admin.Post("/Admin/Domain/DeleteDomain", ("dcId", id));
+                }
+            }
+        }
+
+        [Fact]
         public void TheSmtpSettingsAreSavedAndATestMailReachesTheCatcher()
         {
             string target = Portal.Unique("test-") + "@corp.local";
