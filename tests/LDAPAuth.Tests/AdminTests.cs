@@ -111,6 +111,40 @@ namespace LDAPAuth.Tests
             }
         }
 
+        static Browser.Page Report(Browser admin, string action, int reportType, string sortColumn, System.DateTime from, System.DateTime to) =>
+            admin.Post("/Admin/Reports/" + action, ("DcId", "1"), ("ReportType", reportType.ToString()), ("Start", "0"), ("Length", "1000"), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
+                ("Columns[0].Name", sortColumn), ("Search.Value", ""), ("StartDate", from.ToString("yyyy-MM-dd")), ("EndDate", to.ToString("yyyy-MM-dd")));
+
+        [Fact]
+        public void ReportsShowWhatUsersDidWithinTheDatesAndAnEnrolmentIsRemoved()
+        {
+            Portal.Enrol("carol@corp.local");
+            using (var user = new Browser())
+            {
+                user.SignInAsUser("carol", "Carol#Pass1");
+                user.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Carol"));
+            }
+            string leaver = Portal.Unique("leaver-") + "@corp.local";
+            Portal.Enrol(leaver);
+            Portal.Request();
+            int leaverId = new EnrollmentBuisnessLayer().GetEnrollmentDetailsByUserName(leaver, 1).Id;
+            System.DateTime today = System.DateTime.Today;
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                Assert.Contains("\"UserPrincipalName\":\"carol@corp.local\"", Report(admin, "GetUserReports", 3, "UserPrincipalName", today.AddDays(-1), today).Body);
+                Assert.DoesNotContain("carol@corp.local", Report(admin, "GetUserReports", 3, "UserPrincipalName", today.AddDays(-9), today.AddDays(-2)).Body);
+
+                Assert.Contains(leaver, Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today).Body);
+                Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Reports/DisEnrollUser", ("Id", leaverId.ToString())).Body);
+                Assert.DoesNotContain(leaver, Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today).Body);
+
+                admin.Post("/Admin/Domain/CheckConnection", ("dcName", "localhost"), ("admin", "portal"), ("password", "wrong"), ("securityType", "SECURE"));
+                Assert.Contains("Invalid Credentials", admin.Post("/Admin/AdminConfig/GetExceptionLogs", ("Start", "0"), ("Length", "1000"), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
+                    ("Columns[0].Name", "Timestamp"), ("Search.Value", ""), ("StartDate", today.ToString("yyyy-MM-dd")), ("EndDate", today.ToString("yyyy-MM-dd"))).Body);
+            }
+        }
+
         [Fact]
         public void TheSmtpSettingsAreSavedAndATestMailReachesTheCatcher()
         {
