@@ -3,6 +3,10 @@ using System.IO;
 using System.Web;
 using System.Web.SessionState;
 
+// One test at a time: Mono's registry drops a key's values for every reader when one reader closes
+// it, so the data layer's concurrent reads of the installation path would fail at random.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LDAPAuth.Tests
 {
     /// <summary>
