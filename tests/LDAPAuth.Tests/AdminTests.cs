@@ -13,6 +13,22 @@ namespace LDAPAuth.Tests
     public class AdminTests
     {
         [Fact]
+        public void TheDashboardCountsTheEnrolledUsersAndTheDirectorysUsers()
+        {
+            Portal.Enrol("carol@corp.local");
+            Portal.Request();
+            int enrolled = new ADSelfServicePortal.BusinessLayer.UserBusinessLayer().GetAllUsers(1).Count;
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                Assert.Contains("<td>Corp</td>", admin.Get("/Admin/Admin/DashboardPartialView").Body);
+                Assert.Equal("{\"dashboardUsers\":" + enrolled + ",\"Office365Users\":5}", admin.Post("/Admin/Admin/DomainControllerADUserStats", ("dcId", "1")).Body);
+                Assert.Contains("\"dashboardUsers\":" + enrolled + ",", admin.Post("/Admin/Admin/DomainControllerLicenseStats", ("dcId", "1")).Body);
+                Assert.Contains("\"DateList\":[", admin.Post("/Admin/Admin/DomainControllerDashboardStats", ("dcId", "1")).Body);
+            }
+        }
+
+        [Fact]
         public void ADomainControllerIsAddedConfiguredMadeDefaultAndDeleted()
         {
             string name = Portal.Unique("DC "), domain = Portal.Unique("dc") + ".local";
