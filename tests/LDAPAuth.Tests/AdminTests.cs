@@ -162,6 +162,28 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void TheAllowedAddressesDecideWhoReachesTheAdminSignIn()
+        {
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                try
+                {
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/ChangeRestrictAccessSettings", ("Id", "1"), ("IsEnable", "true"), ("Access2IPs", "10.9.8.7")).Body);
+                    using (var other = new Browser())
+                        Assert.Contains("Access from this address is not allowed.", other.SignInAsAdmin().Body);
+                    admin.Post("/Admin/AdminConfig/ChangeRestrictAccessSettings", ("Id", "1"), ("IsEnable", "true"), ("Access2IPs", "127.0.0.1"));
+                    using (var other = new Browser())
+                        Assert.Contains("/Admin/Admin/Dashboard", other.SignInAsAdmin().Location);
+                }
+                finally
+                {
+                    admin.Post("/Admin/AdminConfig/ChangeRestrictAccessSettings", ("Id", "1"), ("IsEnable", "false"), ("Access2IPs", ""));
+                }
+            }
+        }
+
+        [Fact]
         public void TheSmtpSettingsAreSavedAndATestMailReachesTheCatcher()
         {
             string target = Portal.Unique("test-") + "@corp.local";
