@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using LDAPAuth.BusinessLayer;
 using LDAPAuth.Models;
 using Xunit;
@@ -7,7 +8,7 @@ namespace LDAPAuth.Tests
 {
     /// <summary>
     /// What an enrolled user who cannot sign in does, anonymously over HTTP: reset a forgotten
-    /// password, unlock a locked account. Apart from the sign-in tests, which count bob's failed logins.
+    /// password, within the resets the policy allows, and unlock a locked account. Apart from the sign-in tests, which count bob's failed logins.
     /// </summary>
     [Collection("Bob")]
     public class RecoveryTests
@@ -43,6 +44,22 @@ namespace LDAPAuth.Tests
             {
                 Assert.Null(browser.SignInAsUser("bob", "Bob#Pass1").Location);
                 Assert.Equal("/Home/Index", browser.SignInAsUser("bob", newPassword).Location);
+            }
+            using (var admin = new Browser())
+            using (var browser = new Browser())
+            {
+                admin.SignInAsAdmin();
+                (string, string)[] policy = { ("dcId", "1"), ("advancedPolicy.FailedAttempts.IsEnable", "true"), ("advancedPolicy.FailedAttempts.MaxFailedAttempts", "5"), ("advancedPolicy.FailedAttempts.WithinTime", "15"),
+                    ("advancedPolicy.FailedAttempts.UnblockAccountAfter", "30"), ("advancedPolicy.ResetPassword.IsEnable", "true"), ("advancedPolicy.UnlockAccount.IsEnable", "true"), ("advancedPolicy.UnlockAccount.AllowedAttempts", "5") };
+                admin.Post("/Admin/Configuration/UpdateAdvancedPolicy", policy.Concat(new[] { ("advancedPolicy.ResetPassword.AllowedAttempts", "1") }).ToArray());
+                try
+                {
+                    Assert.Contains("Reset Code verification Exhausted", browser.Post("/Home/ValidateUser", ("EnrolleeSAMAccountName", "bob"), ("DomainControllerId", "1"), ("isPwdReset", "true")).Body);
+                }
+                finally
+                {
+                    admin.Post("/Admin/Configuration/UpdateAdvancedPolicy", policy.Concat(new[] { ("advancedPolicy.ResetPassword.AllowedAttempts", "5") }).ToArray());
+                }
             }
         }
 
