@@ -184,6 +184,24 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void TheDateFormatIsSavedAndShownBack()
+        {
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                try
+                {
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/ChangeDateFormat", ("adminId", "1"), ("dateFormat", "dd.MM.yyyy")).Body);
+                    Assert.Contains("<input name=\"dateFormat\" value=\"dd.MM.yyyy\" />", admin.Get("/Admin/AdminConfig/DisplaySettings").Body);
+                }
+                finally
+                {
+                    admin.Post("/Admin/AdminConfig/ChangeDateFormat", ("adminId", "1"), ("dateFormat", "yyyy-MM-dd"));
+                }
+            }
+        }
+
+        [Fact]
         public void TheSmtpSettingsAreSavedAndATestMailReachesTheCatcher()
         {
             string target = Portal.Unique("test-") + "@corp.local";
