@@ -1,7 +1,7 @@
 // Stand-in for the members of the Google.Authenticator package that the portal calls (the package
 // is not served here): RFC 6238 time-based one-time PINs (HMAC-SHA1, 30-second steps, 6 digits,
 // five minutes of drift either way) and the setup code with its QR image, drawn by QRCoder. It is
-// compiled into the portal as source.
+// compiled into the portal as source and writes the secret with the portal's own Base32.
 using System;
 using System.Linq;
 using System.Security.Cryptography;
@@ -25,7 +25,7 @@ namespace Google.Authenticator
         public SetupCode GenerateSetupCode(string issuer, string accountTitleNoSpaces, string accountSecretKey, bool secretIsBase32, int qrPixelsPerModule = 3)
         {
             byte[] key = secretIsBase32 ? FromBase32(accountSecretKey) : Encoding.UTF8.GetBytes(accountSecretKey);
-            string secret = ToBase32(key);
+            string secret = ADSelfServicePortal.Utility.Base32.ToBase32String(key, false);
             string uri = "otpauth://totp/" + Uri.EscapeDataString(issuer) + ":" + accountTitleNoSpaces + "?secret=" + secret + "&issuer=" + Uri.EscapeDataString(issuer);
             using (var generator = new QRCodeGenerator())
             using (QRCodeData data = generator.CreateQrCode(uri, QRCodeGenerator.ECCLevel.M))
@@ -60,22 +60,6 @@ namespace Google.Authenticator
                 int binary = ((hash[offset] & 0x7f) << 24) | (hash[offset + 1] << 16) | (hash[offset + 2] << 8) | hash[offset + 3];
                 return (binary % 1000000).ToString("D6");
             }
-        }
-
-        private static string ToBase32(byte[] data)
-        {
-            var text = new StringBuilder();
-            for (int bit = 0; bit < data.Length * 8; bit += 5)
-            {
-                int value = 0;
-                for (int i = 0; i < 5; i++)
-                {
-                    int b = bit + i;
-                    value = (value << 1) | (b < data.Length * 8 ? (data[b / 8] >> (7 - b % 8)) & 1 : 0);
-                }
-                text.Append(Alphabet[value]);
-            }
-            return text.ToString();
         }
 
         private static byte[] FromBase32(string text)
