@@ -6,10 +6,8 @@ using Xunit;
 namespace LDAPAuth.Tests
 {
     /// <summary>
-    /// The admin area over HTTP, signed in as the seeded admin. Apart from the settings tests,
-    /// as both add domain controllers and SMTP settings.
+    /// The admin area over HTTP, signed in as the seeded admin.
     /// </summary>
-    [Collection("Settings")]
     public class AdminTests
     {
         [Fact]

@@ -14,7 +14,6 @@ namespace LDAPAuth.Tests
     /// The data layer's jobs through the business layers, as the controllers call them, against
     /// the MariaDB that scripts/setup.sh starts.
     /// </summary>
-    [Collection("Settings")]
     public class DataLayerTests
     {
         private readonly DomainControllerBusinessLayer _dcBL;

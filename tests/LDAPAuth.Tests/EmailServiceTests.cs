@@ -15,7 +15,6 @@ namespace LDAPAuth.Tests
     /// The e-mail service, started by mono-service as the README starts it, against the portal's
     /// database and the SMTP catcher that scripts/setup.sh started.
     /// </summary>
-    [Collection("Settings")]
     public class EmailServiceTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(Portal.WebRoot, "..", "..", ".."));

@@ -10,9 +10,8 @@ namespace LDAPAuth.Tests
 {
     /// <summary>
     /// MFA enrolment over HTTP: the licence check in front of a new enrolment, and the codes an
-    /// update is checked with. Apart from the settings tests, as it saves the SMTP settings.
+    /// update is checked with.
     /// </summary>
-    [Collection("Settings")]
     public class EnrolmentTests
     {
         static Browser SignedInCarol()

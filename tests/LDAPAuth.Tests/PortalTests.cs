@@ -9,7 +9,6 @@ namespace LDAPAuth.Tests
     /// <summary>
     /// Signing in and out, over HTTP against the running portal.
     /// </summary>
-    [Collection("Bob")]
     public class PortalTests
     {
         [Fact]

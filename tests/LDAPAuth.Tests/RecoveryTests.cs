@@ -8,9 +8,8 @@ namespace LDAPAuth.Tests
 {
     /// <summary>
     /// What an enrolled user who cannot sign in does, anonymously over HTTP: reset a forgotten
-    /// password, within the resets the policy allows, and unlock a locked account. Apart from the sign-in tests, which count bob's failed logins.
+    /// password, within the resets the policy allows, and unlock a locked account.
     /// </summary>
-    [Collection("Bob")]
     public class RecoveryTests
     {
         /// <summary>Enrols the user with two answered security questions.</summary>
