@@ -182,6 +182,30 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void WithTheSystemCaptchaOnTheAdminSignInAsksForItAndRefusesAWrongAnswer()
+        {
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                try
+                {
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/ChangeCaptchaSettings", ("adminId", "1"), ("onLogin", "1"), ("onReset", "0"),
+                        ("captchaConfiguration.CaptchaType", "SystemCaptcha")).Body);
+                    Assert.Contains("value=\"SystemCaptcha\" checked", admin.Get("/Admin/AdminConfig/CaptchaSettings").Body);
+                    using (var other = new Browser())
+                    {
+                        Assert.Contains("<img src=\"data:image/png;base64,", other.Get("/AdminLogin").Body);
+                        Assert.Contains("errorCode=CaptchaNotVerified", other.Post("/AdminLogin", ("UserName", "admin"), ("Password", "Admin@123"), ("adminLogin", "wrong")).Location);
+                    }
+                }
+                finally
+                {
+                    admin.Post("/Admin/AdminConfig/ChangeCaptchaSettings", ("adminId", "1"), ("onLogin", "0"), ("onReset", "0"), ("captchaConfiguration.CaptchaType", "SystemCaptcha"));
+                }
+            }
+        }
+
+        [Fact]
         public void TheDateFormatIsSavedAndShownBack()
         {
             using (var admin = new Browser())

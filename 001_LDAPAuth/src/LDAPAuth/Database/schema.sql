@@ -214,7 +214,7 @@ CREATE TABLE Office365Languages (
 -- The rows an installation starts with.
 INSERT INTO AdminConfiguration (UserName, Password, CaptchaConfiguration, Access2IPs, AdminAuthSettings) VALUES
   ('admin', 'Admin@123',
-   '{"SecurityCaptcha":{"Captcha":[{"CaptchaType":"SystemCaptcha","IsEnabled":true,"PublicKey":"","PrivateKey":""},{"CaptchaType":"GCaptcha","IsEnabled":false,"PublicKey":"","PrivateKey":""}]}}',
+   '[{"CaptchaType":"SystemCaptcha","IsEnabled":true,"PublicKey":"","PrivateKey":""},{"CaptchaType":"GoogleCaptcha","IsEnabled":false,"PublicKey":"","PrivateKey":""}]',
    '', '{"DefaultAdminEnabled":true,"DcId":0,"SecurityGroupName":"","Culture":"en-US"}');
 
 INSERT INTO PwdExpiryEmailConfig VALUES (1, '{"EmailBeforePasswordExpire":"","IsEnabled":false,"Subject":"Your password expires soon","SetDays":7}');

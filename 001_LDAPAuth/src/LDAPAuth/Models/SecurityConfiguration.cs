@@ -6,6 +6,7 @@ namespace LDAPAuth.Models
     /// <summary>
     /// Security configuration class for broader security sections
     /// </summary>
+    [Newtonsoft.Json.JsonConverter(typeof(SecurityConfigurationConverter))]
     public class SecurityConfiguration
     {
         public SecurityCaptcha SecurityCaptcha { get; set; }
@@ -54,6 +55,27 @@ namespace LDAPAuth.Models
     public static class CaptchaType
     {
         /// <summary>The captcha a third party serves as an image, Google's.</summary>
-        public const string Image = "GCaptcha";
+        public const string Image = "GoogleCaptcha";
+    }
+
+    /// <summary>
+    /// Reads the captcha list that the captcha settings page stores, in the order it keeps:
+    /// the system captcha first, Google's second.
+    /// </summary>
+    public class SecurityConfigurationConverter : Newtonsoft.Json.JsonConverter
+    {
+        public override bool CanWrite => false;
+
+        public override bool CanConvert(System.Type objectType) => objectType == typeof(SecurityConfiguration);
+
+        public override object ReadJson(Newtonsoft.Json.JsonReader reader, System.Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
+        {
+            return new SecurityConfiguration { SecurityCaptcha = new SecurityCaptcha { Captcha = serializer.Deserialize<List<Captcha>>(reader) } };
+        }
+
+        public override void WriteJson(Newtonsoft.Json.JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
+        {
+            throw new System.NotSupportedException();
+        }
     }
 }

@@ -97,7 +97,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         }
                         else
                         {
-                            var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == "GCaptcha"));
+                            var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
                             ViewBag.PublicKey = gcaptcha.PublicKey;
                         }
                     }
@@ -141,7 +141,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
 
             if (((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha[1].IsEnabled && data.CaptchaOnLogin == 1)
             {
-                var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == "GCaptcha"));
+                var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
 
                 using (var w = new WebClient())
                 {
