@@ -206,6 +206,36 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void WithGroupAuthenticationAMemberOfTheAdminGroupSignsInAndOthersDoNot()
+        {
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                try
+                {
+                    Assert.Contains("\"IsSuccess\":false", admin.Post("/Admin/AdminConfig/SaveAdminAuthSettings", ("DefaultAdminEnabled", "false"), ("DcId", "1"), ("SecurityGroupName", "No Such Group")).Body);
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/SaveAdminAuthSettings", ("DefaultAdminEnabled", "false"), ("DcId", "1"),
+                        ("SecurityGroupName", "cn=Portal Admins,ou=Groups,dc=corp,dc=local"), ("Culture", "en-US")).Body);
+                    using (var member = new Browser())
+                    {
+                        member.Get("/AdminLogin");
+                        Assert.Contains("/Admin/Admin/Dashboard", member.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", "Bob#Pass1")).Location);
+                    }
+                    using (var other = new Browser())
+                    {
+                        other.Get("/AdminLogin");
+                        Assert.Null(other.Post("/AdminLogin", ("UserName", "alice@corp.local"), ("Password", "Alice#Pass1")).Location);
+                        Assert.Null(other.SignInAsAdmin().Location);
+                    }
+                }
+                finally
+                {
+                    admin.Post("/Admin/AdminConfig/SaveAdminAuthSettings", ("DefaultAdminEnabled", "true"), ("DcId", "1"), ("SecurityGroupName", ""), ("Culture", "en-US"));
+                }
+            }
+        }
+
+        [Fact]
         public void TheDateFormatIsSavedAndShownBack()
         {
             using (var admin = new Browser())

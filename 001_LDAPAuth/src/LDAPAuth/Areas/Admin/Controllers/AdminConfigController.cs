@@ -273,7 +273,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         // Escapes backslash, '*', '(', ')' and NUL so the group name cannot change
                         // the structure of the filter. For example, "a*b" becomes "a\2ab".
                         string groupName = EscapeLdapFilterValue(adminAuthSettings.SecurityGroupName);
-                        directorySearcher.Filter = "(member=" + groupName + ")(CN=" + groupName + ")";
+                        directorySearcher.Filter = "(|(memberOf=" + groupName + ")(CN=" + groupName + "))";
                         var securityResult = directorySearcher.FindOne();
                         if (securityResult == null)
                         {

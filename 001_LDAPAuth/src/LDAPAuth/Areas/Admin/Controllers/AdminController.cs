@@ -221,7 +221,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         {
                             DirectorySearcher ds = new DirectorySearcher(directoryEntry)
                             {
-                                Filter = "(&(memberOf=" + data.AdminAuthSettings.SecurityGroupName + ")(userPrincipalName=" + data.AdminAuthSettings.SecurityGroupName + "))"
+                                Filter = "(&(memberOf=" + data.AdminAuthSettings.SecurityGroupName + ")(userPrincipalName=" + EscapeLdapFilterValue(loginDetail.UserName) + "))"
                             };
 
                             SearchResult srt = ds.FindOne();
