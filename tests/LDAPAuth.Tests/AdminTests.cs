@@ -236,6 +236,29 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void AnAddedLanguagesEditedCaptionShowsOnThePagesUntilTheLanguageIsDeleted()
+        {
+            string name = Portal.Unique("Lang");
+            using (var admin = new Browser())
+            using (var user = new Browser())
+            {
+                admin.SignInAsAdmin();
+                string added = admin.Post("/Admin/AdminConfig/AddLanguage", ("languageName", name), ("isRtl", "false")).Body;
+                Assert.Contains("\"IsSuccess\":true", added);
+                string id = System.Text.RegularExpressions.Regex.Match(added, "\"LanguageId\":(\\d+)").Groups[1].Value;
+                Assert.Contains("SignIn <input name=\"newValue\" value=\"Sign in\" />", admin.Get("/Admin/AdminConfig/ManageLocalization?languageId=" + id).Body);
+                Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/EditTranslation", ("languageId", id), ("itemKey", "SignIn"), ("newValue", "Log on " + name)).Body);
+
+                user.Get("/Home/Login");
+                Assert.Contains("\"success\":true", user.Post("/Home/UpdateLanguage", ("languageId", id)).Body);
+                Assert.Contains("Log on " + name, user.Get("/Home/Login").Body);
+
+                Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/DeleteLanguage", ("languageId", id)).Body);
+                Assert.DoesNotContain(name, admin.Get("/Admin/AdminConfig/DisplaySettings").Body);
+            }
+        }
+
+        [Fact]
         public void TheDateFormatIsSavedAndShownBack()
         {
             using (var admin = new Browser())

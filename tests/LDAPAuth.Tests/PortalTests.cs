@@ -68,23 +68,5 @@ namespace LDAPAuth.Tests
                 Assert.Contains("The user name or password is wrong.", admin.Body);
             }
         }
-
-        [Fact]
-        public void TheLanguageIsChanged()
-        {
-            Portal.Request();
-            var languages = new LanguageBuisnessLayer();
-            string name = Portal.Unique("Language ");
-            languages.AddLanguage(new AdLanguage { Language = name, FilePath = "English\\caption.xml" });
-            int id = languages.GetAllLanguage().Single(l => l.Language == name).Id;
-
-            using (var browser = new Browser())
-            {
-                browser.Get("/Home/Login");
-                Assert.Contains("\"success\":true", browser.Post("/Home/UpdateLanguage", ("languageId", id.ToString())).Body);
-                Assert.Equal(id.ToString(), browser.Cookies.GetCookies(new Uri(Browser.Address))["AppLanguage"].Value);
-                Assert.Contains("Sign in", browser.Get("/Home/Login").Body);
-            }
-        }
     }
 }

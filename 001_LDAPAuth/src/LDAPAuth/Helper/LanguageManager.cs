@@ -101,7 +101,7 @@ namespace LDAPAuth.Helper
             XmlDocument doc;
 
             // Messages and captions live under different element names in the same file.
-            sLangType = isMsg == true ? "//Controller/Msg" : "//Controller/c";
+            sLangType = isMsg == true ? "//Controller/mapping" : "//Controller/english";
             // Cache entries are keyed by language plus key, so each caption is cached separately
             // per language.
             sPath = "/Data/LanguageProvider/" + language + "";

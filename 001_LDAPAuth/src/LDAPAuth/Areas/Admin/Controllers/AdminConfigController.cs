@@ -736,9 +736,9 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 // The file and folder are removed before the database record. If either removal
                 // throws, the record is kept and failure is returned.
                 System.IO.File.Delete(xmlpath);
-                // The folder path is the file path without ".xml". For example,
-                // "XML\French\lang.xml" becomes "XML\French\lang".
-                string path = xmlpath.Replace(".xml", "");
+                // The folder is the one holding the file. For example, "XML\French\caption.xml"
+                // gives "XML\French".
+                string path = Path.GetDirectoryName(xmlpath);
                 // Directory.Delete without the recursive flag throws when the folder is not empty,
                 // and that lands in the catch below.
                 Directory.Delete(path);
@@ -824,7 +824,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                       });
                 return Json(new { IsSuccess = false, ErrorCode = LanguageManager.GetErrorDesc("LanguageAlreadyExist") }, JsonRequestBehavior.AllowGet);
             }
-            Status = _eLangBL.AddLanguage(new AdLanguage { Language = languageName, FilePath = string.Format("{0}\\{1}.xml", languageName, XMLConst.LanguageFileName), IsRTL = isRtl });
+            Status = _eLangBL.AddLanguage(new AdLanguage { Language = languageName, FilePath = string.Format("{0}\\{1}", languageName, XMLConst.LanguageFileName), IsRTL = isRtl });
             List<AdLanguage> languages = _eLangBL.GetAllLanguage();
             // The new id is found by an exact, case-sensitive name match after the insert. It is 0
             // when no such language is listed.
