@@ -207,7 +207,7 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
-        public void WithGroupAuthenticationAMemberOfTheAdminGroupSignsInAndOthersDoNot()
+        public void WithGroupAuthenticationAMemberOfTheAdminGroupSignsInAndChangesItsOwnPasswordAndOthersDoNot()
         {
             using (var admin = new Browser())
             {
@@ -221,6 +221,22 @@ namespace LDAPAuth.Tests
                     {
                         member.Get("/AdminLogin");
                         Assert.Contains("/Admin/Admin/Dashboard", member.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", "Bob#Pass1")).Location);
+                        string generated = System.Text.RegularExpressions.Regex.Match(member.Post("/Admin/AdminConfig/GeneratePassword").Body, "\"password\":\"([^\"]+)\"").Groups[1].Value;
+                        Assert.Contains("PasswordMismatch", member.Post("/Admin/AdminConfig/ChangePassword", ("Password", generated), ("ConfirmPassword", "other")).Body);
+                        try
+                        {
+                            Assert.Contains("\"IsSuccess\":true", member.Post("/Admin/AdminConfig/ChangePassword", ("Password", generated), ("ConfirmPassword", generated)).Body);
+                            using (var again = new Browser())
+                            {
+                                again.Get("/AdminLogin");
+                                Assert.Null(again.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", "Bob#Pass1")).Location);
+                                Assert.Contains("/Admin/Admin/Dashboard", again.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", generated)).Location);
+                            }
+                        }
+                        finally
+                        {
+                            member.Post("/Admin/AdminConfig/ChangePassword", ("Password", "Bob#Pass1"), ("ConfirmPassword", "Bob#Pass1"));
+                        }
                     }
                     using (var other = new Browser())
                     {
