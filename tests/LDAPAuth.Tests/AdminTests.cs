@@ -220,7 +220,7 @@ namespace LDAPAuth.Tests
                     using (var member = new Browser())
                     {
                         member.Get("/AdminLogin");
-                        Assert.Contains("/Admin/Admin/Dashboard", member.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", "Bob#Pass1")).Location);
+                        Assert.Contains("/Admin/Admin/Dashboard", member.Post("/AdminLogin", ("UserName", "carol@corp.local"), ("Password", "Carol#Pass1")).Location);
                         string generated = System.Text.RegularExpressions.Regex.Match(member.Post("/Admin/AdminConfig/GeneratePassword").Body, "\"password\":\"([^\"]+)\"").Groups[1].Value;
                         Assert.Contains("PasswordMismatch", member.Post("/Admin/AdminConfig/ChangePassword", ("Password", generated), ("ConfirmPassword", "other")).Body);
                         try
@@ -229,13 +229,13 @@ namespace LDAPAuth.Tests
                             using (var again = new Browser())
                             {
                                 again.Get("/AdminLogin");
-                                Assert.Null(again.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", "Bob#Pass1")).Location);
-                                Assert.Contains("/Admin/Admin/Dashboard", again.Post("/AdminLogin", ("UserName", "bob@corp.local"), ("Password", generated)).Location);
+                                Assert.Null(again.Post("/AdminLogin", ("UserName", "carol@corp.local"), ("Password", "Carol#Pass1")).Location);
+                                Assert.Contains("/Admin/Admin/Dashboard", again.Post("/AdminLogin", ("UserName", "carol@corp.local"), ("Password", generated)).Location);
                             }
                         }
                         finally
                         {
-                            member.Post("/Admin/AdminConfig/ChangePassword", ("Password", "Bob#Pass1"), ("ConfirmPassword", "Bob#Pass1"));
+                            member.Post("/Admin/AdminConfig/ChangePassword", ("Password", "Carol#Pass1"), ("ConfirmPassword", "Carol#Pass1"));
                         }
                     }
                     using (var other = new Browser())
