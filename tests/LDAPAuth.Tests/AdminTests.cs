@@ -149,6 +149,8 @@ namespace LDAPAuth.Tests
                 Assert.Contains("\"UserPrincipalName\":\"carol@corp.local\"", Report(admin, "GetUserReports", 3, "UserPrincipalName", today.AddDays(-1), today).Body);
                 Assert.DoesNotContain("carol@corp.local", Report(admin, "GetUserReports", 3, "UserPrincipalName", today.AddDays(-9), today.AddDays(-2)).Body);
                 Assert.Contains("<td>carol@corp.local</td>", Report(admin, "ManageReports", 3, "UserPrincipalName", today.AddDays(-1), today).Body);
+                Assert.Contains("\"Action\":\"EditProfile\"", Report(admin, "GetAuditLogs", 8, "Timestamp", today, today).Body);
+                Assert.Contains("\"Action\":\"AdminLogin\"", Report(admin, "GetAuditLogs", 9, "Timestamp", today, today).Body);
 
                 Assert.Contains(leaver, Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today).Body);
                 Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Reports/DisEnrollUser", ("Id", leaverId.ToString())).Body);

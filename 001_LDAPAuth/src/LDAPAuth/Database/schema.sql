@@ -607,8 +607,11 @@ CREATE PROCEDURE SP_GetAuditLogs(IN `userId` INT, IN `dcId` INT, IN `startDate` 
 BEGIN
   SELECT l.Action AS actionType, l.Description AS description, l.Timestamp AS timestamp, l.IPAddress AS ipAddress,
     l.LogType AS logType, l.UserDistinguishName AS userDistinguishName, l.InputParams AS inputParams, l.Username AS userPrincipalName
-  FROM ClientAuditLogs l LEFT JOIN DomainUsers u ON u.UserPrincipalName = l.Username
-  WHERE (IFNULL(`userId`, 0) = 0 OR u.Id = `userId`) AND (IFNULL(`dcId`, 0) = 0 OR u.DCid = `dcId`)
+  FROM ClientAuditLogs l
+  -- The portal logs the name the user signed in with: the UPN or the part before its @.
+  WHERE (IFNULL(`userId`, 0) = 0 AND IFNULL(`dcId`, 0) = 0 OR EXISTS (SELECT 1 FROM DomainUsers u
+      WHERE (IFNULL(`userId`, 0) = 0 OR u.Id = `userId`) AND (IFNULL(`dcId`, 0) = 0 OR u.DCid = `dcId`)
+        AND (u.UserPrincipalName = l.Username OR u.UserPrincipalName LIKE CONCAT(l.Username, '@%'))))
     AND l.Timestamp >= `startDate` AND l.Timestamp < DATE_ADD(`endDate`, INTERVAL 1 DAY)
   ORDER BY l.Timestamp DESC;
 END //
