@@ -55,7 +55,7 @@ namespace LDAPAuth.Models
     public static class CaptchaType
     {
         /// <summary>The captcha a third party serves as an image, Google's.</summary>
-        public const string Image = "GoogleCaptcha";
+        public static readonly string Image = ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha;
     }
 
     /// <summary>
