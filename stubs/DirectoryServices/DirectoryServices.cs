@@ -78,7 +78,7 @@ namespace System.DirectoryServices
 
         internal LdapConnection Connection => _connection ?? (_connection = Server.Bind(UserName, Password));
 
-        public PropertyCollection Properties => _properties ?? (_properties = new PropertyCollection(Ldap.Read(Connection, Dn)));
+        public PropertyCollection Properties => _properties ?? (_properties = new PropertyCollection(Ldap.Read(Connection, Dn), Connection));
 
         public DirectoryEntryConfiguration Options { get; } = new DirectoryEntryConfiguration();
 
@@ -155,9 +155,9 @@ namespace System.DirectoryServices
     {
         private readonly Dictionary<string, PropertyValueCollection> _values = new Dictionary<string, PropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
 
-        internal PropertyCollection(LdapEntry entry)
+        internal PropertyCollection(LdapEntry entry, LdapConnection connection)
         {
-            foreach (KeyValuePair<string, List<object>> attribute in Ldap.Values(entry))
+            foreach (KeyValuePair<string, List<object>> attribute in Ldap.Values(entry, connection))
             {
                 _values[attribute.Key] = new PropertyValueCollection(attribute.Key, attribute.Value);
             }
@@ -289,7 +289,7 @@ namespace System.DirectoryServices
         {
             _root = root;
             _dn = entry.DN;
-            Properties = new ResultPropertyCollection(Ldap.Values(entry));
+            Properties = new ResultPropertyCollection(Ldap.Values(entry, root.Connection));
         }
 
         public ResultPropertyCollection Properties { get; }
@@ -479,16 +479,42 @@ namespace System.DirectoryServices
             return Search(connection, dn, LdapConnection.SCOPE_BASE, "(objectClass=*)", null).Single();
         }
 
-        /// <summary>The entry's values as AD types them, with distinguishedName from the DN.</summary>
-        internal static Dictionary<string, List<object>> Values(LdapEntry entry)
+        private static Dictionary<string, string[]> _names;
+
+        /// <summary>Each attribute's names in the server's schema, such as street and streetAddress.</summary>
+        private static Dictionary<string, string[]> Names(LdapConnection connection)
+        {
+            if (_names == null)
+            {
+                var names = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+                LdapEntry schema = Search(connection, connection.GetSchemaDN(), LdapConnection.SCOPE_BASE, "(objectClass=*)", new[] { "attributeTypes" }).Single();
+                foreach (string type in schema.getAttribute("attributeTypes").StringValueArray)
+                {
+                    string[] all = Regex.Matches(Regex.Match(type, @"NAME (\([^)]*\)|'[^']*')").Value, "'([^']+)'").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+                    foreach (string name in all) names[name] = all;
+                }
+                _names = names;
+            }
+            return _names;
+        }
+
+        /// <summary>
+        /// The entry's values as AD types them, with distinguishedName from the DN, under each of an
+        /// attribute's names: slapd answers streetAddress as street, AD under the name asked for.
+        /// </summary>
+        internal static Dictionary<string, List<object>> Values(LdapEntry entry, LdapConnection connection)
         {
             var values = new Dictionary<string, List<object>>(StringComparer.OrdinalIgnoreCase);
             foreach (LdapAttribute attribute in entry.getAttributeSet())
             {
                 string name = attribute.Name;
-                values[name] = Binaries.Contains(name)
+                List<object> list = Binaries.Contains(name)
                     ? attribute.ByteValueArray.Select(b => (object)Array.ConvertAll(b, x => unchecked((byte)x))).ToList()
                     : attribute.StringValueArray.Select(v => Integers.Contains(name) ? int.Parse(v) : Longs.Contains(name) ? long.Parse(v) : (object)v).ToList();
+                foreach (string alias in Names(connection).TryGetValue(name, out string[] all) ? all : new[] { name })
+                {
+                    values[alias] = list;
+                }
             }
             values["distinguishedName"] = new List<object> { entry.DN };
             values["adspath"] = new List<object> { "LDAP://" + entry.DN };

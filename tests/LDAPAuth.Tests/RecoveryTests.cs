@@ -26,6 +26,13 @@ namespace LDAPAuth.Tests
         {
             EnrolWithAnswers("bob@corp.local");
             string newPassword = Portal.Unique("Bob#");
+            using (var browser = new Browser())
+            {
+                // An update with an empty answer is refused, and the earlier answers stay.
+                browser.SignInAsUser("bob", "Bob#Pass1");
+                Assert.Contains("\"IsSuccess\":false", browser.Post("/Enrollment/EnrollUser", ("IsEnrolled", "True"), ("UpdateMFA", "True"), ("EnabledMFAType", "1"), ("UpdateSecurityQuestion", "true"),
+                    ("SecurityQuestions[0].Id", "3"), ("SecurityQuestions[0].Answer", ""), ("SecurityQuestions[1].Id", "1"), ("SecurityQuestions[1].Answer", "Fido")).Body);
+            }
 
             using (var browser = new Browser())
             {

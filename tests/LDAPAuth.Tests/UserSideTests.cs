@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace LDAPAuth.Tests
@@ -19,11 +20,23 @@ namespace LDAPAuth.Tests
                 Assert.Contains("<dd id=\"country\">Norway</dd>", profile);
                 Assert.Contains("<dd id=\"telephone\">+47 22 00 00 03</dd>", profile);
 
+                // The whole form as the page posts it, with a new first name, street, telephone and department.
                 string department = Portal.Unique("Purchasing ");
-                Browser.Page edit = browser.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Caroline"), ("department", department));
-                Assert.Contains("\"Status\":true", edit.Body);
-                Assert.Contains("<dd id=\"name\">Caroline Clark</dd>", browser.Get("/Home/UserProfileView").Body);
-                browser.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Carol"));
+                var changes = new System.Collections.Generic.Dictionary<string, string> { ["givenName"] = "Caroline", ["streetAddress"] = "Storgata 7", ["telephoneNumber"] = "+47 22 00 00 33", ["department"] = department };
+                var form = System.Text.RegularExpressions.Regex.Matches(profile, "<input name=\"([^\"]+)\" value=\"([^\"]*)\"").Cast<System.Text.RegularExpressions.Match>()
+                    .Select(m => (m.Groups[1].Value, changes.TryGetValue(m.Groups[1].Value, out string value) ? value : System.Net.WebUtility.HtmlDecode(m.Groups[2].Value))).ToList();
+                Assert.Contains(form, f => f.Item1 == "co" && f.Item2 == "Norway");
+                Assert.Contains("\"Status\":true", browser.Post("/Home/EditProfile", form.Prepend(("DomainType", "1")).ToArray()).Body);
+
+                profile = browser.Get("/Home/UserProfileView").Body;
+                Assert.Contains("<dd id=\"name\">Caroline Clark</dd>", profile);
+                foreach (var change in changes) Assert.Contains("name=\"" + change.Key + "\" value=\"" + change.Value + "\"", profile);
+                using (var entry = new System.DirectoryServices.DirectoryEntry("LDAP://localhost/cn=Carol Clark,ou=Oslo,ou=Sales,dc=corp,dc=local", "portal", "Service#Pass1", System.DirectoryServices.AuthenticationTypes.Secure))
+                {
+                    Assert.Equal(department, entry.Properties["department"].Value);
+                    Assert.Equal("NO", entry.Properties["c"].Value);
+                }
+                browser.Post("/Home/EditProfile", ("DomainType", "1"), ("givenName", "Carol"), ("telephoneNumber", "+47 22 00 00 03"));
             }
         }
 

@@ -36,9 +36,9 @@ namespace ADSelfServicePortal.Models
         Address = 1,
         Telephone = 2,
         Telephones = Telephone,
+        Contact = Telephone,
         Other = 3,
-        Organization = 4,
-        Contact = 5,
+        Organization = Other,
         All = 6
     }
 

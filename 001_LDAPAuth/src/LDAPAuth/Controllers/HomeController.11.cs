@@ -101,7 +101,7 @@ namespace LDAPAuth.Controllers
                         var countries = _dcBL.GetCountries();
                         string userCountry = value;
                         var selectedCountry = countries.FirstOrDefault(x => x.Name == userCountry);
-                        user.Properties["c"].Value = JsonConvert.SerializeObject(selectedCountry);
+                        user.Properties["c"].Value = selectedCountry.id;
                     }
                 }
 

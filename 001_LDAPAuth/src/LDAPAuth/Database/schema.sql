@@ -219,7 +219,7 @@ INSERT INTO AdminConfiguration (UserName, Password, CaptchaConfiguration, Access
 
 INSERT INTO PwdExpiryEmailConfig VALUES (1, '{"EmailBeforePasswordExpire":"","IsEnabled":false,"Subject":"Your password expires soon","SetDays":7}');
 
-INSERT INTO UserProfileSection VALUES (0, 'General'), (1, 'Address'), (2, 'Telephones'), (3, 'Other'), (4, 'Organization'), (5, 'Contact');
+INSERT INTO UserProfileSection VALUES (0, 'General'), (1, 'Address'), (2, 'Telephones'), (3, 'Other');
 
 INSERT INTO UserProfiles (DcId, ADAttributeId, Caption, AttributeName, SectionId) VALUES
   (0, 1, 'First name', 'givenName', 0), (0, 2, 'Last name', 'sn', 0), (0, 3, 'Display name', 'displayName', 0),
@@ -499,13 +499,16 @@ BEGIN
   DELETE a FROM UserQuestionAnswers a WHERE a.User_Id = `UserId`;
 END //
 
--- The answers come as the rows of a table, sent as JSON.
+-- The answers come as the rows of a table, sent as JSON; refused ones leave the old answers in place.
 CREATE PROCEDURE Me_Update_User_Question_Answers(IN `QuestionAnswers` LONGTEXT, IN `UserId` INT)
 BEGIN
+  DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
+  START TRANSACTION;
   DELETE a FROM UserQuestionAnswers a WHERE a.User_Id = `UserId`;
   INSERT INTO UserQuestionAnswers (User_Id, Question_Id, Answer)
     SELECT j.User_Id, j.Question_Id, j.Answer FROM JSON_TABLE(`QuestionAnswers`, '$[*]' COLUMNS (
       User_Id INT PATH '$.User_Id', Question_Id INT PATH '$.Question_Id', Answer VARCHAR(500) PATH '$.Answer')) j;
+  COMMIT;
 END //
 
 CREATE PROCEDURE Get_User_Questions(IN `UserId` INT)
