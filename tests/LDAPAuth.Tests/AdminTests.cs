@@ -19,7 +19,11 @@ namespace LDAPAuth.Tests
             using (var admin = new Browser())
             {
                 admin.SignInAsAdmin();
-                Assert.Contains("<td>Corp</td>", admin.Get("/Admin/Admin/DashboardPartialView").Body);
+                string dashboard = admin.Get("/Admin/Admin/Dashboard").Body;
+                Assert.Contains("<td>Corp</td>", dashboard);
+                foreach (string page in new[] { "/Admin/Domain/Index", "/Admin/Configuration/Index", "/Admin/AdminConfig/Index", "/Admin/Reports/Index" })
+                    Assert.Contains("href=\"" + page + "\"", dashboard);
+                Assert.Contains("<form class=\"json\" method=\"post\" action=\"/Admin/Admin/DomainControllerDashboardStats\">", dashboard);
                 Assert.Equal("{\"dashboardUsers\":" + enrolled + ",\"Office365Users\":5}", admin.Post("/Admin/Admin/DomainControllerADUserStats", ("dcId", "1")).Body);
                 Assert.Contains("\"dashboardUsers\":" + enrolled + ",", admin.Post("/Admin/Admin/DomainControllerLicenseStats", ("dcId", "1")).Body);
                 Assert.Contains("\"DateList\":[", admin.Post("/Admin/Admin/DomainControllerDashboardStats", ("dcId", "1")).Body);

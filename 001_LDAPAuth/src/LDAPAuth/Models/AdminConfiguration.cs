@@ -101,8 +101,8 @@ namespace LDAPAuth.Models
         /// </summary>
         public string id { get; set; }
         public string value { get; set; }
-            public string Name { get => value; set => this.value = value; }
-}
+        public string Name { get => value; set => this.value = value; }
+    }
 
     public class DCConfigurations
     {

@@ -26,7 +26,7 @@ namespace LDAPAuth.Models
 
         public MfaTypes MFAType { get; set; }
 
-            // The names the controllers use for the values above.
+        // The names the controllers use for the values above.
         public int UserId { get => Id; set => Id = value; }
         public int EnrollmentID { get => Id; set => Id = value; }
         public int MfaTypeId { get => (int)MFAType; set => MFAType = (MfaTypes)value; }
