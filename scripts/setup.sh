@@ -80,7 +80,9 @@ ENCRYPTED=$(set +o pipefail; csharp -r:"$WEBROOT/bin/LDAPAuth.dll" -e "
   var portal = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\Venom\\VenomMFA\");
   portal.SetValue(\"InstallationPath\", \"$PORTAL_DIR\");
   var service = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\AD Self Service Portal\");
-  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");" 2>/dev/null | head -2) || true
+  service.SetValue(\"InstallPath\", \"$SERVICE_DIR\");
+  portal.Flush();
+  service.Flush();" 2>/dev/null | head -2) || true
 DIRECTORY_ENCRYPTED=$(echo "$ENCRYPTED" | sed -n 2p)
 ENCRYPTED=$(echo "$ENCRYPTED" | sed -n 1p)
 [ -n "$DIRECTORY_ENCRYPTED" ] || { echo "setup: could not write the configuration" >&2; exit 1; }

@@ -30,7 +30,7 @@ namespace LDAPAuth.Tests
         {
             using (Browser browser = SignedInCarol())
             {
-                Assert.Contains("\"ErrorReason\":\"QUOTA_EXCEEDED\"", Enrol(browser, false, "3", new TwoFactorAuthenticator().GetCurrentPIN("carol@corp.local")).Body);
+                Assert.Contains("\"ErrorReason\":\"You have used up your enrolment attempts.\"", Enrol(browser, false, "3", new TwoFactorAuthenticator().GetCurrentPIN("carol@corp.local")).Body);
             }
         }
 
@@ -53,7 +53,7 @@ namespace LDAPAuth.Tests
         {
             using (Browser browser = SignedInCarol())
             {
-                Assert.Contains("\"ErrorReason\":\"INVALID_OTP\"", Enrol(browser, true, "3", "000000").Body);
+                Assert.Contains("\"ErrorReason\":\"The authenticator code is wrong.\"", Enrol(browser, true, "3", "000000").Body);
                 Assert.Contains("\"IsSuccess\":true", Enrol(browser, true, "3", new TwoFactorAuthenticator().GetCurrentPIN("carol@corp.local")).Body);
             }
         }
@@ -70,7 +70,7 @@ namespace LDAPAuth.Tests
                     .Select(f => File.ReadAllText(f.FullName)).Last(m => m.Contains("To: carol@corp.local"));
                 string code = Regex.Match(mail, @"Reset Password is: (\d{6})").Groups[1].Value;
 
-                Assert.Contains("\"ErrorReason\":\"INVALID_EMAIL_OTP\"", Enrol(browser, true, "5", code == "000000" ? "111111" : "000000").Body);
+                Assert.Contains("\"ErrorReason\":\"The e-mail code is wrong.\"", Enrol(browser, true, "5", code == "000000" ? "111111" : "000000").Body);
                 Assert.Contains("\"IsSuccess\":true", Enrol(browser, true, "5", code).Body);
             }
         }
