@@ -32,6 +32,7 @@ namespace LDAPAuth.Tests
                 Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/SavePasswordExpiryConfig", ("adminId", "1"), ("config.IsEnabled", "true"), ("config.SetDays", "7"),
                     ("config.Subject", subject), ("config.EmailBeforePasswordExpire", "Your password expires in Subject.")).Body);
             }
+            Portal.Enrol(Portal.Unique("no-expiry-") + "@corp.local");
             string soon = Enrol(TimeSpan.FromDays(3.1)), later = Enrol(TimeSpan.FromDays(20)), expired = Enrol(TimeSpan.FromDays(-1)), lastDay = Enrol(TimeSpan.FromHours(12));
 
             string log = RunService();
@@ -42,6 +43,9 @@ namespace LDAPAuth.Tests
             Assert.Contains("Email send successfully to " + soon, log);
             Assert.DoesNotContain("Email send successfully to " + later, log);
             Assert.Contains("=====OnStop() function called of the Service===", log);
+
+            string next = Enrol(TimeSpan.FromDays(2.1));
+            Assert.Contains("Email send successfully to " + next, RunService("ScheduledTime"));
         }
 
         static string Enrol(TimeSpan expiresIn)
@@ -52,9 +56,9 @@ namespace LDAPAuth.Tests
         }
 
         /// <summary>
-        /// Starts the service with its run a few seconds ahead, waits for the run, stops it and returns its log.
+        /// Starts the service with its run a few seconds ahead, given by the named setting, waits for the run, stops it and returns its log.
         /// </summary>
-        static string RunService()
+        static string RunService(string setting = "PlaceHolder")
         {
             string bin = Path.Combine(Root, "002_EmailService", "src", "ServiceLauncher", "bin");
             string dir = Path.Combine(Path.GetTempPath(), Portal.Unique("service-"));
@@ -62,7 +66,7 @@ namespace LDAPAuth.Tests
             foreach (string file in Directory.GetFiles(bin))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             string config = Path.Combine(dir, "ServiceLauncher.exe.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "key=\"PlaceHolder\" value=\"[^\"]*\"", "key=\"PlaceHolder\" value=\"" + DateTime.Now.AddSeconds(5).ToString("HH:mm:ss") + "\""));
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "key=\"" + setting + "\" value=\"[^\"]*\"", "key=\"" + setting + "\" value=\"" + DateTime.Now.AddSeconds(5).ToString("HH:mm:ss") + "\""));
             string logFile = Path.Combine(Root, "run", "service\\PortalService logs\\MailService_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt");
             int before = File.Exists(logFile) ? File.ReadAllText(logFile).Length : 0;
 

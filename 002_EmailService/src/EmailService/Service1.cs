@@ -59,15 +59,17 @@ namespace EmailService
                     // PlaceHolder must parse as a date/time; only its time of day matters in
                     // practice, e.g. 02:00 becomes today or, once passed, tomorrow at 02:00.
                     nextRunTime = DateTime.Parse(ConfigurationManager.AppSettings["PlaceHolder"]);
-                    // Rolling forward one day keeps dueTime positive; without it a past time gives
-                    // a negative due time, which Timer.Change rejects.
-                    if (DateTime.Now > nextRunTime)
-                        nextRunTime = nextRunTime.AddDays(1);
                 }
+                else
+                {
+                    // Any other value is itself the time of day of the run, e.g. 02:00.
+                    nextRunTime = DateTime.Parse(scheduleTime);
+                }
+                // Rolling forward one day keeps dueTime positive; without it a past time gives
+                // a negative due time, which Timer.Change rejects.
+                if (DateTime.Now > nextRunTime)
+                    nextRunTime = nextRunTime.AddDays(1);
 
-                // When ScheduledTime is not "NOW", nextRunTime stays DateTime.MinValue, so this
-                // span is hugely negative and Convert.ToInt32 overflows into the catch below,
-                // stopping the service.
                 TimeSpan timeSpan = nextRunTime.Subtract(DateTime.Now);
                 string schedule = string.Format("{0} days {1} hours {2} minutes {3} seconds", timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
 
@@ -85,9 +87,7 @@ namespace EmailService
                 System.Reflection.MethodBase methodBase = System.Reflection.MethodInfo.GetCurrentMethod();
 
                 FileLogger.WriteToFile(string.Format("{0}.{1} threw exception: {2}", methodBase.ReflectedType, methodBase.Name, ex.Message));
-                // Stops the service by this name rather than the ServiceName set in
-                // InitializeComponent.
-                using (ServiceController serviceController = new ServiceController("ZALRIVIA"))
+                using (ServiceController serviceController = new ServiceController(ServiceName))
                 {
                     serviceController.Stop();
                 }
@@ -175,7 +175,7 @@ namespace EmailService
                         System.Reflection.MethodBase methodBase = System.Reflection.MethodInfo.GetCurrentMethod();
 
                         FileLogger.WriteToFile(string.Format("{0}.{1} threw exception: {2}", methodBase.ReflectedType, methodBase.Name, ex.Message));
-                        using (ServiceController serviceController = new ServiceController("ZALRIVIA"))
+                        using (ServiceController serviceController = new ServiceController(ServiceName))
                         {
                             serviceController.Stop();
                         }

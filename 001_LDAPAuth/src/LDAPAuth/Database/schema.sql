@@ -699,11 +699,11 @@ BEGIN
   SELECT Email, PwdEncr, IsSSL, Server, Port FROM SMTPConfig ORDER BY ID DESC LIMIT 1;
 END //
 
--- Enrolled users of a domain controller type, with the date their password expires.
+-- Enrolled users of a domain controller type, with the date their password expires (NULL when unknown).
 CREATE PROCEDURE spGetEnrolledUserList(IN `@DcType` INT)
 BEGIN
   SELECT u.Email, u.PasswordExpiresOn FROM DomainUsers u JOIN LDAPAccounts a ON a.DomainControllerID = u.DCid
-  WHERE a.DomainControllerType = `@DcType` AND u.PasswordExpiresOn IS NOT NULL;
+  WHERE a.DomainControllerType = `@DcType`;
 END //
 
 CREATE PROCEDURE spGetPasswordExpiryConfig()

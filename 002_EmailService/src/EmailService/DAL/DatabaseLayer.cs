@@ -26,18 +26,20 @@ namespace EmailService.DAL
 
                 // If the procedure returns no row, IsSuccess stays false and every other field
                 // keeps its default.
-                SqlDataReader sqlDataReader = (SqlDataReader)DataAccess.GetDataReader(ConstantValues.SpGetSmtpSettings, hashtable);
-                if (sqlDataReader.Read())
+                using (SqlDataReader sqlDataReader = (SqlDataReader)DataAccess.GetDataReader(ConstantValues.SpGetSmtpSettings, hashtable))
                 {
-                    smtpSettings.Email = sqlDataReader[CommonKeys.EmailField].ToString();
-                    // The stored value is decrypted here, so SmtpSettings holds the plain password
-                    // in memory.
-                    smtpSettings.Password = SecurePassword.Decrypt(sqlDataReader[CommonKeys.PasswordField].ToString());
-                    smtpSettings.SSLEnabled = (bool)sqlDataReader[CommonKeys.SslEnabledField];
-                    smtpSettings.ServerName = sqlDataReader[CommonKeys.ServerNameField].ToString();
-                    // Convert.ToInt32 accepts any numeric column type, unlike a direct cast.
-                    smtpSettings.ServerPort = Convert.ToInt32(sqlDataReader[CommonKeys.ServerPortField]);
-                    smtpSettings.IsSuccess = true;
+                    if (sqlDataReader.Read())
+                    {
+                        smtpSettings.Email = sqlDataReader[CommonKeys.EmailField].ToString();
+                        // The stored value is decrypted here, so SmtpSettings holds the plain password
+                        // in memory.
+                        smtpSettings.Password = SecurePassword.Decrypt(sqlDataReader[CommonKeys.PasswordField].ToString());
+                        smtpSettings.SSLEnabled = (bool)sqlDataReader[CommonKeys.SslEnabledField];
+                        smtpSettings.ServerName = sqlDataReader[CommonKeys.ServerNameField].ToString();
+                        // Convert.ToInt32 accepts any numeric column type, unlike a direct cast.
+                        smtpSettings.ServerPort = Convert.ToInt32(sqlDataReader[CommonKeys.ServerPortField]);
+                        smtpSettings.IsSuccess = true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -71,7 +73,7 @@ namespace EmailService.DAL
                     enrolledUserList.EnrolledUsers.Add(new EnrolledUsers
                     {
                         Email = email,
-                        PasswordExpiredDate = (DateTime?)sqlDataReader[CommonKeys.PasswordExpiryDateField],
+                        PasswordExpiredDate = sqlDataReader[CommonKeys.PasswordExpiryDateField] as DateTime?,
                         IsSuccess = true
                     });
                 }
@@ -79,6 +81,10 @@ namespace EmailService.DAL
             catch (Exception ex)
             {
                 FileLogger.WriteToFile(string.Format(CommonKeys.ErrorFormatLogMessage, MethodBase.GetCurrentMethod().ReflectedType, MethodBase.GetCurrentMethod().Name, ex.Message));
+            }
+            finally
+            {
+                sqlDataReader?.Close();
             }
             return enrolledUserList;
         }

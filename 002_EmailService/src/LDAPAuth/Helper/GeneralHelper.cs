@@ -34,9 +34,8 @@ namespace LDAPAuth.Helper
             try
             {
                 bool result = false;
-                // Returns whether the text parses, not the parsed value, so "False" gives true and
-                // "yes" gives false.
-                return obj != null && bool.TryParse(obj.ToString(), out result);
+                // Returns the parsed value; text that does not parse, such as "yes", gives false.
+                return obj != null && bool.TryParse(obj.ToString(), out result) && result;
             }
             catch (Exception)
             {
