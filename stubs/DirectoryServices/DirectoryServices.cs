@@ -266,6 +266,9 @@ namespace System.DirectoryServices
 
         public SearchScope SearchScope { get; set; } = SearchScope.Subtree;
 
+        /// <summary>Above 0 the search returns every match; at 0 the client's limit of 1000 applies, as AD's does.</summary>
+        public int PageSize { get; set; }
+
         public SearchResult FindOne() => FindAll().Cast<SearchResult>().FirstOrDefault();
 
         public SearchResultCollection FindAll()
@@ -273,7 +276,7 @@ namespace System.DirectoryServices
             // "(!a=b)" is accepted by AD; LDAP writes it "(!(a=b))".
             string filter = Regex.Replace(string.IsNullOrEmpty(Filter) ? "(objectClass=*)" : Filter, @"\(!([^()]+)\)", "(!($1))");
             string[] attributes = _propertiesToLoad == null ? null : _propertiesToLoad.Concat(new[] { "entryUUID" }).ToArray();
-            List<LdapEntry> entries = Ldap.Search(_root.Connection, _root.Dn, (int)SearchScope, filter, attributes);
+            List<LdapEntry> entries = Ldap.Search(_root.Connection, _root.Dn, (int)SearchScope, filter, attributes, PageSize > 0);
             return new SearchResultCollection(entries.Select(e => new SearchResult(_root, e)).ToList());
         }
 
@@ -454,12 +457,15 @@ namespace System.DirectoryServices
 
         internal static string Escape(string value) => Regex.Replace(value, @"[\\*()\x00]", c => "\\" + ((int)c.Value[0]).ToString("x2"));
 
-        internal static List<LdapEntry> Search(LdapConnection connection, string searchBase, int scope, string filter, string[] attributes)
+        internal static List<LdapEntry> Search(LdapConnection connection, string searchBase, int scope, string filter, string[] attributes, bool unlimited = false)
         {
             return Run(() =>
             {
                 var entries = new List<LdapEntry>();
-                LdapSearchResults results = connection.Search(searchBase, scope, filter, attributes ?? new[] { "*", "entryUUID" }, false);
+                LdapSearchConstraints constraints = connection.SearchConstraints;
+                if (unlimited)
+                    constraints.MaxResults = 0;
+                LdapSearchResults results = connection.Search(searchBase, scope, filter, attributes ?? new[] { "*", "entryUUID" }, false, constraints);
                 while (results.hasMore())
                 {
                     try

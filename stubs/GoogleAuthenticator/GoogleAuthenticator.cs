@@ -38,7 +38,7 @@ namespace Google.Authenticator
         /// <summary>The key is the secret's UTF-8 bytes.</summary>
         public bool ValidateTwoFactorPIN(string accountSecretKey, string twoFactorCodeFromClient)
         {
-            byte[] key = Encoding.UTF8.GetBytes(accountSecretKey ?? string.Empty);
+            byte[] key = Encoding.UTF8.GetBytes(accountSecretKey);
             long now = Counter(DateTime.UtcNow);
             long steps = Drift.Ticks / TimeSpan.FromSeconds(30).Ticks;
             return !string.IsNullOrWhiteSpace(twoFactorCodeFromClient)

@@ -72,6 +72,9 @@ namespace LDAPAuth.Tests
                     Assert.Contains("\"text\":\"Sales\"", admin.Get("/Admin/Domain/GetOUTree?DcId=" + id + "&Id=%23").Body);
                     Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/SaveOUPermission", ("DcId", id.ToString()), ("OuName", "Sales"),
                         ("OuDistinguishName", "ou=Sales,dc=corp,dc=local"), ("IncludeChildOus", "false")).Body);
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/SaveOUPermission", ("DcId", id.ToString()), ("OuName", "Engineering"),
+                        ("OuDistinguishName", "ou=Engineering,dc=corp,dc=local"), ("IncludeChildOus", "false")).Body);
+                    Assert.Equal(2, RecordsTotal(admin.Post("/Admin/Domain/GetAllSelectedOus", ("dcId", id.ToString()), ("Start", "0"), ("Length", "1"), ("Order[0].Column", "0"), ("Order[0].Dir", "asc"), ("Columns[0].Name", "OuName"), ("Search.Value", "")).Body));
                     using (var user = new Browser())
                     {
                         Assert.Contains("\"invalid\":\"ou_not_matching\"", user.SignInAsUser("carol", "Carol#Pass1", id).Body);
@@ -79,7 +82,7 @@ namespace LDAPAuth.Tests
                     }
 
                     Portal.Request();
-                    int permission = domainControllers.GetAllSelectedOusDetails(id, new DAT.Common.Models.PaginationDto { PageSize = 10, SortField = "OuName" }).Single().Id;
+                    int permission = domainControllers.GetAllSelectedOusDetails(id, new DAT.Common.Models.PaginationDto { PageSize = 10, SortField = "OuName" }).Single(ou => ou.OuName == "Sales").Id;
                     Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Domain/IncludeSubOus", ("ouPermissionId", permission.ToString()), ("includeSubOUs", "true")).Body);
                     using (var user = new Browser())
                         Assert.Equal("/Home/Index", user.SignInAsUser("carol", "Carol#Pass1", id).Location);
@@ -117,7 +120,7 @@ namespace LDAPAuth.Tests
                     string attribute = System.Text.RegularExpressions.Regex.Match(admin.Get("/Admin/Configuration/UserProfilePolicy?dcId=" + id).Body,
                         "employeeNumber\\)</td>\\s*<td><form[^>]*><input type=\"hidden\" name=\"id\" value=\"(\\d+)\"").Groups[1].Value;
                     Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/EditUserAttribute", ("id", attribute), ("isEnabled", "false")).Body);
-                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Configuration/DeleteUserAttribute", ("id", attribute)).Body);
+                    Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/DeleteUserAttribute", ("id", attribute)).Body);
                     Assert.DoesNotContain("employeeNumber", admin.Get("/Admin/Configuration/UserProfilePolicy?dcId=" + id).Body);
 
                     Assert.Contains("\"isSuccess\":true", admin.Post("/Admin/Configuration/EditQuestion", ("questionObj.AttributeId", "1"), ("dcType", "1"), ("questionObj.Attribute", "telephoneNumber"), ("questionObj.IsActive", "true")).Body);
@@ -129,8 +132,10 @@ namespace LDAPAuth.Tests
             }
         }
 
-        static Browser.Page Report(Browser admin, string action, int reportType, string sortColumn, System.DateTime from, System.DateTime to) =>
-            admin.Post("/Admin/Reports/" + action, ("DcId", "1"), ("ReportType", reportType.ToString()), ("Start", "0"), ("Length", "1000"), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
+        static int RecordsTotal(string json) => int.Parse(System.Text.RegularExpressions.Regex.Match(json, "\"recordsTotal\":(\\d+)").Groups[1].Value);
+
+        static Browser.Page Report(Browser admin, string action, int reportType, string sortColumn, System.DateTime from, System.DateTime to, int length = 1000) =>
+            admin.Post("/Admin/Reports/" + action, ("DcId", "1"), ("ReportType", reportType.ToString()), ("Start", "0"), ("Length", length.ToString()), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
                 ("Columns[0].Name", sortColumn), ("Search.Value", ""), ("StartDate", from.ToString("yyyy-MM-dd")), ("EndDate", to.ToString("yyyy-MM-dd")));
 
         [Fact]
@@ -157,11 +162,12 @@ namespace LDAPAuth.Tests
                 Assert.Contains("\"Action\":\"AdminLogin\"", Report(admin, "GetAuditLogs", 9, "Timestamp", today, today).Body);
 
                 Assert.Contains(leaver, Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today).Body);
+                Assert.True(RecordsTotal(Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today, 1).Body) > 1);
                 Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/Reports/DisEnrollUser", ("Id", leaverId.ToString())).Body);
                 Assert.DoesNotContain(leaver, Report(admin, "GetUserReports", 1, "UserPrincipalName", today.AddDays(-1), today).Body);
 
                 admin.Post("/Admin/Domain/CheckConnection", ("dcName", "localhost"), ("admin", "portal"), ("password", "wrong"), ("securityType", "SECURE"));
-                Assert.Contains("Invalid Credentials", admin.Post("/Admin/AdminConfig/GetExceptionLogs", ("Start", "0"), ("Length", "1000"), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
+                Assert.Matches("\"TimestampString\":\"[^\"]+ \\d\\d:\\d\\d:\\d\\d\"", admin.Post("/Admin/AdminConfig/GetExceptionLogs", ("Start", "0"), ("Length", "1000"), ("Order[0].Column", "0"), ("Order[0].Dir", "desc"),
                     ("Columns[0].Name", "Timestamp"), ("Search.Value", ""), ("StartDate", today.ToString("yyyy-MM-dd")), ("EndDate", today.ToString("yyyy-MM-dd"))).Body);
             }
         }
@@ -213,6 +219,28 @@ namespace LDAPAuth.Tests
         }
 
         [Fact]
+        public void TheDefaultAdminChangesItsPasswordAndSignsInOnlyWithTheNewOne()
+        {
+            using (var admin = new Browser())
+            {
+                admin.SignInAsAdmin();
+                try
+                {
+                    Assert.Contains("\"IsSuccess\":true", admin.Post("/Admin/AdminConfig/ChangePassword", ("Id", "1"), ("Password", "Changed#Pass1"), ("ConfirmPassword", "Changed#Pass1")).Body);
+                    using (var again = new Browser())
+                    {
+                        Assert.Null(again.SignInAsAdmin().Location);
+                        Assert.Contains("/Admin/Admin/Dashboard", again.Post("/AdminLogin", ("UserName", "admin"), ("Password", "Changed#Pass1")).Location);
+                    }
+                }
+                finally
+                {
+                    admin.Post("/Admin/AdminConfig/ChangePassword", ("Id", "1"), ("Password", "Admin@123"), ("ConfirmPassword", "Admin@123"));
+                }
+            }
+        }
+
+        [Fact]
         public void WithGroupAuthenticationAMemberOfTheAdminGroupSignsInAndChangesItsOwnPasswordAndOthersDoNot()
         {
             using (var admin = new Browser())
@@ -228,6 +256,7 @@ namespace LDAPAuth.Tests
                         member.Get("/AdminLogin");
                         Assert.Contains("/Admin/Admin/Dashboard", member.Post("/AdminLogin", ("UserName", "carol@corp.local"), ("Password", "Carol#Pass1")).Location);
                         string generated = System.Text.RegularExpressions.Regex.Match(member.Post("/Admin/AdminConfig/GeneratePassword").Body, "\"password\":\"([^\"]+)\"").Groups[1].Value;
+                        Assert.Matches("[A-Za-z0-9]", generated);
                         Assert.Contains("PasswordMismatch", member.Post("/Admin/AdminConfig/ChangePassword", ("Password", generated), ("ConfirmPassword", "other")).Body);
                         try
                         {

@@ -39,6 +39,7 @@ namespace LDAPAuth.Tests
             string domain = Portal.Unique("dc=") + ",dc=test";
             Assert.True(AddDomain(domain).IsSuccess);
             Assert.Equal("Exists", AddDomain(domain).Action);
+            Assert.Contains(new LDAPAuth.DAL.DomainControllerManager().GetAllEnabledADUserAttributes(ADSection.None, 0), a => a.AttributeName == "givenName");
 
             DomainControllerModel stored = _dcBL.GetDomainControllersList().Single(d => d.Domain == domain);
             Assert.Equal("Service#1", stored.Password);

@@ -26,6 +26,11 @@ namespace LDAPAuth.Tests
 
                 browser.Get("/Admin/Admin/AdminLogout");
                 Assert.Equal("/AdminLogin", browser.Get("/Admin/Admin/Dashboard").Location);
+                using (var client = new System.Net.Http.HttpClient())
+                {
+                    client.DefaultRequestHeaders.Add("X-Requested-With", "XMLHttpRequest");
+                    Assert.Contains("\"redirectUrl\":\"/AdminLogin\"", client.GetAsync(Browser.Address + "/Admin/Admin/Dashboard").Result.Content.ReadAsStringAsync().Result);
+                }
             }
         }
 

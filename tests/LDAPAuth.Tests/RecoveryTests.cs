@@ -75,6 +75,7 @@ namespace LDAPAuth.Tests
             EnrolWithAnswers("dave@corp.local");
             using (var browser = new Browser())
             {
+                Assert.Contains("Your verification has expired.", browser.Post("/Home/UnlockADAccount").Body);
                 Assert.Null(browser.SignInAsUser("dave", "Dave#Pass1").Location);
 
                 Assert.Contains("<option value=\"1\">Corp</option>", browser.Get("/Home/UnlockAccount?q=lua").Body);

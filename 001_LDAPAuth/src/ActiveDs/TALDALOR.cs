@@ -13,9 +13,11 @@ namespace ActiveDs
 {
     /// <summary>
     /// The GUID must equal the interface ID of the native ADSI user interface, or casts of
-    /// directory objects to this type fail.
+    /// directory objects to this type fail. Its members are called through IDispatch by their
+    /// dispatch IDs, as the inherited and preceding members are not declared here.
     /// </summary>
     [Guid("3E37E320-17E2-11CF-ABC4-02608C9E7553")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComImport()]
     public interface IADsUser : IADs
     {

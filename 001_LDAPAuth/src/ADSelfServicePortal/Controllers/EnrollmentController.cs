@@ -143,7 +143,9 @@ namespace ADSelfServicePortal.Controllers
                     {
                         TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
                         string accountName = (string)SessionHelper.UserPrincipalName;
-                        byte[] accountBytes = Encoding.UTF8.GetBytes(accountName);
+                        // A random key of the user's own, kept until a code from it is confirmed.
+                        SessionHelper.AuthenticatorKey = CaptchaHelper.GetRandomText(20, true);
+                        byte[] accountBytes = Encoding.UTF8.GetBytes(SessionHelper.AuthenticatorKey);
                         string secretKey = Base32.ToBase32String(accountBytes, true);
                         SetupCode setupCode = tfa.GenerateSetupCode("AD Self Service Portal", accountName, secretKey, true, 300);
                         ((MFAViewModel)viewModel.MfaViewModel).QRCode = setupCode.QrCodeSetupImageUrl;
@@ -251,6 +253,8 @@ namespace ADSelfServicePortal.Controllers
                 {
                     case MfaTypes.EmailVerify:
                         string sentOtp = (string)SessionHelper.RandomEmailNumber;
+                        // A mailed code is good for one try.
+                        SessionHelper.RandomEmailNumber = null;
                         if (string.IsNullOrEmpty(sentOtp) || sentOtp != enrollmentDto.EmailOTP)
                         {
                             return Json(new StatusModel
@@ -270,7 +274,7 @@ namespace ADSelfServicePortal.Controllers
                     case MfaTypes.GoogleAuth:
                     case MfaTypes.MicrosoftAuth:
                         Google.Authenticator.TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
-                        bool isValid = tfa.ValidateTwoFactorPIN((string)SessionHelper.UserPrincipalName, enrollmentDto.QRCode);
+                        bool isValid = tfa.ValidateTwoFactorPIN(SessionHelper.AuthenticatorKey, enrollmentDto.QRCode);
                         if (isValid != true)
                         {
                             return Json(new StatusModel
@@ -281,6 +285,8 @@ namespace ADSelfServicePortal.Controllers
                         }
 
                         User authenticatorUser = UpdateUserDetails(enrollmentDto);
+                        if (authenticatorUser.IsSuccess)
+                            authenticatorUser.IsSuccess = _enrollmentBL.SetAuthenticatorKey(SessionHelper.UserId, SessionHelper.AuthenticatorKey);
                         return Json(new StatusModel
                         {
                             IsSuccess = authenticatorUser.IsSuccess,

@@ -342,33 +342,30 @@ namespace ADSelfServicePortal.Controllers
                     return false;
                 }
 
-                office365 = new SyriNor.Controllers.Office365(
+                using (office365 = new SyriNor.Controllers.Office365(
                     domainController.UserName,
-                    domainController.Password);
-
-                var isUpdated = office365.UpdateUserPassword(
-                    domainController.Domain,
-                    SessionHelper.UserPrincipalName,
-                    user.NewPassword);
-
-                office365.Dispose();
-
-                return isUpdated;
+                    domainController.Password))
+                {
+                    return office365.UpdateUserPassword(
+                        domainController.Domain,
+                        SessionHelper.UserPrincipalName,
+                        user.NewPassword);
+                }
             }
             else
             {
                 var domainController = this._dcBL.GetDomain(SessionHelper.TempDCId);
 
-                office365 = new SyriNor.Controllers.Office365(
+                bool status;
+                using (office365 = new SyriNor.Controllers.Office365(
                     domainController.UserName,
-                    domainController.Password);
-
-                var status = office365.UpdateUserPassword(
-                    domainController.Domain,
-                    SessionHelper.UserPrincipalName,
-                    user.NewPassword);
-
-                office365.Dispose();
+                    domainController.Password))
+                {
+                    status = office365.UpdateUserPassword(
+                        domainController.Domain,
+                        SessionHelper.UserPrincipalName,
+                        user.NewPassword);
+                }
 
                 message = status ? "PasswordResetSuccessfully" : "SomeErroroccureplztryagain";
 

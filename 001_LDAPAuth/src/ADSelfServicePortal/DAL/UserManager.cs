@@ -361,7 +361,7 @@ namespace ADSelfServicePortal.DAL
             try
             {
                 Hashtable htParams = new Hashtable();
-                SqlDataReader r = DataAccess.GetDataReader("uGetSMTPConfig", htParams);
+                using (SqlDataReader r = DataAccess.GetDataReader("uGetSMTPConfig", htParams))
                 while (r.Read())
                 {
                     smtp.Server = r["Server"].ToString();

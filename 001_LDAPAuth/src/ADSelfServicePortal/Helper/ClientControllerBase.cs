@@ -149,8 +149,8 @@ namespace ADSelfServicePortal.Helper
                         // format argument chooses the encoding itself, independent of the .jpg
                         // extension.
                         TypeConverter tc = TypeDescriptor.GetConverter(typeof(Bitmap));
-                        Bitmap b2 = (Bitmap)tc.ConvertFrom(dateImg);
-                        b2.Save(filepath);
+                        using (Bitmap b2 = (Bitmap)tc.ConvertFrom(dateImg))
+                            b2.Save(filepath);
                         user.ProfilePhotoPath = user.UserPrincipalName + "_profile.jpg";
                     }
 

@@ -5,7 +5,7 @@ namespace ADSelfServicePortal.Helper
 {
     public static class Extensions
     {
-        private static readonly Regex ReplaceWhitespace = new Regex("(?:^//s+|//s*//S*$)|(//s+)");
+        private static readonly Regex ReplaceWhitespace = new Regex(@"\s+");
 
         /// <summary>
         /// Convert date to given date format
@@ -30,7 +30,7 @@ namespace ADSelfServicePortal.Helper
 
             if (showTime)
             {
-                if (!format.Contains("dd")) // and no time info
+                if (!format.ToLower().Contains("h")) // and no time info
                 {
                     // hh is the 12-hour clock with no AM/PM marker, so 13:05 prints as 01:05.
                     format += " hh:mm:ss"; // add time info
@@ -63,7 +63,7 @@ namespace ADSelfServicePortal.Helper
                 {
                     format = LDAPAuth.Helper.SessionHelper.DateFormat;
                 }
-                if (showTime && !format.Contains("dd")) // and no time info
+                if (showTime && !format.ToLower().Contains("h")) // and no time info
                 {
                     format += " hh:mm:ss"; // add time info
                 }

@@ -104,6 +104,19 @@ namespace LDAPAuth.BusinessLayer
         }
 
         /// <summary>
+        /// The authenticator key an enrolled user's codes are checked against.
+        /// </summary>
+        public bool SetAuthenticatorKey(int userId, string key)
+        {
+            return enrollmentManager.SetAuthenticatorKey(userId, key);
+        }
+
+        public string GetAuthenticatorKey(int userId)
+        {
+            return enrollmentManager.GetAuthenticatorKey(userId);
+        }
+
+        /// <summary>
         /// Update Enrollment Detail
         /// </summary>
         /// <param name="columnName"></param>

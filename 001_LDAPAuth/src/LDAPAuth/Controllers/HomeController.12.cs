@@ -248,8 +248,8 @@ namespace LDAPAuth.Controllers
                             // written to the same per-user path that was deleted above, so the
                             // local display copy always reflects what the directory now stores
                             // rather than the raw upload.
-                            Bitmap bitmapData = (Bitmap)tc.ConvertFrom(imageBytes);
-                            bitmapData.Save(photoPath);
+                            using (Bitmap bitmapData = (Bitmap)tc.ConvertFrom(imageBytes))
+                                bitmapData.Save(photoPath);
                             model.PhotoFileName = SessionHelper.Username + ".jpg";
                         }
 

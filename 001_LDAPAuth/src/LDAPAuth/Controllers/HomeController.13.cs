@@ -53,7 +53,7 @@ namespace LDAPAuth.Controllers
                 var objOffice365 = new Office365(objDomainController.UserName, objDomainController.Password);
                 var isSuccess = objOffice365.SetUserThumbnailPhoto(objDomainController.Domain, SessionHelper.UserPrincipalName, profilePhoto);
                 objOffice365.Dispose();
-                errorDescription = FilterDescHelper.Admin(49070) + Convert.ToString(profilePhoto);
+                errorDescription = isSuccess ? errorDescription : FilterDescHelper.Admin(49070) + objOffice365.GetError();
                 return isSuccess;
             }
             catch (Exception ex)

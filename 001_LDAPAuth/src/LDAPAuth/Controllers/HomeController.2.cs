@@ -51,6 +51,7 @@ namespace LDAPAuth.Controllers
                         ViewBag.ADName = domainName != null ? domainName.ToString() : null;
                         ldapPort = getRegistry.GetValue("LdapPort");
                     }
+                    getRegistry?.Dispose();
                     if (ldapPort != null)
                     {
                         ViewBag.LdapPort = ldapPort;

@@ -105,9 +105,9 @@ namespace LDAPAuth.Controllers
                         {
                             var search = new DirectorySearcher(entry);
                             if (user.Username.Contains("@"))
-                                search.Filter = String.Format("({0}={1})", PrincipalLoginName, user.Username);
+                                search.Filter = String.Format("({0}={1})", PrincipalLoginName, EscapeLdapFilterValue(user.Username));
                             else
-                                search.Filter = String.Concat("(&(objectclass=", ObjectClassUser, ")(", SAMAccountName, "=", user.Username, "))");
+                                search.Filter = String.Concat("(&(objectclass=", ObjectClassUser, ")(", SAMAccountName, "=", EscapeLdapFilterValue(user.Username), "))");
 
                             SessionHelper.Dispose(false);
                             SetDomainControllerIdInSession(user.DomainControllerId);
@@ -242,9 +242,9 @@ namespace LDAPAuth.Controllers
 
                         var search2 = new DirectorySearcher(entry);
                         if (user.Username.Contains("@"))
-                            search2.Filter = String.Format("({0}={1})", PrincipalLoginName, user.Username);
+                            search2.Filter = String.Format("({0}={1})", PrincipalLoginName, EscapeLdapFilterValue(user.Username));
                         else
-                            search2.Filter = String.Concat("(&(objectclass=", ObjectClassUser, ")(", SAMAccountName, "=", user.Username, "))");
+                            search2.Filter = String.Concat("(&(objectclass=", ObjectClassUser, ")(", SAMAccountName, "=", EscapeLdapFilterValue(user.Username), "))");
 
                         var searchResult2 = search2.FindOne();
                         var res2 = searchResult2.GetDirectoryEntry();

@@ -163,7 +163,7 @@ namespace LDAPAuth.Controllers
             // not the security settings could be read.
             list = _dcBL.GetDomainControllersList();
             ViewBag.DomainControllers = list;
-            ViewBag.IsError = false;
+            ViewBag.IsError = isError;
             return View(Constants.VIEW_FORGOTPASSWORD);
         }
 

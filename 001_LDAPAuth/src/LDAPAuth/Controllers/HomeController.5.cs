@@ -53,7 +53,7 @@ namespace LDAPAuth.Controllers
                     {
                         ViewBag.PhoneNumber = phone;
                     }
-                    // Only the base key is flushed and closed; homeKey is not disposed here.
+                    homeKey.Dispose();
                     key.Flush();
                     key.Close();
                 }

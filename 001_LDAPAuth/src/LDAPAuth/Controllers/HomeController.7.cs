@@ -40,6 +40,7 @@ namespace LDAPAuth.Controllers
                     }
 
                     object PBE = developerKey.GetValue("SD22");
+                    developerKey.Dispose();
 
                     if (isValid != null)
                     {

@@ -81,7 +81,7 @@ namespace LDAPAuth.Controllers
                         Enrollment enrollmentDetail = _enrollmentBL.GetEnrollmentDetailsByUserName(GetUserName(), GetDirectoryId());
                         List<MFATypes> rd = _dcBL.GetMFATypes();
                         MFATypes all = rd.FirstOrDefault(z => z.Id == enrollmentDetail.MfaTypeId);
-                        if (all.Name == "Email MFA")
+                        if (all?.Name == "Email MFA")
                         {
                             if (listAllSecQue != null && listAllSecQue.Count > 0)
                             {
@@ -158,11 +158,11 @@ namespace LDAPAuth.Controllers
                                 }
                             }
                         }
-                        else if (all.Name == "QR MFA")
+                        else if (all?.Name == "QR MFA")
                         {
                             string code = (string)Session[SessionKey.normalEmail];
                             TwoFactorAuthenticator twoFactorAuthenticator = new TwoFactorAuthenticator();
-                            string key = GetUserName();
+                            string key = _enrollmentBL.GetAuthenticatorKey(enrollmentDetail.UserId);
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
                             if (isValid)
                             {
@@ -176,11 +176,11 @@ namespace LDAPAuth.Controllers
                                 return Json(new JsonResponse<bool, string>(false, LanguageManager.GetCaption("failure")), JsonRequestBehavior.AllowGet);
                             }
                         }
-                        else if (all.Name == "QR2 MFA")
+                        else if (all?.Name == "QR2 MFA")
                         {
                             string code = (string)Session[SessionKey.normalEmail];
                             TwoFactorAuthenticator twoFactorAuthenticator = new TwoFactorAuthenticator();
-                            string key = GetUserName();
+                            string key = _enrollmentBL.GetAuthenticatorKey(enrollmentDetail.UserId);
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
                             if (isValid)
                             {
@@ -194,7 +194,7 @@ namespace LDAPAuth.Controllers
                                 return Json(new JsonResponse<bool, string>(false, LanguageManager.GetCaption("failure")), JsonRequestBehavior.AllowGet);
                             }
                         }
-                        else if (all.Name == "OTP MFA")
+                        else if (all?.Name == "OTP MFA")
                         {
                             string otp = (string)Session[SessionKey.Otp];
                             if (GetEmailOtp() == otp)

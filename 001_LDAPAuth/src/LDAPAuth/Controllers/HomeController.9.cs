@@ -22,9 +22,9 @@ namespace LDAPAuth.Controllers
 
             try
             {
-                // The request is refused with the generic exception caption when the validity
-                // check fails while ExpireDate still lies in the future.
-                if (!Utility.IsValidDateExpire(_userDetails) && _userDetails.ExpireDate > DateTime.Now)
+                // The request is refused with the generic exception caption when there is no
+                // validated user or its validity has expired.
+                if (!Utility.IsValidDateExpire(_userDetails))
                 {
                     AddUserLogs(UserAuditAction.AccountUnlock, Utility.ExceptionMsg, false);
                     return Json(new

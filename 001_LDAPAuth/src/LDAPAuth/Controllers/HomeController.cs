@@ -22,12 +22,12 @@ namespace LDAPAuth.Controllers
     [Client]
     public partial class HomeController : ClientControllerBase
     {
-        public HomeController()
+        static HomeController()
         {
             #region Server certificate validation at .net level
 
-            // This handler is added to the process-wide ServicePointManager, so it governs every
-            // outgoing TLS connection in the app domain, not only the ones made by this
+            // This handler is added once, to the process-wide ServicePointManager, so it governs
+            // every outgoing TLS connection in the app domain, not only the ones made by this
             // controller.
             ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
@@ -233,7 +233,7 @@ namespace LDAPAuth.Controllers
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private static bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // A server certificate is accepted only when the platform reports no policy errors at
             // all. Name mismatch, chain or availability errors all reject it.

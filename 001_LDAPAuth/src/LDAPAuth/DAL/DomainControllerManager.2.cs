@@ -77,16 +77,17 @@ namespace LDAPAuth.DAL
                 {
                     { EnumHelper.GetEnumDescription(SPParameters.DCType), dcType }
                 };
-                // DataAccess owns the connection and reader here. This method neither closes nor
-                // disposes the reader it receives.
-                SqlDataReader dataReader = DataAccess.GetDataReader(StoredProcedures.GetAllMfaAttributes, paramValues);
-                while (dataReader.Read())
+                // Disposing the reader closes the connection DataAccess opened for it.
+                using (SqlDataReader dataReader = DataAccess.GetDataReader(StoredProcedures.GetAllMfaAttributes, paramValues))
                 {
-                    lstAllAttributes.Add(new Models.MFAQuestionAttribute()
+                    while (dataReader.Read())
                     {
-                        Id = Convert.ToInt32(dataReader[0]),
-                        Attribute = dataReader[1].ToString()
-                    });
+                        lstAllAttributes.Add(new Models.MFAQuestionAttribute()
+                        {
+                            Id = Convert.ToInt32(dataReader[0]),
+                            Attribute = dataReader[1].ToString()
+                        });
+                    }
                 }
             }
             catch (Exception ex)

@@ -94,6 +94,7 @@ namespace LDAPAuth.DAL
                 using (var connection = new SqlConnection(_connectionString))
                 {
                     var sqlCommand = new SqlCommand("UX_ADSS_PermissionOUAdmin_Delete", connection);
+                    sqlCommand.CommandType = System.Data.CommandType.StoredProcedure;
                     sqlCommand.Parameters.AddWithValue("@isCustom", true);                    
                     sqlCommand.Parameters.AddWithValue("@ouPermissionId", ouPermissionId);
                     connection.Open();

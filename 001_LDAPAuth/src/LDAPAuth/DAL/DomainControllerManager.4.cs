@@ -276,7 +276,7 @@ namespace LDAPAuth.DAL
                 objParms.Add("@SecurityType", dcData.SecurityType);
                 objParms.Add("@IsDefault", dcData.IsDefault);
                 objParms.Add("@DomainControllerType", dcData.ControllerType);
-                // This reassignment replaces the first reader without closing it.
+                dr.Close();
                 dr = (SqlDataReader)DataAccess.GetDataReader("spInsLDAPAccounts", objParms);
                 if (dr.Read())
                 {
@@ -300,6 +300,10 @@ namespace LDAPAuth.DAL
             {
                 MethodBase methodInformation = MethodBase.GetCurrentMethod();
                 _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format(Resource.Error, methodInformation.ReflectedType.Name, methodInformation.Name, ex.Message));
+            }
+            finally
+            {
+                dr?.Close();
             }
             // This step is reached on a failed insert, on an exception, or when no row came back.
             // It encrypts dcData.Password; if the success branch already ran and then threw in

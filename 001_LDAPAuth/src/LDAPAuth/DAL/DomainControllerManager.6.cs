@@ -38,6 +38,15 @@ namespace LDAPAuth.DAL
                         adminConfiguration.ErrorMessage = adminConfiguration.IsSuccess ? StringConstants._SuccessMessage : StringConstants._GenericErrorMessage;
                         dataReader.Close();
                     }
+                    // The query above only reads; the new password is written here.
+                    var update = new SqlCommand("UPDATE AdminConfiguration SET Password = @Password WHERE AdminRoleId = @AdminRoleId", con);
+                    update.Parameters.AddWithValue("@Password", adminConfiguration.Password.RemoveAllWhiteSpaces() ?? string.Empty);
+                    update.Parameters.AddWithValue("@AdminRoleId", adminConfiguration.Id);
+                    using (update)
+                    {
+                        adminConfiguration.IsSuccess = update.ExecuteNonQuery() == 1;
+                        adminConfiguration.ErrorMessage = adminConfiguration.IsSuccess ? StringConstants._SuccessMessage : StringConstants._GenericErrorMessage;
+                    }
                 }
                 if (adminConfiguration.IsSuccess)
                 {

@@ -17,21 +17,20 @@ namespace LDAPAuth.DAL
         #region METHOD TO GET ALL THE USER PROFILE
 
         /// <summary>
-        /// Builds one profile from the current reader row. FkDomainControllerId, FkSectionId and
-        /// IsEnable must come back as strings: a DBNull or non-string value turns into an empty
-        /// string, and the parse then throws FormatException.
+        /// Builds one profile from the current reader row. FkDomainControllerId, FkSectionId,
+        /// IsEnable and IsCustomAttribute are read as the numbers and bits InsertNewSettings writes.
         /// </summary>
         public UserProfile PopulateUserProfile(SqlDataReader dr)
         {
             return new UserProfile
             {
                 Id = Convert.ToInt32(dr["Id"]),
-                DcId = int.Parse(dr["FkDomainControllerId"] as string ?? string.Empty),
+                DcId = Convert.ToInt32(dr["FkDomainControllerId"]),
                 Caption = dr["Caption"] as string,
                 AttributeName = dr["AttributeName"] as string,
-                SectionId = (ADSection)int.Parse(dr["FkSectionId"] as string ?? string.Empty),
-                IsEnable = bool.Parse(dr["IsEnable"] as string ?? string.Empty),
-                IsCustomAttribute = string.IsNullOrEmpty(dr["IsCustomAttribute"] as string) == false,
+                SectionId = (ADSection)Convert.ToInt32(dr["FkSectionId"]),
+                IsEnable = Convert.ToBoolean(dr["IsEnable"]),
+                IsCustomAttribute = Convert.ToInt32(dr["IsCustomAttribute"]) == 1,
                 AttributeSettings = new AttributeSettings
                 {
                     Id = Convert.ToInt32(dr["AttributeSetId"]),
@@ -132,8 +131,8 @@ namespace LDAPAuth.DAL
                     // The flag is sent as the text "1" or "0", matching how PopulateUserProfile
                     // reads the column back as a string.
                     cmd.Parameters.AddWithValue("@IsCustomAttribute", attributes.IsCustomAttribute.Equals(true) ? "1" : "0");
-                    // The validator Id is taken as passed in, before InsertAttributeValidator
-                    // assigns a new one below.
+                    // The validator Id is taken as passed in; the row is pointed at the one
+                    // InsertAttributeValidator inserts below.
                     cmd.Parameters.AddWithValue("@AttributeValidatorId", attributes.AttributeValidator.Id);
 
                     #endregion
@@ -165,6 +164,12 @@ namespace LDAPAuth.DAL
                             settingsCommand.Parameters.AddWithValue("@FkSettingsId", attributes.AttributeSettings.Id);
                             // Success now depends on the link update touching at least one row.
                             status.IsSuccess = settingsCommand.ExecuteNonQuery() > 0;
+
+                            // The profile row points at the validator inserted above, not the Id passed in.
+                            var validatorCommand = new SqlCommand("Update tbl_AD_ProfileSettings Set AttributeValidatorId = @AttributeValidatorId WHERE Id = @Id", con) { CommandType = CommandType.Text };
+                            validatorCommand.Parameters.AddWithValue("@Id", attributes.Id);
+                            validatorCommand.Parameters.AddWithValue("@AttributeValidatorId", attributes.AttributeValidator.Id);
+                            validatorCommand.ExecuteNonQuery();
                         }
                     }
 
@@ -217,7 +222,7 @@ namespace LDAPAuth.DAL
                 cmd.Parameters.AddWithValue("@AttributeInputType", inputSettings.AttributeInputType);
                 if (inputSettings.AttributeConfiguration != null)
                     cmd.Parameters.AddWithValue("@AttributeConfiguration", JsonConvert.SerializeObject(inputSettings.AttributeConfiguration));
-                else cmd.Parameters.AddWithValue("@AttributeConfiguration", "NULL");
+                else cmd.Parameters.AddWithValue("@AttributeConfiguration", DBNull.Value);
 
                 #endregion
 
@@ -263,7 +268,7 @@ namespace LDAPAuth.DAL
                 cmd.Parameters.AddWithValue("@ValidatorType", validator.ValidatorType);
                 if (validator.ValidatorMetaInfo != null)
                     cmd.Parameters.AddWithValue("@ValidatorMetaInfo", JsonConvert.SerializeObject(validator.ValidatorMetaInfo));
-                else cmd.Parameters.AddWithValue("@ValidatorMetaInfo", "NULL");
+                else cmd.Parameters.AddWithValue("@ValidatorMetaInfo", DBNull.Value);
                 // Sent as "1" or "0" text. PasswordHelper.PopulateApplyValidator is what turns the
                 // stored value back into a bool.
                 cmd.Parameters.AddWithValue("@ApplyValidator", validator.ApplyValidator ? "1" : "0");

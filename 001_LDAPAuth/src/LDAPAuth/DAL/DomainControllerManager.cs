@@ -506,14 +506,12 @@ namespace LDAPAuth.DAL
                 }
 
                 // Runs after the reader is disposed, using the strings saved during the read loop.
-                // If no row had a setting, attributeConfiguration is still null and Newtonsoft
-                // throws on a null string. The catch below then logs it, and the profile is
-                // returned without a configuration or validator meta info.
-                up.AttributeSettings.AttributeConfiguration = JsonConvert.DeserializeObject<AttributeConfiguration>(attributeConfiguration);
+                // A setting or validator that no row had stays unset.
+                if (attributeConfiguration != null)
+                    up.AttributeSettings.AttributeConfiguration = JsonConvert.DeserializeObject<AttributeConfiguration>(attributeConfiguration);
 
-                // Not reached when the line above throws, so a missing setting also leaves
-                // ValidatorMetaInfo unset.
-                up.AttributeValidator.ValidatorMetaInfo = JsonConvert.DeserializeObject<ValidatorMetaInfo>(validatorMetaInfo);
+                if (validatorMetaInfo != null)
+                    up.AttributeValidator.ValidatorMetaInfo = JsonConvert.DeserializeObject<ValidatorMetaInfo>(validatorMetaInfo);
 
                 
 
@@ -587,7 +585,7 @@ namespace LDAPAuth.DAL
 
 
 
-                                obj.Id = int.Parse(dr["Id"].ToString());
+                                obj.Id = int.Parse(dr["UserProfileID"].ToString());
 
                                 obj.Caption = dr["Caption"].ToString();
 

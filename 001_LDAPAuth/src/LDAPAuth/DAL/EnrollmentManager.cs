@@ -57,6 +57,10 @@ namespace LDAPAuth.DAL
                 var baseMethod = System.Reflection.MethodBase.GetCurrentMethod();
                 _exceptionLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.SQL, string.Format("3CFPpOo_RAYe77-9DiVk77-977-9USR14pO-_vW80SUxv77-9e-_qyK9t3sKSVi-_vSvvv70-e-_qyLvv701z77ynMQ==", baseMethod.ReflectedType.Name, baseMethod.Name, ex.Message));
             }
+            finally
+            {
+                dataReader?.Close();
+            }
             SaveLogs(Solution.Enrollment, (string)userDto.ErrorCode, false, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
             return userDto;
         }
@@ -276,6 +280,53 @@ namespace LDAPAuth.DAL
         }
 
         /// <summary>
+        /// Stores the authenticator key of an enrolled user.
+        /// </summary>
+        public bool SetAuthenticatorKey(int userId, string key)
+        {
+            try
+            {
+                using (SqlConnection connection = new SqlConnection(_connectionString))
+                using (SqlCommand command = new SqlCommand("UPDATE DomainUsers SET AuthenticatorKey = @Key WHERE Id = @Id", connection))
+                {
+                    command.Parameters.AddWithValue("@Key", key);
+                    command.Parameters.AddWithValue("@Id", userId);
+                    connection.Open();
+                    return command.ExecuteNonQuery() == 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                var baseMethod = System.Reflection.MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.SQL, string.Format("{0}.{1}: {2}", baseMethod.ReflectedType.Name, baseMethod.Name, ex.Message));
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The authenticator key of an enrolled user; null when none is stored.
+        /// </summary>
+        public string GetAuthenticatorKey(int userId)
+        {
+            try
+            {
+                using (SqlConnection connection = new SqlConnection(_connectionString))
+                using (SqlCommand command = new SqlCommand("SELECT AuthenticatorKey FROM DomainUsers WHERE Id = @Id", connection))
+                {
+                    command.Parameters.AddWithValue("@Id", userId);
+                    connection.Open();
+                    return command.ExecuteScalar() as string;
+                }
+            }
+            catch (Exception ex)
+            {
+                var baseMethod = System.Reflection.MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.SQL, string.Format("{0}.{1}: {2}", baseMethod.ReflectedType.Name, baseMethod.Name, ex.Message));
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Updates the unlock account or reset password attempt count of the current user.
         /// </summary>
         public bool UpdateAccountActivity(bool isUnlockAccount)
@@ -295,22 +346,22 @@ namespace LDAPAuth.DAL
                     {
                         if (enrollmentDetail.UnlockAccOn.Date == DateTime.Now.Date)
                         {
-                            unlockUserAttempts++;
+                            unlockUserAttempts = unlockUserAttempts + enrollmentDetail.UnlockAccAttempts + 1;
                         }
                         else
                         {
-                            unlockUserAttempts = unlockUserAttempts + enrollmentDetail.UnlockAccAttempts;
+                            unlockUserAttempts++;
                         }
                     }
                     else
                     {
                         if (enrollmentDetail.PwdResetOn.Date == DateTime.Now.Date)
                         {
-                            resetUserAttempts++;
+                            resetUserAttempts = resetUserAttempts + enrollmentDetail.ResetPwdAttempts + 1;
                         }
                         else
                         {
-                            resetUserAttempts = resetUserAttempts + enrollmentDetail.ResetPwdAttempts;
+                            resetUserAttempts++;
                         }
                     }
                 }

@@ -50,8 +50,6 @@ namespace LDAPAuth.DAL
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ErrorLogList GetUserErrorLogs(DAT.Common.Models.PaginationDto pgDto)
         {
-            // On any exception the list built so far is returned, possibly partly filled and
-            // unpaged.
             ErrorLogList errorlogsList = new ErrorLogList();
             try
             {
@@ -104,7 +102,8 @@ namespace LDAPAuth.DAL
             }
             catch (Exception exGeneral)
             {
-                
+                // A failed read is the caller's error, not an incomplete list.
+                throw;
             }
             return errorlogsList;
         }

@@ -97,7 +97,7 @@ namespace LDAPAuth.DAL
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetFailedLoginAttempts(int userId, int minutes)
         {
-            // Zero is returned on any failure, which reads the same as no recent attempts.
+            // A failure reads as more attempts than any threshold, so the lockout still applies.
             int attempts = 0;
             try
             {
@@ -118,8 +118,7 @@ namespace LDAPAuth.DAL
                         // Execute stored procedure
                         using (sqlCommand)
                         {
-                            // A null scalar makes ToString throw; the catch then logs it and the
-                            // method returns 0.
+                            // A null scalar makes ToString throw; the catch then logs it.
                             attempts = Int32.Parse(sqlCommand.ExecuteScalar().ToString());
                             sqlCommand.Dispose();
                         }
@@ -132,6 +131,7 @@ namespace LDAPAuth.DAL
             {
                 MethodBase method = MethodBase.GetCurrentMethod();
                 _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format(LDAPAuth.Constants.SQLExceptionErrorMsg, method.ReflectedType.Name, method.Name, exGeneral.Message));
+                attempts = int.MaxValue;
             }
             return attempts;
         }

@@ -30,6 +30,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Get_Question_Details", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("Id", questionId);
                         conn.Open();
                         using (command)
@@ -73,6 +74,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Get_All_Question", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("TypeId", typeId);
                         conn.Open();
                         using (command)
@@ -124,6 +126,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Add_Security_Question", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("Question", securityQuestion.Question);
                         command.Parameters.AddWithValue("TypeId", securityQuestion.TypeId);
                         command.Parameters.AddWithValue("AttributeId", securityQuestion.AttributeId);
@@ -186,6 +189,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Delete_User_Question", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("Id", questionAnswerId);
                         command.Parameters.AddWithValue("UserId", SessionHelper.UserId);
                         conn.Open();
@@ -219,6 +223,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Delete_User_Questions", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("UserId", SessionHelper.UserId);
                         conn.Open();
                         using (command)
@@ -307,6 +312,7 @@ namespace LDAPAuth.DAL
                 {
                     using (SqlCommand command = new SqlCommand("Get_User_Questions", conn))
                     {
+                        command.CommandType = CommandType.StoredProcedure;
                         conn.Open();
                         using (command)
                         {

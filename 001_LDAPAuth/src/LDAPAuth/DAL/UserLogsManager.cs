@@ -36,6 +36,7 @@ namespace LDAPAuth.DAL
                     using (SqlCommand command = connection.CreateCommand())
                     {
                         command.CommandText = "SP_AddUserLogs";
+                        command.CommandType = System.Data.CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("@userId", userLog.UserId);
                         command.Parameters.AddWithValue("@action", userLog.Action);
                         command.Parameters.AddWithValue("@description", userLog.Description);
@@ -76,6 +77,7 @@ namespace LDAPAuth.DAL
                     using (SqlCommand command = connection.CreateCommand())
                     {
                         command.CommandText = "SP_AddUserAccessLogs";
+                        command.CommandType = System.Data.CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("@userId", userId);
                         command.Parameters.AddWithValue("@accessId", accessId);
                         command.Parameters.AddWithValue("@timestamp", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -116,6 +118,7 @@ namespace LDAPAuth.DAL
 
                     using (var command = new SqlCommand(query, connection))
                     {
+                        command.CommandType = System.Data.CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("@userId", userId);
                         command.Parameters.AddWithValue("@accessId", accessId);
 

@@ -78,7 +78,8 @@ CREATE TABLE DomainUsers (
   MFAType INT NOT NULL DEFAULT 0,
   MfaEnabledForUser INT NOT NULL DEFAULT 0,
   UnlockAccAttempts INT NOT NULL DEFAULT 0,
-  ResetPwdAttempts INT NOT NULL DEFAULT 0
+  ResetPwdAttempts INT NOT NULL DEFAULT 0,
+  AuthenticatorKey VARCHAR(64) NULL
 );
 
 CREATE TABLE UserAccess (

@@ -40,7 +40,7 @@ namespace LDAPAuth.Helper
                     result.Data = new
                     {
                         msg = "This action can only be requested by HTTPPOST request.",
-                        redirectUrl = uri,
+                        redirectUrl = System.Web.VirtualPathUtility.ToAbsolute(uri),
                         HttpStatusCode = (int)HttpStatusCode.Unauthorized
                     };
                     // MVC refuses to send a JsonResult on GET unless this is set.

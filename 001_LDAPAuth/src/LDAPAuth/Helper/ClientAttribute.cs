@@ -26,7 +26,7 @@ namespace LDAPAuth.Helper
                 filterContext.HttpContext.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                 filterContext.Result = new JsonResult
                 {
-                    Data = new { redirectUrl = uri, HttpStatusCode = (int)HttpStatusCode.Unauthorized },
+                    Data = new { redirectUrl = System.Web.VirtualPathUtility.ToAbsolute(uri), HttpStatusCode = (int)HttpStatusCode.Unauthorized },
                     JsonRequestBehavior = JsonRequestBehavior.AllowGet
                 };
             }

@@ -102,9 +102,9 @@ namespace LDAPAuth.Helper
 
             // Messages and captions live under different element names in the same file.
             sLangType = isMsg == true ? "//Controller/mapping" : "//Controller/english";
-            // Cache entries are keyed by language plus key, so each caption is cached separately
-            // per language.
-            sPath = "/Data/LanguageProvider/" + language + "";
+            // Cache entries are keyed by the file read, the element kind and the key, so each
+            // caption and message is cached separately per language file.
+            sPath = "/Data/LanguageProvider/" + SessionHelper.LanguagePath + sLangType;
 
             if (HttpRuntime.Cache[sPath + key] == null)
             {

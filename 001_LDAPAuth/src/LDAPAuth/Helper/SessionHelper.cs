@@ -83,8 +83,9 @@ namespace LDAPAuth.Helper
 
         public static int TempUserId
         {
-            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(8840)]);
-            set => HttpContext.Current.Session[SessionKey(8840)] = value;
+            // Its own key, apart from UserId's, so that a reset's user is not the signed-in one.
+            get => GeneralHelper.TryIntParse(HttpContext.Current.Session[SessionKey(21616) + SessionKey(8840)]);
+            set => HttpContext.Current.Session[SessionKey(21616) + SessionKey(8840)] = value;
         }
 
         public static string TempUserName
@@ -190,6 +191,7 @@ namespace LDAPAuth.Helper
         public static int ValidationAttempts { get => Get<int>("ValidationAttempts"); set => Set("ValidationAttempts", value); }
         public static Enrollment EnrollmentData { get => Get<Enrollment>("EnrollmentData"); set => Set("EnrollmentData", value); }
         public static User UserProfile { get => Get<User>("UserProfile"); set => Set("UserProfile", value); }
+        public static string AuthenticatorKey { get => Get<string>("AuthenticatorKey"); set => Set("AuthenticatorKey", value); }
         public static AppConfig _appConfig { get; } = new AppConfig();
 
         private static T Get<T>(string key) => HttpContext.Current.Session[key] is T value ? value : default(T);

@@ -117,8 +117,10 @@ namespace SyriNor.Controllers
                 myRunSpace = RunspaceFactory.CreateRunspace(iss);
             }
 
-            // If Module is set to any other value, myRunSpace is never created and this call
-            // throws on a null reference.
+            // If Module is set to any other value, myRunSpace is never created and there is
+            // nothing to open.
+            if (myRunSpace == null)
+                return false;
             myRunSpace.Open();
             return true;
         }
@@ -260,9 +262,10 @@ namespace SyriNor.Controllers
                 p.Commands.Add(c);
             }
             ICollection<PSObject> results = p.Invoke();
+            szError = string.Empty;
 
             // Errors are drained into the builder for the log, so the reader returned in Errors is
-            // already empty by the time the caller receives it.
+            // already empty by the time the caller receives it; ErrorMsg carries their text.
             if (p.Error.Count > 0)
             {
                 StringBuilder builder = new StringBuilder();
@@ -271,6 +274,7 @@ namespace SyriNor.Controllers
                 {
                     builder.AppendLine(p.Error.Read().ToString());
                 }
+                szError = builder.ToString();
 
                 if (builder.ToString().Length > 0)
                 {

@@ -93,7 +93,7 @@ namespace SyriNor.Controllers
             if (msOnline)
                 uriConnect = new Uri(string.Format("https://{0}/powershell?serializationLevel=Full", szHostName));
             else
-                uriConnect = new Uri(string.Format("http://{0}:80/powershell?serializationLevel=Full", szHostName));
+                uriConnect = new Uri(string.Format("https://{0}/powershell?serializationLevel=Full", szHostName));
 
             System.Security.SecureString szSecurePwd = Helper.stringToSecureString(szPwd);
 
@@ -133,7 +133,7 @@ namespace SyriNor.Controllers
             if (msOnline)
                 uriConnect = new Uri(string.Format("https://{0}/powershell?serializationLevel=Full", szHostName));
             else
-                uriConnect = new Uri(string.Format("http://{0}:80/powershell?serializationLevel=Full", szHostName));
+                uriConnect = new Uri(string.Format("https://{0}/powershell?serializationLevel=Full", szHostName));
 
             System.Security.SecureString szSecurePwd = Helper.stringToSecureString(szPwd);
             var pscredentials = new PSCredential(szUser, szSecurePwd);

@@ -125,7 +125,7 @@ namespace SyriNor.Controllers
                 szAct,
                 opr,
                 obj,
-                res == resType.Success ? "Completed" : "Failed"
+                res == resType.Success ? "Completed" : "Information"
                         });
                     }
                 }
@@ -181,7 +181,7 @@ namespace SyriNor.Controllers
               text,
               opr,
               obj,
-              res == resType.Success ? "Completed" : "Failed",
+              res == resType.Success ? "Completed" : "Information",
               reason
                         });
                     }

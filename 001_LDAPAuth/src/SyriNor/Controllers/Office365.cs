@@ -87,19 +87,21 @@ namespace SyriNor.Controllers
         }
 
         /// <summary>
-        /// Follows the same rule as InitializeRemoteRunspaceAndImport: an existing engine counts as
-        /// success and is reused without reconnecting.
+        /// Follows the same rule as InitializeRemoteRunspaceAndImport: an existing engine that signed
+        /// in counts as success and is reused without reconnecting.
         /// </summary>
         private bool initializeRemoteRunspace(string username, string password, string thumbprint, bool disableTelemetry = true)
         {
             bool bReturn = false;
 
-            if (this.pse != null)
+            if (this.pse != null && string.IsNullOrEmpty(this.pse.ErrorMsg))
             {
                 bReturn = true;
             }
             else
             {
+                // An engine whose sign-in failed is released and a new one signs in.
+                this.Dispose();
                 this.pse = new HCRemotePowerShellEngine();
 
                 bReturn = this.pse.InitializeRemoteRunspace(username, password, thumbprint, disableTelemetry);
@@ -110,7 +112,7 @@ namespace SyriNor.Controllers
         }
 
         /// <summary>
-        /// Once pse exists, this returns true without calling the engine again. A later call that
+        /// Once pse has signed in, this returns true without calling the engine again. A later call that
         /// asks for a different typeOfModule does not import that module here, so the first call on
         /// an instance decides what gets loaded.
         /// </summary>
@@ -118,15 +120,17 @@ namespace SyriNor.Controllers
         {
             bool bReturn = false;
 
-            if (this.pse != null)
+            if (this.pse != null && string.IsNullOrEmpty(this.pse.ErrorMsg))
             {
                 bReturn = true;
             }
             else
             {
                 // pse is assigned before initialization runs, so it stays non-null even if
-                // InitializeRemoteRunspaceAndImport returns false. That failure result is returned
-                // only on this first call.
+                // InitializeRemoteRunspaceAndImport returns false; its error makes the next call
+                // sign in again.
+                // An engine whose sign-in failed is released and a new one signs in.
+                this.Dispose();
                 this.pse = new HCRemotePowerShellEngine();
 
                 bReturn = pse.InitializeRemoteRunspaceAndImport(username, password, thumbprint, typeOfModule, loadAllModules, disableTelemetry, checkUser);
@@ -138,7 +142,7 @@ namespace SyriNor.Controllers
 
         /// <summary>
         /// Builds the engine with the stored account and certificate, loading all AzureAD modules
-        /// and passing checkUser as false. If an engine already exists, this returns true without
+        /// and passing checkUser as false. If an engine already signed in, this returns true without
         /// checking anything. error is written only when the engine reports a non-blank message, so
         /// the caller's value is otherwise left as it was.
         /// </summary>
@@ -146,12 +150,14 @@ namespace SyriNor.Controllers
         {
             bool bReturn = false;
 
-            if (this.pse != null)
+            if (this.pse != null && string.IsNullOrEmpty(this.pse.ErrorMsg))
             {
                 bReturn = true;
             }
             else
             {
+                // An engine whose sign-in failed is released and a new one signs in.
+                this.Dispose();
                 this.pse = new HCRemotePowerShellEngine();
 
                 bReturn = pse.InitializeRemoteRunspaceAndImport(strO365Username, strO365Password, strO365CertThumbprint, ModuleType.AzureAD, true, true, false);
@@ -789,7 +795,7 @@ namespace SyriNor.Controllers
                     {
                         this.Log.Log(Logging.actType.SystemOps, "Set-UserPhoto", String.Format("Get Office 365 domain:{0}, Total Office 365 Domain Users count:{1}", szDomainName, results.Count), Logging.resType.Success);
                     }
-                    bReturn = true;
+                    bReturn = string.IsNullOrEmpty(this.strO365LastError);
                 }
                 else
                 {
@@ -865,7 +871,7 @@ namespace SyriNor.Controllers
                     {
                         this.Log.Log(Logging.actType.SystemOps, "Set-AzureADUser", String.Format("Get Office 365 domain:{0}, Total Office 365 Domain Users count:{1}", szDomainName, results.Count), Logging.resType.Success);
                     }
-                    bReturn = true;
+                    bReturn = string.IsNullOrEmpty(this.strO365LastError);
 
                 }
                 else
@@ -929,7 +935,7 @@ namespace SyriNor.Controllers
                     {
                         this.Log.Log(Logging.actType.SystemOps, "Set-AzureADUserPassword", String.Format("Get Office 365 domain:{0}, Total Office 365 Domain Users count:{1}", szDomainName, results.Count), Logging.resType.Success);
                     }
-                    bReturn = true;
+                    bReturn = string.IsNullOrEmpty(this.strO365LastError);
 
                 }
                 else
@@ -990,7 +996,7 @@ namespace SyriNor.Controllers
                     {
                         this.Log.Log(Logging.actType.SystemOps, "Set-AzureADUser", String.Format("Get Office 365 domain:{0}, Total Office 365 Domain Users count:{1}", szDomainName, results.Count), Logging.resType.Success);
                     }
-                    bReturn = true;
+                    bReturn = string.IsNullOrEmpty(this.strO365LastError);
 
                 }
                 else
@@ -1052,16 +1058,10 @@ namespace SyriNor.Controllers
 
             if (errors != null && errors.Count > 0)
             {
-                // Only reads the error stream when it holds a Collection<ErrorRecord>. For any
-                // other shape the messages are not collected.
-                Collection<ErrorRecord> errs = errors.Read() as Collection<ErrorRecord>;
-
-                if (errs != null)
+                // Every error record on the stream adds its message.
+                foreach (object errmsg in errors.NonBlockingRead())
                 {
-                    foreach (ErrorRecord errmsg in errs)
-                    {
-                        this.strO365LastError += errmsg.Exception.Message;
-                    }
+                    this.strO365LastError += errmsg;
                 }
 
                 // Leaves early so the error text built above is kept instead of being replaced by
@@ -1085,19 +1085,21 @@ namespace SyriNor.Controllers
         #endregion
             
         /// <summary>
-        /// Local runspace variant. Like the remote initializers, it reuses an existing engine and
-        /// reports success without checking it.
+        /// Local runspace variant. Like the remote initializers, it reuses an engine that signed in
+        /// and reports success without checking it again.
         /// </summary>
         private bool initializeRunspace(string username)
         {
             bool bReturn = false;
 
-            if (this.pse != null)
+            if (this.pse != null && string.IsNullOrEmpty(this.pse.ErrorMsg))
             {
                 bReturn = true;
             }
             else
             {
+                // An engine whose sign-in failed is released and a new one signs in.
+                this.Dispose();
                 this.pse = new HCRemotePowerShellEngine();
 
                 bReturn = this.pse.InitializeRunspace(username);

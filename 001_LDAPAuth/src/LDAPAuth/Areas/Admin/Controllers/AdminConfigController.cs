@@ -587,7 +587,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
         [HttpPost]
         public JsonResult GeneratePassword()
         {
-            const string chars = "@!#$%";
+            const string chars = "abcdefghijkmnopqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789@!#$%";
             char[] buffer = new char[8];
             byte[] randomBytes = new byte[4];
             using (RNGCryptoServiceProvider random = new RNGCryptoServiceProvider())
@@ -596,8 +596,8 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 {
                     random.GetBytes(randomBytes);
                     // The four random bytes are read as an unsigned value and reduced modulo the
-                    // symbol count to pick one symbol. For example, 12 % 5 = 2 selects the third
-                    // symbol. This repeats for each of the 8 positions.
+                    // character count to pick one character. For example, 12 % 62 = 12 selects the
+                    // thirteenth. This repeats for each of the 8 positions.
                     buffer[index] = chars[(int)(BitConverter.ToUInt32(randomBytes, 0) % (uint)chars.Length)];
                 }
             }

@@ -136,10 +136,14 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 AuditLogs(ADSelfServicePortal.Models.AuditAction.AdminLogin, "CaptchaNotVerified", false, new { loginDetail });
                 return RedirectToAction("AdminLogin", new { errorCode = "CaptchaNotVerified" });
             }
+            // An answered captcha is spent: a further post needs the one the sign-in page shows next.
+            if (!string.IsNullOrWhiteSpace(ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText))
+                ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText = LDAPAuth.Helper.CaptchaHelper.GetRandomText(8, true);
 
-            LDAPAuth.Models.SecurityConfiguration privateKey = (LDAPAuth.Models.SecurityConfiguration)JsonConvert.DeserializeObject(data.CaptchaConfiguration, typeof(LDAPAuth.Models.SecurityConfiguration));
+            LDAPAuth.Models.SecurityConfiguration privateKey = (LDAPAuth.Models.SecurityConfiguration)JsonConvert.DeserializeObject(data.CaptchaConfiguration ?? string.Empty, typeof(LDAPAuth.Models.SecurityConfiguration));
 
-            if (((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha[1].IsEnabled && data.CaptchaOnLogin == 1)
+            // With no captcha configuration stored, there is no Google captcha to check.
+            if (privateKey != null && ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha[1].IsEnabled && data.CaptchaOnLogin == 1)
             {
                 var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
 
@@ -624,6 +628,8 @@ namespace LDAPAuth.Areas.Admin.Controllers
             using (var directorySearcher = new DirectorySearcher(directoryEntry))
             {
                 directorySearcher.Filter = "(&(UserAccountControl:1.2.840.113556.1.4.803:=512))";
+                // A page size makes the search return every account, not just the server's size limit.
+                directorySearcher.PageSize = 1000;
 
                 using (var SearchCollection = directorySearcher.FindAll())
                 {

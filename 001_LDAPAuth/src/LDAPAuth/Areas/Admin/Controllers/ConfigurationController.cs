@@ -203,7 +203,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
         {
             // The attribute is deleted by its own id, and no dcId is passed.
             StatusModel statusModel = _dcBL.DeleteAdAttribute(id);
-            return Json(new { isSuccess = statusModel, ErrorCode = LanguageManager.GetErrorDesc(statusModel.ErrorCode) }, JsonRequestBehavior.AllowGet);
+            return Json(new { isSuccess = statusModel.IsSuccess, ErrorCode = LanguageManager.GetErrorDesc(statusModel.ErrorCode) }, JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>

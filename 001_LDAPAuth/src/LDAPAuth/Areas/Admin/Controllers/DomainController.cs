@@ -146,9 +146,10 @@ namespace LDAPAuth.Areas.Admin.Controllers
             {
                 // Reading NativeObject forces the bind, so bad credentials or an unreachable
                 // server throw here, before proceedWithPartialConnection is set.
-                var entry = new DirectoryEntry(adsPath, admin, password, OAuthType);
-
-                var nativeObject = entry.NativeObject;
+                using (var entry = new DirectoryEntry(adsPath, admin, password, OAuthType))
+                {
+                    var nativeObject = entry.NativeObject;
+                }
                 // From here the LDAP bind has succeeded. If the domain lookup below throws, the
                 // catch still reports success but adds a warning.
                 proceedWithPartialConnection = true;
@@ -446,9 +447,8 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 SearchValue = searchValue
             });
 
-            // Both totals are set to the number of rows the business layer returned for this
-            // request.
-            var total = list.Count;
+            // Both totals are the number of matching rows, not only this page's.
+            var total = _dcBL.GetAllSelectedOusDetails(dcId, new PaginationDto { PageSize = int.MaxValue, SearchValue = searchValue }).Count;
 
             return Json(new
             {
@@ -539,7 +539,9 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 // The client reads data.disable to know the node inherits its parent's selection.
                 var optionsdict = disableNode? new {disable = true}: new {disable= false};
 
-                foreach (SearchResult searchResult in search.FindAll())
+                using (search)
+                using (SearchResultCollection searchResults = search.FindAll())
+                foreach (SearchResult searchResult in searchResults)
                 {
                     nodes.Add(new JsTreeModel
                     {
@@ -600,7 +602,9 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         SearchScope = SearchScope.OneLevel, Filter = "(&(objectclass=organizationalUnit)(!ou=Microsoft Exchange Security Groups)(!ou=Microsoft Exchange System Objects))"
                     };
 
-                    foreach (SearchResult searchResult in search.FindAll())
+                    using (search)
+                    using (SearchResultCollection searchResults = search.FindAll())
+                    foreach (SearchResult searchResult in searchResults)
                     {
                         nodes.Add(new JsTreeModel
                         {

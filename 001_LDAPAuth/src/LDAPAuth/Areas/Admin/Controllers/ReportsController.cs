@@ -69,16 +69,15 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 ReportType = model.ReportType
             });
 
-            // Both counts come from the list that was returned, so recordsFiltered and
-            // recordsTotal always hold the same value.
-            qurryRecordCount = userReports.UserReports.Count();
+            // Both counts are all the matching rows, not just this page's.
+            qurryRecordCount = userReports.TotalRecords;
 
             // draw is sent back unchanged so DataTables can match this response to its request and
             // ignore late ones.
             return Json(new
             {
                 draw = Draw,
-                recordsFiltered = userReports.UserReports.Count(),
+                recordsFiltered = qurryRecordCount,
                 recordsTotal = qurryRecordCount,
                 data = userReports.UserReports
             }, JsonRequestBehavior.AllowGet);
