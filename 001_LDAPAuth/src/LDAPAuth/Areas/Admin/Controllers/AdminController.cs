@@ -136,9 +136,12 @@ namespace LDAPAuth.Areas.Admin.Controllers
                 AuditLogs(ADSelfServicePortal.Models.AuditAction.AdminLogin, "CaptchaNotVerified", false, new { loginDetail });
                 return RedirectToAction("AdminLogin", new { errorCode = "CaptchaNotVerified" });
             }
-            // An answered captcha is spent: a further post needs the one the sign-in page shows next.
+            // An answered captcha is spent: a further post needs the new one the page shows.
             if (!string.IsNullOrWhiteSpace(ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText))
+            {
                 ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText = LDAPAuth.Helper.CaptchaHelper.GetRandomText(8, true);
+                ViewBag.Img = LDAPAuth.Helper.CaptchaHelper.GetCaptchaImage(ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText);
+            }
 
             LDAPAuth.Models.SecurityConfiguration privateKey = (LDAPAuth.Models.SecurityConfiguration)JsonConvert.DeserializeObject(data.CaptchaConfiguration ?? string.Empty, typeof(LDAPAuth.Models.SecurityConfiguration));
 
