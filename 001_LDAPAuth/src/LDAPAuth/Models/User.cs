@@ -500,11 +500,11 @@ namespace LDAPAuth.Models
         }
 
         /// <summary>
-        /// The pattern is tested against the string form of the posted value. As with any
+        /// The pattern is tested against the posted file's name. As with any
         /// RegularExpressionAttribute, a null or empty value passes, so a missing upload is never
         /// rejected here.
         /// </summary>
-        [RegularExpression("([a-zA-Z0-9\\s_\\\\.\\-:])+(.png|.jpg|.gif)$", ErrorMessage = "Only jpg, jpeg files are allowed.")]
+        [PostedFileName("([a-zA-Z0-9\\s_\\\\.\\-:])+(.png|.jpg|.gif)$", ErrorMessage = "Only jpg, jpeg files are allowed.")]
         public HttpPostedFile PostedThumbnailPhoto
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -834,4 +834,14 @@ namespace LDAPAuth.Models
         /// </summary>
         public DateTime? ExpireDate { get; set; }
 }
+
+    /// <summary>
+    /// A RegularExpressionAttribute that tests a posted file by its name, not by the file object.
+    /// </summary>
+    public class PostedFileNameAttribute : RegularExpressionAttribute
+    {
+        public PostedFileNameAttribute(string pattern) : base(pattern) { }
+
+        public override bool IsValid(object value) => base.IsValid(value is HttpPostedFile file ? file.FileName : value);
+    }
 }
