@@ -70,6 +70,12 @@ namespace LDAPAuth.Tests
                     Assert.Contains("\"ErrorReason\":\"The authenticator code is wrong.\"", Enrol(browser, true, "3", "000000").Body);
                     Assert.Contains("\"ErrorReason\":\"The authenticator code is wrong.\"", Enrol(browser, true, "3", authenticator.GetCurrentPIN("carol@corp.local")).Body);
                     Assert.Contains("\"IsSuccess\":true", Enrol(browser, true, "3", authenticator.GetCurrentPIN(key)).Body);
+                    using (var reset = new Browser())
+                    {
+                        Assert.Contains("\"Validated\":true", reset.Post("/Home/ValidateUser", ("EnrolleeSAMAccountName", "carol"), ("DomainControllerId", "1"), ("isPwdReset", "true")).Body);
+                        Assert.Contains("\"Result\":false", reset.Post("/Home/VerifyAdQuestions", ("AuthenticatorCode", authenticator.GetCurrentPIN("carol@corp.local"))).Body);
+                        Assert.Contains("\"Result\":true", reset.Post("/Home/VerifyAdQuestions", ("AuthenticatorCode", authenticator.GetCurrentPIN(key))).Body);
+                    }
                 }
                 finally
                 {

@@ -274,7 +274,9 @@ namespace ADSelfServicePortal.Controllers
                     case MfaTypes.GoogleAuth:
                     case MfaTypes.MicrosoftAuth:
                         Google.Authenticator.TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
-                        bool isValid = tfa.ValidateTwoFactorPIN(SessionHelper.AuthenticatorKey, enrollmentDto.QRCode);
+                        // The key the enrolment page gave, or else the one the user enrolled with.
+                        string authenticatorKey = SessionHelper.AuthenticatorKey ?? _enrollmentBL.GetAuthenticatorKey(SessionHelper.UserId);
+                        bool isValid = tfa.ValidateTwoFactorPIN(authenticatorKey, enrollmentDto.QRCode);
                         if (isValid != true)
                         {
                             return Json(new StatusModel
@@ -286,7 +288,7 @@ namespace ADSelfServicePortal.Controllers
 
                         User authenticatorUser = UpdateUserDetails(enrollmentDto);
                         if (authenticatorUser.IsSuccess)
-                            authenticatorUser.IsSuccess = _enrollmentBL.SetAuthenticatorKey(SessionHelper.UserId, SessionHelper.AuthenticatorKey);
+                            authenticatorUser.IsSuccess = _enrollmentBL.SetAuthenticatorKey(SessionHelper.UserId, authenticatorKey);
                         return Json(new StatusModel
                         {
                             IsSuccess = authenticatorUser.IsSuccess,
