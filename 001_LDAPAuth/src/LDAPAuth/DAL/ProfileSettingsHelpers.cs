@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 namespace LDAPAuth.DAL
 {
     /// <summary>
-    /// Helpers of the profile settings methods (DomainControllerManager.7).
+    /// Helpers of the profile settings methods (DomainControllerManager.ProfileSettings.cs).
     /// </summary>
     public enum ResultStatus
     {
