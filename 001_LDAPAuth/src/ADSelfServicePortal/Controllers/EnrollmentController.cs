@@ -37,8 +37,8 @@ namespace ADSelfServicePortal.Controllers
                 DomainControllerType = SessionHelper.DCType
             };
 
-            DomainControllerModel domainControllerModel = (DomainControllerModel)_dcBL.GetDomain(SessionHelper.DCId);
-            Enrollment enrollmentData = (Enrollment)_enrollmentBL.GetEnrollmentDetail(SessionHelper.UserPrincipalName, SessionHelper.DCId);
+            DomainControllerModel domainControllerModel = _dcBL.GetDomain(SessionHelper.DCId);
+            Enrollment enrollmentData = _enrollmentBL.GetEnrollmentDetail(SessionHelper.UserPrincipalName, SessionHelper.DCId);
 
             switch (SessionHelper.DCType)
             {
@@ -77,7 +77,7 @@ namespace ADSelfServicePortal.Controllers
                         byte[] image = new byte[0];
                         string jsonOff365 = string.Empty;
                         string error = string.Empty;
-                        bool success = office365.GetUser(domainControllerModel.Domain, (string)SessionHelper.UserPrincipalName, ref jsonOff365, ref error, true);
+                        bool success = office365.GetUser(domainControllerModel.Domain, SessionHelper.UserPrincipalName, ref jsonOff365, ref error, true);
 
                         if (!success)
                         {
@@ -99,7 +99,7 @@ namespace ADSelfServicePortal.Controllers
                         viewModel.UserProfile.FullName = office365User.DisplayName;
                         viewModel.UserProfile.Email = office365User.UserPrincipalName;
                         viewModel.UserProfile.Mobile = office365User.Mobile;
-                        bool hasPhoto = office365.GetUserThumbnailPhoto(domainControllerModel.Domain, (string)SessionHelper.UserPrincipalName, ref image);
+                        bool hasPhoto = office365.GetUserThumbnailPhoto(domainControllerModel.Domain, SessionHelper.UserPrincipalName, ref image);
                         office365.Dispose();
                         viewModel.UserProfile.ThumbnailPhoto = hasPhoto ? image : null;
                     }
@@ -111,16 +111,16 @@ namespace ADSelfServicePortal.Controllers
 
             DCConfigurations configurations = JsonConvert.DeserializeObject<DCConfigurations>(domainControllerModel.Configurations);
 
-            ((MFAViewModel)viewModel.MfaViewModel).MfaEnabledForDc = configurations.MFA.EnabledMfaTypeId;
+            viewModel.MfaViewModel.MfaEnabledForDc = configurations.MFA.EnabledMfaTypeId;
             viewModel.AllowProfileUpdate = configurations.BasicPolicy.ProfileUpdate;
             viewModel.IsEnrolled = enrollmentData.IsSuccess;
 
             if (enrollmentData.IsSuccess)
             {
-                ((MFAViewModel)viewModel.MfaViewModel).MfaEnabledForUser = enrollmentData.MFAType;
-                if (((MFAViewModel)viewModel.MfaViewModel).MfaEnabledForDc == MfaTypes.SystemDefinedQuestion)
+                viewModel.MfaViewModel.MfaEnabledForUser = enrollmentData.MFAType;
+                if (viewModel.MfaViewModel.MfaEnabledForDc == MfaTypes.SystemDefinedQuestion)
                 {
-                    ((MFAViewModel)viewModel.MfaViewModel).UserSecurityQuestions = _securityQueBL.GetAllUserQuestions(enrollmentData.Id, domainControllerModel.Id, "");
+                    viewModel.MfaViewModel.UserSecurityQuestions = _securityQueBL.GetAllUserQuestions(enrollmentData.Id, domainControllerModel.Id, "");
                 }
             }
 
@@ -130,31 +130,31 @@ namespace ADSelfServicePortal.Controllers
                 case MfaTypes.None:
                     break;
                 case MfaTypes.SystemDefinedQuestion:
-                    ((MFAViewModel)viewModel.MfaViewModel).SystemSecurityQuestions = _securityQueBL.GetAllSecurityQuestions(1);
-                    ((MFAViewModel)viewModel.MfaViewModel).TotalSystemSecurityQuestion = configurations.MFA.SystemQuestions;
+                    viewModel.MfaViewModel.SystemSecurityQuestions = _securityQueBL.GetAllSecurityQuestions(1);
+                    viewModel.MfaViewModel.TotalSystemSecurityQuestion = configurations.MFA.SystemQuestions;
                     break;
                 case MfaTypes.AdQuestion:
-                    ((MFAViewModel)viewModel.MfaViewModel).AdSecurityQuestion = _securityQueBL.GetAllSecurityQuestions(2);
-                    ((MFAViewModel)viewModel.MfaViewModel).TotalAdQuestions = configurations.MFA.ADQuestions;
+                    viewModel.MfaViewModel.AdSecurityQuestion = _securityQueBL.GetAllSecurityQuestions(2);
+                    viewModel.MfaViewModel.TotalAdQuestions = configurations.MFA.ADQuestions;
                     break;
                 case MfaTypes.GoogleAuth:
                 case MfaTypes.MicrosoftAuth:
                     if (configurations.MFA.EnabledMfaTypeId != enrollmentData.MFAType)
                     {
                         TwoFactorAuthenticator tfa = new TwoFactorAuthenticator();
-                        string accountName = (string)SessionHelper.UserPrincipalName;
+                        string accountName = SessionHelper.UserPrincipalName;
                         // A random key of the user's own, kept until a code from it is confirmed.
                         SessionHelper.AuthenticatorKey = CaptchaHelper.GetRandomText(20, true);
                         byte[] accountBytes = Encoding.UTF8.GetBytes(SessionHelper.AuthenticatorKey);
                         string secretKey = Base32.ToBase32String(accountBytes, true);
                         SetupCode setupCode = tfa.GenerateSetupCode("AD Self Service Portal", accountName, secretKey, true, 300);
-                        ((MFAViewModel)viewModel.MfaViewModel).QRCode = setupCode.QrCodeSetupImageUrl;
+                        viewModel.MfaViewModel.QRCode = setupCode.QrCodeSetupImageUrl;
                     }
                     break;
                 case MfaTypes.EmailVerify:
                     if (configurations.MFA.EnabledMfaTypeId != enrollmentData.MFAType)
                     {
-                        MFASMTP mfa = (MFASMTP)_userBL.GetSMTPSettings();
+                        MFASMTP mfa = _userBL.GetSMTPSettings();
 
                         string otp = new string(Enumerable.Repeat("0123456789", 6)
                             .Select(s => s[NextSecureIndex(s.Length)]).ToArray());
@@ -174,7 +174,7 @@ namespace ADSelfServicePortal.Controllers
                                         fromAddress = GetUserProfile(null).Email;
                                         break;
                                     case DomainControllerType.Office365:
-                                        fromAddress = (string)SessionHelper.UserPrincipalName;
+                                        fromAddress = SessionHelper.UserPrincipalName;
                                         break;
                                     default:
                                         throw new ArgumentOutOfRangeException();
@@ -252,7 +252,7 @@ namespace ADSelfServicePortal.Controllers
                 switch (mfaType)
                 {
                     case MfaTypes.EmailVerify:
-                        string sentOtp = (string)SessionHelper.RandomEmailNumber;
+                        string sentOtp = SessionHelper.RandomEmailNumber;
                         // A mailed code is good for one try.
                         SessionHelper.RandomEmailNumber = null;
                         if (string.IsNullOrEmpty(sentOtp) || sentOtp != enrollmentDto.EmailOTP)
@@ -310,7 +310,7 @@ namespace ADSelfServicePortal.Controllers
                         }
 
                         enrollmentDto.UserId = SessionHelper.UserId;
-                        StatusModel securityQuestions = (StatusModel)_securityQueBL.AddUserSecurityQuestions(enrollmentDto);
+                        StatusModel securityQuestions = _securityQueBL.AddUserSecurityQuestions(enrollmentDto);
                         return Json(new StatusModel
                         {
                             IsSuccess = securityQuestions.IsSuccess,
@@ -358,11 +358,11 @@ namespace ADSelfServicePortal.Controllers
             User enrolledUser;
             if (enrollmentDto.UpdateMFA)
             {
-                enrolledUser = (User)_enrollmentBL.UpdateEnrollment(userDetail);
+                enrolledUser = _enrollmentBL.UpdateEnrollment(userDetail);
             }
             else
             {
-                enrolledUser = (User)_enrollmentBL.AddEnrollment(userDetail);
+                enrolledUser = _enrollmentBL.AddEnrollment(userDetail);
             }
 
             if (enrolledUser.IsSuccess && !enrollmentDto.UpdateMFA)
@@ -376,7 +376,7 @@ namespace ADSelfServicePortal.Controllers
         [HttpPost]
         public JsonResult SendEmailOTP()
         {
-            MFASMTP mfa = (MFASMTP)_userBL.GetSMTPSettings();
+            MFASMTP mfa = _userBL.GetSMTPSettings();
 
             string otp = new string(Enumerable.Repeat("0123456789", 6)
                 .Select(s => s[NextSecureIndex(s.Length)]).ToArray());
@@ -396,7 +396,7 @@ namespace ADSelfServicePortal.Controllers
                             fromAddress = GetUserProfile(null).Email;
                             break;
                         case DomainControllerType.Office365:
-                            fromAddress = (string)SessionHelper.UserPrincipalName;
+                            fromAddress = SessionHelper.UserPrincipalName;
                             break;
                         default:
                             throw new ArgumentOutOfRangeException();

@@ -26,7 +26,7 @@ namespace ADSelfServicePortal.DAL
                 objParams.Add("@UserDistinguishName", auditLogDto.UserDistinguishName);
                 // InputParams is stored as JSON text; null goes in as DBNull, so the column is
                 // NULL rather than the text "null".
-                objParams.Add("@InputParams", auditLogDto.InputParams != null ? (object)JsonConvert.SerializeObject(auditLogDto.InputParams) : System.DBNull.Value);
+                objParams.Add("@InputParams", auditLogDto.InputParams != null ? JsonConvert.SerializeObject(auditLogDto.InputParams) : System.DBNull.Value);
                 objParams.Add("@Description", auditLogDto.Description);
                 objParams.Add("@LogType", auditLogDto.LogType);
                 objParams.Add("@IPAddress", auditLogDto.IPAddress);

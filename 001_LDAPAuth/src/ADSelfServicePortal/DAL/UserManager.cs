@@ -227,7 +227,7 @@ namespace ADSelfServicePortal.DAL
                     dbConnection.Open();
                     using (dbCommand)
                     {
-                        SqlDataReader result = (SqlDataReader)dbCommand.ExecuteReader();
+                        SqlDataReader result = dbCommand.ExecuteReader();
                         // The INSERT is run through ExecuteReader, and RecordsAffected gives the
                         // number of rows it inserted. Success means exactly one row; any other
                         // count is treated as a failure.
@@ -282,7 +282,7 @@ namespace ADSelfServicePortal.DAL
                     dbConnection.Open();
                     using (dbCommand)
                     {
-                        SqlDataReader result = (SqlDataReader)dbCommand.ExecuteReader();
+                        SqlDataReader result = dbCommand.ExecuteReader();
                         // Success requires exactly one row matching mFASMTP.Id. An Id with no
                         // stored row gives zero affected rows and is reported as a failure.
                         mFASMTP.IsSuccess = (result.RecordsAffected == 1);
@@ -414,7 +414,7 @@ namespace ADSelfServicePortal.DAL
                     dbConnection.Open();
                     using (dbCommand)
                     {
-                        SqlDataReader result = (SqlDataReader)dbCommand.ExecuteReader();
+                        SqlDataReader result = dbCommand.ExecuteReader();
                         // Exactly one inserted row counts as success; anything else returns false
                         // without throwing.
                         success = (result.RecordsAffected == 1);
@@ -453,7 +453,7 @@ namespace ADSelfServicePortal.DAL
                     dbConnection.Open();
                     using (dbCommand)
                     {
-                        SqlDataReader dbResult = (SqlDataReader)dbCommand.ExecuteReader();
+                        SqlDataReader dbResult = dbCommand.ExecuteReader();
                         // Zero rows means no row has this configId. No new row is inserted.
                         status.IsSuccess = dbResult.RecordsAffected == 1;
                     }

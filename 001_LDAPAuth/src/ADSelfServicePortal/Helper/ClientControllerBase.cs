@@ -144,7 +144,7 @@ namespace ADSelfServicePortal.Helper
                         // one account is overwritten on each profile load rather than
                         // accumulating.
                         string filepath = HttpContext.Server.MapPath(@"~/App/Resources/ProfileImages/") + user.UserPrincipalName + "_profile.jpg";
-                        byte[] dateImg = (byte[])user.ThumbnailPhoto;
+                        byte[] dateImg = user.ThumbnailPhoto;
                         // The Bitmap converter decodes the raw attribute bytes; Save with no
                         // format argument chooses the encoding itself, independent of the .jpg
                         // extension.

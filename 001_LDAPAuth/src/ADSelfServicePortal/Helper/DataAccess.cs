@@ -18,7 +18,7 @@ namespace ADSelfServicePortal.Helper
         public static SqlDataReader GetDataReader(string sql, Hashtable @params) {
             // CloseConnection ties the connection's lifetime to the reader, so the caller must
             // close the reader to release it.
-            return (SqlDataReader)GetSqlCommand(sql, @params).ExecuteReader(CommandBehavior.CloseConnection);
+            return GetSqlCommand(sql, @params).ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -123,7 +123,7 @@ namespace LDAPAuth.Controllers
             List<DomainControllerModel> list;
             var text = string.Empty;
             Captcha captcha;
-            var adminConfiguration = (AdminConfiguration)_dcBL.GetAdminConfig();
+            var adminConfiguration = _dcBL.GetAdminConfig();
             if (adminConfiguration != null && adminConfiguration.Status == 1 && !string.IsNullOrEmpty(adminConfiguration.SecuritySettings))
             {
                 try

@@ -34,7 +34,7 @@ namespace LDAPAuth.Controllers
                 // A user domain id of zero means none is set, so the computer's default domain is
                 // used.
                 domainId = GetUserDomain() != 0 ? GetUserDomain() : GetDefaultDomainOfComputer();
-                dcm = (DomainControllerModel)_dcBL.GetDomain( domainId );
+                dcm = _dcBL.GetDomain(domainId);
                 // The secure flags are set before the path and entry are built, so both follow
                 // this controller's SSL mode.
                 SetSecureFlags(dcm.SslMode);
@@ -118,7 +118,7 @@ namespace LDAPAuth.Controllers
                 value = "";
 
                 domainId = GetUserDomain() != 0 ? GetUserDomain() : GetDefaultDomainOfComputer();
-                dcm = (DomainControllerModel)_dcBL.GetDomain( domainId );
+                dcm = _dcBL.GetDomain(domainId);
                 SetSecureFlags( dcm.SslMode );
                 path = "LDAP://" + dcm.DomainControllerIP + GetLDAPPort();
                 entry = new System.DirectoryServices.DirectoryEntry( path, dcm.UserName, dcm.Password, OAuthType );

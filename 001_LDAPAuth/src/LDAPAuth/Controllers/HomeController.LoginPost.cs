@@ -30,13 +30,13 @@ namespace LDAPAuth.Controllers
         public ActionResult Login(User user)
         {
             DirectoryEntry entry = null;
-            var adminConfiguration = (AdminConfiguration) _dcBL.GetAdminConfig();
+            var adminConfiguration = _dcBL.GetAdminConfig();
 
             try
             {
                 if (!string.IsNullOrEmpty(SessionHelper.LoggedIn))
                 {
-                    var username = (string) Request.Form["UserName"];
+                    var username = Request.Form["UserName"];
                     if (username == SessionHelper.LoggedIn)
                     {
                         //Add Audit
@@ -56,7 +56,7 @@ namespace LDAPAuth.Controllers
                 {
                     var model = securityCaptcha.SecurityCaptcha.Captcha.FirstOrDefault(f => f.Type == "ClientLogin");
                     var secretKey = model.SecretKey;
-                    var captchaResponse = (string) Request.Form["g-recaptcha-response"];
+                    var captchaResponse = Request.Form["g-recaptcha-response"];
                     var webClient = new WebClient();
                     var result = webClient.DownloadString("https://www.google.com/recaptcha/api/siteverify?secret=" + secretKey + "&response=" + captchaResponse);
                     var obj = (JObject) JsonConvert.DeserializeObject(result);

@@ -49,7 +49,7 @@ namespace LDAPAuth.Controllers
                 }
 
                 //Upload profie photo
-                var objDomainController = (DomainControllerModel)_dcBL.GetDomain(SessionHelper.DCId);
+                var objDomainController = _dcBL.GetDomain(SessionHelper.DCId);
                 var objOffice365 = new Office365(objDomainController.UserName, objDomainController.Password);
                 var isSuccess = objOffice365.SetUserThumbnailPhoto(objDomainController.Domain, SessionHelper.UserPrincipalName, profilePhoto);
                 objOffice365.Dispose();

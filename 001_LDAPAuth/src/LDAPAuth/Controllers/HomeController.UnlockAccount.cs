@@ -73,7 +73,7 @@ namespace LDAPAuth.Controllers
                     SecurityConfiguration securityConfigurations = (SecurityConfiguration)JsonConvert.DeserializeObject(adminConfigurations.SetSecurityConfigurations, typeof(SecurityConfiguration));
                     if (securityConfigurations != null)
                     {
-                        var securityCaptchaSettings = (SecurityCaptcha)securityConfigurations.SecurityCaptcha;
+                        var securityCaptchaSettings = securityConfigurations.SecurityCaptcha;
                         // Only the first captcha entry decides the mode. When it is enabled, an
                         // 8-character text code is shown; otherwise the site key of the first
                         // Image captcha is used. An empty list or no Image entry throws here and

@@ -47,9 +47,9 @@ namespace LDAPAuth.Controllers
 
                 if (isCaptchaValidated)
                 {
-                    var rc = (AdminConfiguration)_dcBL.GetAdminConfig();
+                    var rc = _dcBL.GetAdminConfig();
 
-                    var dcConfig = (DomainControllerModel)_dcBL.GetDomain(user.DomainControllerId);
+                    var dcConfig = _dcBL.GetDomain(user.DomainControllerId);
 
                     ValidateTheDomainConnection(dcConfig);
                     SessionHelper.TempDCId = dcConfig.Id;
@@ -103,7 +103,7 @@ namespace LDAPAuth.Controllers
 
                                             if (dcConfig.EmailServer != null)
                                             {
-                                                var smtpconf = (DCConfigurations) dcConfig.EmailServer;
+                                                var smtpconf = dcConfig.EmailServer;
                                                 if (smtpconf != null)
                                                 {
                                                     int actionType = isPwdReset ? 2 : 3;
@@ -233,7 +233,7 @@ namespace LDAPAuth.Controllers
 
                                         if (dcConfig.EmailServer != null)
                                         {
-                                            var smtpconf = (DCConfigurations)dcConfig.EmailServer;
+                                            var smtpconf = dcConfig.EmailServer;
                                             if (smtpconf != null)
                                             {
 

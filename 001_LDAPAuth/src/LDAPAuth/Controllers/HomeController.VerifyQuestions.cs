@@ -56,7 +56,7 @@ namespace LDAPAuth.Controllers
             }
             catch (Exception ex)
             {
-                var currentMethod = (MethodBase)MethodInfo.GetCurrentMethod();
+                var currentMethod = MethodInfo.GetCurrentMethod();
                 _eLogsBL.AddError(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
             }
 
@@ -97,7 +97,7 @@ namespace LDAPAuth.Controllers
                                 // 4000000007 gives index 7.
                                 return s[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)s.Length)];
                             }
-                            var mfaSmtp = (MFASMTP)_userBL.GetSMTPSettings();
+                            var mfaSmtp = _userBL.GetSMTPSettings();
                             string chars = "0123456789";
                             // Repeat yields the digit alphabet six times, and each copy becomes
                             // one random digit, so the code is always six digits, such as
@@ -147,7 +147,7 @@ namespace LDAPAuth.Controllers
                             }
                             catch (Exception ex)
                             {
-                                var currentMethod = (MethodBase)MethodInfo.GetCurrentMethod();
+                                var currentMethod = MethodInfo.GetCurrentMethod();
                                 _eLogsBL.AddError(ExceptionType.Controller, $"{currentMethod?.DeclaringType?.FullName} {currentMethod?.Name}{Environment.NewLine}{ex}");
                                 // The failed send is logged with the exception text, while the
                                 // successful send above passes null for it.

@@ -64,7 +64,7 @@ namespace LDAPAuth.Controllers
 
                         // First throws when no configuration entry resolves to DCConfigurations,
                         // and the catch then turns that into a default model.
-                        var dcConfigurations = (DCConfigurations)domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
+                        var dcConfigurations = domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
                         userProfile.EnableShowUserPhoto = dcConfigurations.DisplaySection.EnableShowUserPhotoInUserProfile;
                     }
                     else
@@ -114,7 +114,7 @@ namespace LDAPAuth.Controllers
 
                 var domainController = _dcBL.GetDomain(GetDomainId());
 
-                var dcConfigurations = (DCConfigurations)domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
+                var dcConfigurations = domainController.DCConfigObject.First(x => Type.GetType(x.ConfigAssemblyQualifiedName) == typeof(DCConfigurations));
                 resultSet.EnableShowUserPhoto = dcConfigurations.DisplaySection.EnableShowUserPhotoInUserProfile;
                 var dcType = domainController.ServerType;
                 if (dcType == DomainControllerType.LocalDc)

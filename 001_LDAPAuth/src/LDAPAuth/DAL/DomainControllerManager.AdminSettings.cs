@@ -33,7 +33,7 @@ namespace LDAPAuth.DAL
                     con.Open();
                     using (cmd)
                     {
-                        var dataReader = (SqlDataReader)cmd.ExecuteReader();
+                        var dataReader = cmd.ExecuteReader();
                         adminConfiguration.IsSuccess = dataReader.RecordsAffected == 1;
                         adminConfiguration.ErrorMessage = adminConfiguration.IsSuccess ? StringConstants._SuccessMessage : StringConstants._GenericErrorMessage;
                         dataReader.Close();
@@ -82,7 +82,7 @@ namespace LDAPAuth.DAL
                     con.Open();
                     using (cmd)
                     {
-                        var dataReader = (SqlDataReader)cmd.ExecuteReader();
+                        var dataReader = cmd.ExecuteReader();
                         adminConfiguration.IsSuccess = dataReader.RecordsAffected == 1;
                         adminConfiguration.ErrorMessage = adminConfiguration.IsSuccess ? StringConstants._SuccessMessage : StringConstants._GenericErrorMessage;
                     }
@@ -121,7 +121,7 @@ namespace LDAPAuth.DAL
                     con.Open();
                     using (cmd)
                     {
-                        var dataReader = (SqlDataReader)cmd.ExecuteReader();
+                        var dataReader = cmd.ExecuteReader();
                         deleteAccess.IsSuccess = dataReader.RecordsAffected == 1;
                         deleteAccess.ErrorMessage = deleteAccess.IsSuccess ? StringConstants._SuccessMessage : deleteAccess.ErrorMessage;
                         dataReader.Close();
@@ -166,7 +166,7 @@ namespace LDAPAuth.DAL
                     con.Open();
                     using (cmd)
                     {
-                        var dataReader = (SqlDataReader)cmd.ExecuteReader();
+                        var dataReader = cmd.ExecuteReader();
                         deleteAccess.IsSuccess = dataReader.RecordsAffected == 1;
                         deleteAccess.ErrorMessage = deleteAccess.IsSuccess ? StringConstants._SuccessMessage : deleteAccess.ErrorMessage;
                         dataReader.Close();
@@ -248,7 +248,7 @@ namespace LDAPAuth.DAL
                     connection.Open();
                     using (cmd)
                     {
-                        var dataReader = (SqlDataReader)cmd.ExecuteReader();
+                        var dataReader = cmd.ExecuteReader();
                         isSuccess = dataReader.RecordsAffected == 1;
                         cmd.Dispose();
                     }

@@ -261,7 +261,7 @@ namespace LDAPAuth.DAL
                 objParms.Add("@DomainControllerId", dcData.Id);
                 // The duplicate check passes both Domain and Id to the stored procedure. Any
                 // returned row counts as a duplicate.
-                dr = (SqlDataReader)DataAccess.GetDataReader("spCheckLDAPAccountExists", objParms);
+                dr = DataAccess.GetDataReader("spCheckLDAPAccountExists", objParms);
                 if (dr.HasRows)
                 {
                     dcData.Action = "Exists";
@@ -277,7 +277,7 @@ namespace LDAPAuth.DAL
                 objParms.Add("@IsDefault", dcData.IsDefault);
                 objParms.Add("@DomainControllerType", dcData.ControllerType);
                 dr.Close();
-                dr = (SqlDataReader)DataAccess.GetDataReader("spInsLDAPAccounts", objParms);
+                dr = DataAccess.GetDataReader("spInsLDAPAccounts", objParms);
                 if (dr.Read())
                 {
                     int domainControllerId = Convert.ToInt32(dr["DomainControllerId"]);

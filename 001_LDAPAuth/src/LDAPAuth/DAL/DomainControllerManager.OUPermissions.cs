@@ -98,7 +98,7 @@ namespace LDAPAuth.DAL
                     sqlCommand.Parameters.AddWithValue("@isCustom", true);                    
                     sqlCommand.Parameters.AddWithValue("@ouPermissionId", ouPermissionId);
                     connection.Open();
-                    using (var result = (SqlDataReader)sqlCommand.ExecuteReader())
+                    using (var result = sqlCommand.ExecuteReader())
                     {
                         if (result.Read())
                         {
@@ -144,7 +144,7 @@ namespace LDAPAuth.DAL
                     sqlCommand.Parameters.AddWithValue("@ouPermissionId", ouPermissionId);
                     sqlCommand.Parameters.AddWithValue("@includeSubOUs", includeSubOUs);
                     connection.Open();
-                    using (var result = (SqlDataReader)sqlCommand.ExecuteReader())
+                    using (var result = sqlCommand.ExecuteReader())
                     {
                         if (result.Read())
                         {
@@ -262,7 +262,7 @@ namespace LDAPAuth.DAL
                     var sqlCommand = new SqlCommand("CustomAttributes_Update @attrId", connection);
                     sqlCommand.Parameters.AddWithValue("@attrId", attrId);
                     connection.Open();
-                    using (var result = (SqlDataReader)sqlCommand.ExecuteReader())
+                    using (var result = sqlCommand.ExecuteReader())
                     {
                         if (result.Read())
                         {

@@ -183,7 +183,7 @@ namespace LDAPAuth.DAL
                 status.ErrorCode = ExceptionLog.LogError(ex, this.GetType().Name, MethodInfo.GetCurrentMethod().Name, DateTime.Now);
             }
 
-            auditHashtable.Add("@AuditAction", (int)AuditAction.AddProfileSetting);
+            auditHashtable.Add("@AuditAction", AuditAction.AddProfileSetting);
             // If the insert failed before an identity was read, attributes.Id still holds whatever
             // value the caller passed in, and that value is what gets audited.
             auditHashtable.Add("@AuditDescription", string.Format(MessageHelper.AD_SOURCE_NEW_ATTRIBUTE_ADDITION, GlobalData.AdminSession.UserName, attributes.Caption, attributes.Id, attributes.AttributeName));

@@ -181,7 +181,7 @@ namespace LDAPAuth.DAL
                     sqlconnection.Open();
                     using (cmd)
                     {
-                        SqlDataReader dr = cmd.ExecuteReader() as SqlDataReader;
+                        SqlDataReader dr = cmd.ExecuteReader();
                         while (dr.Read())
                         {
                             // The procedure signals success with 1 in the first column. Any other
@@ -237,7 +237,7 @@ namespace LDAPAuth.DAL
                     sqlconnection.Open();
                     using (cmd)
                     {
-                        SqlDataReader dr = cmd.ExecuteReader() as SqlDataReader;
+                        SqlDataReader dr = cmd.ExecuteReader();
                         while (dr.Read())
                         {
                             // As with the MFA update, a first column of 1 means the status row
@@ -387,7 +387,7 @@ namespace LDAPAuth.DAL
                     { EnumHelper.GetEnumDescription(SPParameters.OUDN), ouDN }
                 };
 
-                sdr = DataAccess.GetDataReader(StoredProcedures.CheckSelectedSubOUs, paramValues) as SqlDataReader;
+                sdr = DataAccess.GetDataReader(StoredProcedures.CheckSelectedSubOUs, paramValues);
 
                 while (sdr.Read())
                 {

@@ -431,7 +431,7 @@ namespace LDAPAuth.DAL
                 ht["@userProfileId"] = attrId;
                 // Same procedure as GetAllADUserAttributes, but keyed by @userProfileId instead of
                 // a section.
-                using (var dr = (SqlDataReader)ADSelfServicePortal.Helper.DataAccess.GetDataReader("spGetUserProfilesData", ht))
+                using (var dr = ADSelfServicePortal.Helper.DataAccess.GetDataReader("spGetUserProfilesData", ht))
                 {
                     if (dr.HasRows)
                     {

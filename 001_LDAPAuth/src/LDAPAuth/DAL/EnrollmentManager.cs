@@ -28,15 +28,15 @@ namespace LDAPAuth.DAL
                 Hashtable parameters = new Hashtable()
                 {
                     { "77yy77ykOO-_ve-_tyUQ77ynTRrvv73vv73vv71x", userDto.UserPrincipalName },
-                    { "77yy77ykOO-_ve-_tyU177yNO--_ve-_vWU477-9", string.IsNullOrWhiteSpace(userDto.Email) ? (object) DBNull.Value : userDto.Email },
+                    { "77yy77ykOO-_ve-_tyU177yNO--_ve-_vWU477-9", string.IsNullOrWhiteSpace(userDto.Email) ? DBNull.Value : userDto.Email },
                     { "77yy77ykOO-_ve-_tyUg771c", userDto.DCid },
-                    { "77yy77ykOO-_ve-_tyVr355P355P355z", userDto.PasswordExpiresOn != null ? (object) userDto.PasswordExpiresOn : DBNull.Value },
+                    { "77yy77ykOO-_ve-_tyVr355P355P355z", userDto.PasswordExpiresOn != null ? userDto.PasswordExpiresOn : DBNull.Value },
                     { "77yy77ykOO-_ve-_tyc2761Oc2776Oc2764", userDto.IpAddress },
                     { "77yy77ykOO-_ve-_tyc2761Oc2776Oc2771", (int)userDto.MFAType }
                 };
 
                 //Calling DataAccess Method for the insert and update operation of the the input parameters.
-                dataReader = (SqlDataReader)ADSelfServicePortal.Helper.DataAccess.GetDataReader(spName, parameters);
+                dataReader = ADSelfServicePortal.Helper.DataAccess.GetDataReader(spName, parameters);
 
                 //reading the dataa and settring the properites of the user model
                 if (dataReader.Read())
@@ -47,7 +47,7 @@ namespace LDAPAuth.DAL
                 if (userDto.IsSuccess)
                 {
                     userDto.ErrorCode = "7712777677X70JWLlO-_ve-_vVTvv70lMllW77-9bfqSkWBt77yH77duHNdg77yl77-977-977-9QSnvv73vv70z77-977-9CRPvv73vv73vv73vv71t";
-                    SaveLogs(Solution.Enrollment, (string)userDto.ErrorCode, true, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
+                    SaveLogs(Solution.Enrollment, userDto.ErrorCode, true, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
                     result = userDto;
                     return result;
                 }
@@ -61,7 +61,7 @@ namespace LDAPAuth.DAL
             {
                 dataReader?.Close();
             }
-            SaveLogs(Solution.Enrollment, (string)userDto.ErrorCode, false, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
+            SaveLogs(Solution.Enrollment, userDto.ErrorCode, false, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
             return userDto;
         }
 
@@ -82,7 +82,7 @@ namespace LDAPAuth.DAL
                         connection.Open();
                         using (SqlCommand cmd = command)
                         {
-                            using (SqlDataReader dataReader = (SqlDataReader)cmd.ExecuteReader())
+                            using (SqlDataReader dataReader = cmd.ExecuteReader())
                             {
                                 if (dataReader.Read())
                                 {
@@ -121,7 +121,7 @@ namespace LDAPAuth.DAL
                     { "77yy77ykOO-_ve-_tyU177yNO--_ve-_vWU477-9", userPrincipalName }
                 };
 
-                using (SqlDataReader dataReader = (SqlDataReader)ADSelfServicePortal.Helper.DataAccess.GetDataReader("3CFPpOo_RAYe77yy77ykOO-_ve-_tyU1Ke-_ve-_vVjvv70bUBlP77-9e-_ve-_ve-_ve-_ve-_vRDvv70LwrQM77-977ynFl3frHTvv71yIe-_ve-_ve-_ve-_ve-_vWZJWRNoQe-_ve-_vVB177-9a39DCO-_ve-_vVJAEDxT77-977ynfBdUVV3vv70D77-9MRYbJe-_vRsoOBHvv70CPg==", parameters))
+                using (SqlDataReader dataReader = ADSelfServicePortal.Helper.DataAccess.GetDataReader("3CFPpOo_RAYe77yy77ykOO-_ve-_tyU1Ke-_ve-_vVjvv70bUBlP77-9e-_ve-_ve-_ve-_ve-_vRDvv70LwrQM77-977ynFl3frHTvv71yIe-_ve-_ve-_ve-_ve-_vWZJWRNoQe-_ve-_vVB177-9a39DCO-_ve-_vVJAEDxT77-977ynfBdUVV3vv70D77-9MRYbJe-_vRsoOBHvv70CPg==", parameters))
                 {
                     if (dataReader.Read())
                     {
@@ -179,7 +179,7 @@ namespace LDAPAuth.DAL
                 ADSelfServicePortal.Helper.DataAccess.ExecuteDataCommand("3CFPpOo_RAYe77yy77ykOO-_ve-_tyUGrvv70777-9Nhx7Ou-_vS9A", parameters);
                 userDto.IsSuccess = true;
                 userDto.ErrorCode = "MfaPolicyUpdated";
-                SaveLogs(Solution.MFAPolicyUpdate, (string)userDto.ErrorCode, true, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
+                SaveLogs(Solution.MFAPolicyUpdate, userDto.ErrorCode, true, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
                 result = userDto;
                 return result;
             }
@@ -189,7 +189,7 @@ namespace LDAPAuth.DAL
                 _exceptionLogsBL.AddError(ADSelfServicePortal.Models.ExceptionType.SQL, string.Format("3CFPpOo_RAYe77-9DiVk77-977-9USR14pO-_vW80SUxv77-9e-_qyK9t3sKSVi-_vSvvv70-e-_qyLvv701z77ynMQ==", baseMethod.ReflectedType.Name, baseMethod.Name, ex.Message));
             }
 
-            SaveLogs(Solution.MFAPolicyUpdate, (string)userDto.ErrorCode, false, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
+            SaveLogs(Solution.MFAPolicyUpdate, userDto.ErrorCode, false, new { userDto = userDto }, "", ADSelfServicePortal.Models.UserRole.User);
 
             return userDto;
         }
@@ -422,7 +422,7 @@ namespace LDAPAuth.DAL
                     string commandText = "3CFPpOo_RAYe77-9LMImWk9ZOB4jbzpsbsWSIwE4RnNLc3wuKzh7I3oj77-977ynOwDvv73vv71QLCBQIVDvv73vv70977-9Z--XmS1sBO_YsU0cRER5Bnly77-95t1dn5NOWtCt_YG-77-9CUg2DO-_vXk222xMd--_vTPvv73vv71p77-9X-6rsi0I77-9be-_vWkRBAgwbXxDCu-_ve-_ve-_vQ==" + columnName + "3CFPpOo_RAYe77-977-9beGsgyI9ZO2cqOqsn7x9";
                     using (SqlCommand command = new SqlCommand(commandText, connection))
                     {
-                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyUQ777-9VjXvv71yOO-_vQwY77-9SEl577-9e--_vV1577-977-977-977-977-9VXRaPTzAuTvv71077-9de-_ve-_vVk-WX7as4ghQ==", string.IsNullOrWhiteSpace(value) ? (object) DBNull.Value : value);
+                        command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyUQ777-9VjXvv71yOO-_vQwY77-9SEl577-9e--_vV1577-977-977-977-977-9VXRaPTzAuTvv71077-9de-_ve-_vVk-WX7as4ghQ==", string.IsNullOrWhiteSpace(value) ? DBNull.Value : value);
                         command.Parameters.AddWithValue("77yy77ykOO-_ve-_tyc2761Oc2776Oc278", LDAPAuth.Helper.SessionHelper.UserId);
                         connection.Open();
                         using (SqlCommand cmd = command)

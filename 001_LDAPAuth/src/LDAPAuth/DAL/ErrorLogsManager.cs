@@ -60,7 +60,7 @@ namespace LDAPAuth.DAL
 
 
                 //Get all error logs.
-                SqlDataReader objSqlDataReader = (SqlDataReader)DataAccess.GetDataReader(Constants.GetErrorAuditLogs, objErrorLogTable);
+                SqlDataReader objSqlDataReader = DataAccess.GetDataReader(Constants.GetErrorAuditLogs, objErrorLogTable);
                 using (objSqlDataReader)
                 {
 

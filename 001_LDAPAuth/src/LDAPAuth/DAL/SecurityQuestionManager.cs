@@ -161,7 +161,7 @@ namespace LDAPAuth.DAL
             {
                 Hashtable parameters = new Hashtable();
                 parameters.Add("AttributeId", attributeId);
-                reader = (SqlDataReader)DataAccess.GetDataReader("Get_AttributeDetails", parameters);
+                reader = DataAccess.GetDataReader("Get_AttributeDetails", parameters);
                 if (reader.Read())
                 {
                     attributeName = reader["Attribute_View_Name"].ToString();

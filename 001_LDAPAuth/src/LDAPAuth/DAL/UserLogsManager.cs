@@ -228,7 +228,7 @@ namespace LDAPAuth.DAL
 
                 // The cast assumes DataAccess returns a SqlDataReader; any other reader type
                 // throws InvalidCastException, which is logged.
-                var reader = (SqlDataReader)DataAccess.GetDataReader("SP_GetAdminAuditLogs", parameters);
+                var reader = DataAccess.GetDataReader("SP_GetAdminAuditLogs", parameters);
 
                 using (reader)
                 {

@@ -85,7 +85,7 @@ namespace LDAPAuth.Helper
             if (string.IsNullOrEmpty(_webRoot))
             {
                 // Read once and kept for the process lifetime.
-                _webRoot = (string)System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
+                _webRoot = System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath;
             }
             return _webRoot;
         }
@@ -160,9 +160,9 @@ namespace LDAPAuth.Helper
             doc = new XmlDocument();
             doc.Load(sPath);
 
-            xlErrDesc = (XmlNode)doc.SelectSingleNode("//errors/e[@id='" + errorCode + "']");
+            xlErrDesc = doc.SelectSingleNode("//errors/e[@id='" + errorCode + "']");
 
-            return (string)(xlErrDesc == null ? "" : xlErrDesc.InnerText);
+            return xlErrDesc == null ? "" : xlErrDesc.InnerText;
         }
     
         // The session's language, under the names the controllers set it by.

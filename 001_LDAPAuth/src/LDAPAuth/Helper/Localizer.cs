@@ -33,7 +33,7 @@ namespace LDAPAuth.Helper
             string language;
             try
             {
-                language = (String)SessionHelper.Language;
+                language = SessionHelper.Language;
                 sLr = LanguageManager.GetCaption(errorCode, language, true);
             }
             catch (Exception)
@@ -53,7 +53,7 @@ namespace LDAPAuth.Helper
             string language;
             try
             {
-                language = (String)SessionHelper.Language;
+                language = SessionHelper.Language;
                 sLr = LanguageManager.GetCaption(key, language, isMsg);
             }
             catch (Exception)
@@ -88,7 +88,7 @@ namespace LDAPAuth.Helper
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string E(string errorCode)
         {
-            return (string)LocalizeError(errorCode);
+            return LocalizeError(errorCode);
         }
     }
 }

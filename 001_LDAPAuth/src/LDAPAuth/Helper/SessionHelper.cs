@@ -15,7 +15,7 @@ namespace LDAPAuth.Helper
 
         public static string Username
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(6996)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(6996)]);
             set => HttpContext.Current.Session[SessionKey(6996)] = value;
         }
 
@@ -33,19 +33,19 @@ namespace LDAPAuth.Helper
 
         public static string Password
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(10390)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(10390)]);
             set => HttpContext.Current.Session[SessionKey(10390)] = value;
         }
 
         public static string Guid
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21528)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21528)]);
             set => HttpContext.Current.Session[SessionKey(21528)] = value;
         }
         
         public static string UserPrincipalName
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(7352)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(7352)]);
             set => HttpContext.Current.Session[SessionKey(7352)] = value;
         }
 
@@ -69,7 +69,7 @@ namespace LDAPAuth.Helper
         
         public static string UserEmail
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21594)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21594)]);
             set => HttpContext.Current.Session[SessionKey(21594)] = value;
         }
 
@@ -90,7 +90,7 @@ namespace LDAPAuth.Helper
 
         public static string TempUserName
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21636)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21636)]);
             set => HttpContext.Current.Session[SessionKey(21636)] = value;
         }
 
@@ -130,25 +130,25 @@ namespace LDAPAuth.Helper
 
         public static string RandomEmailNumber
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21748)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21748)]);
             set => HttpContext.Current.Session[SessionKey(21748)] = value;
         }
         
         public static string Language
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21786)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21786)]);
             set => HttpContext.Current.Session[SessionKey(21786)] = value;
         }
         
         public static string LanguagePath
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21806)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21806)]);
             set => HttpContext.Current.Session[SessionKey(21806)] = value;
         }
 
         public static string LanguageRlt
         {
-            get => (string)GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21834)]);
+            get => GeneralHelper.TryStringParse(HttpContext.Current.Session[SessionKey(21834)]);
             set => HttpContext.Current.Session[SessionKey(21834)] = value;
         }
 

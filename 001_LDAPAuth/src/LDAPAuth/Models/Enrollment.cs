@@ -33,7 +33,7 @@ namespace LDAPAuth.Models
         /// <summary>"in" for an enrolled user, "pa" while the enrolment is blocked; null when there is none.</summary>
         public string OptInState => !IsSuccess ? null : BlockedUntil > DateTime.Now ? "pa" : "in";
         public DateTime? PausedStartDate => null;
-        public DateTime? PausedEndDate => BlockedUntil > DateTime.Now ? BlockedUntil : (DateTime?)null;
+        public DateTime? PausedEndDate => BlockedUntil > DateTime.Now ? BlockedUntil : null;
         public bool DefineIndefinitePause => false;
         public UserRole Role { get; set; } = UserRole.Client;
         public DateTime? PasswordExpiresOn { get; set; }

@@ -58,7 +58,7 @@ namespace SyriNor.Controllers
 
                 if (objLogFile != null && objLogFile.CanWrite)
                 {
-                    objLogWriter = new StreamWriter((Stream)objLogFile);
+                    objLogWriter = new StreamWriter(objLogFile);
                     // The banner is written only into an empty file, so reopening an existing log
                     // adds no new header.
                     if (objLogFile.Length == 0)

@@ -89,7 +89,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                     if (privateKey != null)
                     {
                         // Simple captcha when enabled, otherwise gcaptcha
-                        if (((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha[0].IsEnabled)
+                        if (privateKey.SecurityCaptcha.Captcha[0].IsEnabled)
                         {
                             var captchaText = LDAPAuth.Helper.CaptchaHelper.GetRandomText(8, true);
                             ADSelfServicePortal.Helper.AdminSessionHelper.CaptchaText = captchaText;
@@ -97,7 +97,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         }
                         else
                         {
-                            var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
+                            var gcaptcha = privateKey.SecurityCaptcha.Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
                             ViewBag.PublicKey = gcaptcha.PublicKey;
                         }
                     }
@@ -146,9 +146,9 @@ namespace LDAPAuth.Areas.Admin.Controllers
             LDAPAuth.Models.SecurityConfiguration privateKey = (LDAPAuth.Models.SecurityConfiguration)JsonConvert.DeserializeObject(data.CaptchaConfiguration ?? string.Empty, typeof(LDAPAuth.Models.SecurityConfiguration));
 
             // With no captcha configuration stored, there is no Google captcha to check.
-            if (privateKey != null && ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha[1].IsEnabled && data.CaptchaOnLogin == 1)
+            if (privateKey != null && privateKey.SecurityCaptcha.Captcha[1].IsEnabled && data.CaptchaOnLogin == 1)
             {
-                var gcaptcha = ((LDAPAuth.Models.SecurityCaptcha)privateKey.SecurityCaptcha).Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
+                var gcaptcha = privateKey.SecurityCaptcha.Captcha.FirstOrDefault(it => (it.CaptchaType == ADSelfServicePortal.Models.CaptchaTypes.GoogleCaptcha));
 
                 using (var w = new WebClient())
                 {
@@ -205,7 +205,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             {
                 try
                 {
-                    var dcModel = (LDAPAuth.Models.DomainControllerModel)_dcBL.GetDomain(data.AdminAuthSettings.DcId);
+                    var dcModel = _dcBL.GetDomain(data.AdminAuthSettings.DcId);
 
                     string ldapConnectionString = "LDAP://" + dcModel.DCName;
                     SetSecureFlags(dcModel.SecurityType.ToUpper());
@@ -274,7 +274,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
         private bool UserMatchesValue(DirectoryEntry entry, string userName, string value)
         {
             string escapedUserName = EscapeLdapFilterValue(userName);
-            var sr = (SearchResult)new DirectorySearcher(entry, "(|(sAMAccountName=" + escapedUserName + ")(mail=" + escapedUserName + "))", new string[] { "distinguishedName" }).FindOne();
+            var sr = new DirectorySearcher(entry, "(|(sAMAccountName=" + escapedUserName + ")(mail=" + escapedUserName + "))", new string[] { "distinguishedName" }).FindOne();
             return sr != null && sr.Properties["distinguishedName"].Contains(value);
         }
 
@@ -322,7 +322,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
                         ds.Filter = "(|(sAMAccountName=" + escapedUserName + ")(userPrincipalName=" + escapedUserName + "))";
                     }
 
-                    SearchResult srt = (SearchResult)ds.FindOne();
+                    SearchResult srt = ds.FindOne();
                     using (var userEntry = srt?.GetDirectoryEntry())
                     {
                         if (srt != null)
@@ -582,7 +582,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
         public JsonResult DomainControllerADUserStats(int dcId)
         {
             var allAdUsers = _userBL.GetAllUsers(0, false);
-            var dcModel = (LDAPAuth.Models.DomainControllerModel)_dcBL.GetDomain(dcId);
+            var dcModel = _dcBL.GetDomain(dcId);
 
             int office365UsersCount = 0;
             try
@@ -624,7 +624,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
 
         private int GetADUsersCount(int dcId)
         {
-            var dcModel = (LDAPAuth.Models.DomainControllerModel)_dcBL.GetDomain(dcId);
+            var dcModel = _dcBL.GetDomain(dcId);
             string ldapConnectionString = string.Format("LDAP://{0}", dcModel.DCName);
 
             using (var directoryEntry = new DirectoryEntry(ldapConnectionString, dcModel.UserName, dcModel.Password))
