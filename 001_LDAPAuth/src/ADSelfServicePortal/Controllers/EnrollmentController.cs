@@ -130,11 +130,11 @@ namespace ADSelfServicePortal.Controllers
                 case MfaTypes.None:
                     break;
                 case MfaTypes.SystemDefinedQuestion:
-                    viewModel.MfaViewModel.SystemSecurityQuestions = _securityQueBL.GetAllSecurityQuestions(1);
+                    viewModel.MfaViewModel.SystemSecurityQuestions = _securityQueBL.GetAllSecurityQuestions((int)MfaTypes.SystemDefinedQuestion);
                     viewModel.MfaViewModel.TotalSystemSecurityQuestion = configurations.MFA.SystemQuestions;
                     break;
                 case MfaTypes.AdQuestion:
-                    viewModel.MfaViewModel.AdSecurityQuestion = _securityQueBL.GetAllSecurityQuestions(2);
+                    viewModel.MfaViewModel.AdSecurityQuestion = _securityQueBL.GetAllSecurityQuestions((int)MfaTypes.AdQuestion);
                     viewModel.MfaViewModel.TotalAdQuestions = configurations.MFA.ADQuestions;
                     break;
                 case MfaTypes.GoogleAuth:

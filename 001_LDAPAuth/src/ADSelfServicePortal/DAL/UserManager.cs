@@ -74,8 +74,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             // Never null. On an error the list is empty or holds the rows read before the failure.
             return usersList;
@@ -122,8 +122,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             return userAccesses;
         }
@@ -161,8 +161,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             return userAccesses;
         }
@@ -201,8 +201,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             return attempts;
         }
@@ -248,8 +248,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             // Reached when the insert affected a row count other than one or threw an exception.
             // The password is replaced here too, so the caller gets the same masked value whatever
@@ -301,8 +301,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             // Shared failure path for both a zero-row update and an exception. The password is
             // replaced before logging, the same as on success.
@@ -341,10 +341,10 @@ namespace ADSelfServicePortal.DAL
                 }
 
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                var m = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", m.ReflectedType.Name, m.Name, x.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             // Reached only after an exception, because the success branch always returns.
             SaveLogs(AuditAction.DisEnrollUser, success.ErrorCode, false, new { user });
@@ -377,10 +377,10 @@ namespace ADSelfServicePortal.DAL
                     break;
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                var m = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", m.ReflectedType.Name, m.Name, x.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             return smtp;
         }
@@ -423,8 +423,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             return success;
         }
@@ -473,8 +473,8 @@ namespace ADSelfServicePortal.DAL
             }
             catch (Exception ex)
             {
-                var x = MethodBase.GetCurrentMethod();
-                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", x.ReflectedType.Name, x.Name, ex.Message));
+                var currentMethod = MethodBase.GetCurrentMethod();
+                _exceptionLogsBL.AddError(ExceptionType.SQL, string.Format("Error: {0} Method: {1} \n Data: {2}", currentMethod.ReflectedType.Name, currentMethod.Name, ex.Message));
             }
             // On the failure path the reason always comes from GenErrorBackend, which matches the
             // ErrorCode left there by the default or by the zero-row result.

@@ -13,21 +13,21 @@ namespace ADSelfServicePortal.Helper
         /// <returns></returns>
         public static bool PasswordNeverExpire(DirectoryEntry directoryEntry)
         {
-            bool flag = false;
-            int num;
+            bool neverExpires = false;
+            int userAccountControl;
             // The cast throws if userAccountControl has no value, and nothing here catches it.
-            num = (int)directoryEntry.Properties["userAccountControl"].Value;
+            userAccountControl = (int)directoryEntry.Properties["userAccountControl"].Value;
             // Only this one bit is tested; every other flag in userAccountControl is ignored.
-            int num2 = 65536; //DONT_EXPIRE_PASSWORD 
-            if (Convert.ToBoolean(num & num2))
+            int dontExpirePassword = 65536; //DONT_EXPIRE_PASSWORD 
+            if (Convert.ToBoolean(userAccountControl & dontExpirePassword))
             {
-                flag = true;
+                neverExpires = true;
             }
             else
             {
-                flag = false;
+                neverExpires = false;
             }
-            return flag;
+            return neverExpires;
         }
 
         /// <summary>
@@ -49,12 +49,12 @@ namespace ADSelfServicePortal.Helper
                 // Null, empty or whitespace-only input yields an empty string.
                 if (!string.IsNullOrWhiteSpace(password))
                 {
-                    // Positions up to num stay visible, so with num at 0 only the first character
+                    // Positions up to lastVisibleIndex stay visible, so with it at 0 only the first character
                     // shows: "secret" becomes "s*****".
-                    int num = 0;
+                    int lastVisibleIndex = 0;
                     for (index = 0; index < password.Length; index++)
                     {
-                        if (index > num)
+                        if (index > lastVisibleIndex)
                         {
                             str.Append('*');
                         }

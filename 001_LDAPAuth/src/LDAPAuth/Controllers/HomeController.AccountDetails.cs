@@ -104,7 +104,7 @@ namespace LDAPAuth.Controllers
         /// NoInlining keeps GetCurrentMethod in the catch block naming this method.
         /// </summary>
         [MethodImpl( MethodImplOptions.NoInlining )]
-        private string GetFieldValue( string a )
+        private string GetFieldValue( string attributeName )
         {
             string result;
             DomainControllerModel dcm = default;
@@ -126,7 +126,7 @@ namespace LDAPAuth.Controllers
                 {
                     // Returns "" for a missing or empty attribute, and only the first value of a
                     // multi-valued one.
-                    value = string.IsNullOrEmpty( entry.Properties[a]?.Value?.ToString() ) ? "" : entry.Properties[a][0].ToString();
+                    value = string.IsNullOrEmpty( entry.Properties[attributeName]?.Value?.ToString() ) ? "" : entry.Properties[attributeName][0].ToString();
                     if ( entry != null )
                         entry.Close();
                 }

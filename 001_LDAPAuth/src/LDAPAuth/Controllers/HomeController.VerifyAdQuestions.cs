@@ -43,7 +43,7 @@ namespace LDAPAuth.Controllers
             StoreAnswers();
             if (!string.IsNullOrEmpty(GetUserName()))
             {
-                List<SecurityQuestion> listAllSecQue = _securityQueBL.GetAllSecurityQuestions(2);
+                List<SecurityQuestion> listAllSecQue = _securityQueBL.GetAllSecurityQuestions((int)MfaTypes.AdQuestion);
                 List<SecurityQuestion> listUserQue = _securityQueBL.GetAllUserQuestions(0, GetDirectoryId(), GetUserName());
 
                 // Validate the answers of the security questions set in portal

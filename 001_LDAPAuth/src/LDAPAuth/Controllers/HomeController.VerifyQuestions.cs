@@ -78,7 +78,7 @@ namespace LDAPAuth.Controllers
                             ViewBag.MicrosoftAuth = true;
                             break;
                         case MfaTypes.AdQuestion:
-                            var adQuestionsList = _securityQueBL.GetAllSecurityQuestions(2);  // 2 for AD Questions
+                            var adQuestionsList = _securityQueBL.GetAllSecurityQuestions((int)MfaTypes.AdQuestion);
                             var adQuestionsCount = dcConfig.MfaSettings.NoOfAdQuestionsToShow;
                             ViewBag.AdQuestions = adQuestionsList;
                             ViewBag.NoOfAdQuestions = adQuestionsCount;

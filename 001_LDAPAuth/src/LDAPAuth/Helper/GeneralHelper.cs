@@ -48,12 +48,12 @@ namespace LDAPAuth.Helper
             string installationPath = GetInstallationPath();
             XPathDocument xpathDocument = new XPathDocument(installationPath + Constant.DB.AppDb);
             XPathNavigator xpathNavigator = xpathDocument.CreateNavigator();
-            string value = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Server").InnerXml;
-            string value2 = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/User").InnerXml;
-            string value3 = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Database").InnerXml;
-            string value4 = SecurePassword.Decrypt(xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Password").InnerXml);
+            string server = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Server").InnerXml;
+            string user = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/User").InnerXml;
+            string database = xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Database").InnerXml;
+            string password = SecurePassword.Decrypt(xpathNavigator.SelectSingleNode("ArrayOfSettings/Developer/Password").InnerXml);
 
-            return $"Data Source={value};User Id={value2};Initial Catalog={value3};Password={value4};";
+            return $"Data Source={server};User Id={user};Initial Catalog={database};Password={password};";
         }
 
         public string GetInstallationPath()
@@ -61,11 +61,11 @@ namespace LDAPAuth.Helper
             string value = string.Empty;
             try
             {
-                RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                using (RegistryKey registryKey2 = registryKey.OpenSubKey(Constant.AppReg))
-                    value = registryKey2.GetValue("InstallationPath").ToString();
+                RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                using (RegistryKey subKey = localMachineKey.OpenSubKey(Constant.AppReg))
+                    value = subKey.GetValue("InstallationPath").ToString();
 
-                registryKey.Close();
+                localMachineKey.Close();
             }
             catch
             {
@@ -97,18 +97,17 @@ namespace LDAPAuth.Helper
             string value = string.Empty;
             try
             {
-                RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                using (RegistryKey registryKey2 = registryKey.OpenSubKey(Constant.AppReg))
-                    value = registryKey2.GetValue("InstallationPath").ToString();
+                RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                using (RegistryKey subKey = localMachineKey.OpenSubKey(Constant.AppReg))
+                    value = subKey.GetValue("InstallationPath").ToString();
 
                 value += "\\Log";
-                bool flag = !Directory.Exists(value);
-                if (flag)
+                if (!Directory.Exists(value))
                 {
                     Directory.CreateDirectory(value);
                 }
 
-                registryKey.Close();
+                localMachineKey.Close();
             }
             catch (Exception)
             {
@@ -122,17 +121,16 @@ namespace LDAPAuth.Helper
             string value = string.Empty;
             try
             {
-                RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                using (RegistryKey registryKey2 = registryKey.OpenSubKey(Constant.AppReg))
-                    value = registryKey2.GetValue("InstallationPath").ToString();
+                RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                using (RegistryKey subKey = localMachineKey.OpenSubKey(Constant.AppReg))
+                    value = subKey.GetValue("InstallationPath").ToString();
                 value += "\\OfflineOffice365";
-                bool flag = !Directory.Exists(value);
-                if (flag)
+                if (!Directory.Exists(value))
                 {
                     Directory.CreateDirectory(value);
                 }
 
-                registryKey.Close();
+                localMachineKey.Close();
             }
             catch (Exception)
             {

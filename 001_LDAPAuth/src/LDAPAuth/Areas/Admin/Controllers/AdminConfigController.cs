@@ -829,8 +829,7 @@ namespace LDAPAuth.Areas.Admin.Controllers
             // The new id is found by an exact, case-sensitive name match after the insert. It is 0
             // when no such language is listed.
             AdLanguage addedLanguage = languages != null ? languages.FirstOrDefault(a => a.Language == languageName) : null;
-            int? languageld = addedLanguage != null ? addedLanguage.Id : null;
-            languageId = languageld ?? 0;
+            languageId = addedLanguage != null ? addedLanguage.Id : 0;
             return
                 Json(
                     new
