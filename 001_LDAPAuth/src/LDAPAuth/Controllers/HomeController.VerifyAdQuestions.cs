@@ -160,7 +160,7 @@ namespace LDAPAuth.Controllers
                         }
                         else if (all?.Name == "QR MFA")
                         {
-                            string code = (string)Session[SessionKey.normalEmail];
+                            string code = (string)Session[SessionKey.AuthenticatorCode];
                             TwoFactorAuthenticator twoFactorAuthenticator = new TwoFactorAuthenticator();
                             string key = _enrollmentBL.GetAuthenticatorKey(enrollmentDetail.UserId);
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
@@ -178,7 +178,7 @@ namespace LDAPAuth.Controllers
                         }
                         else if (all?.Name == "QR2 MFA")
                         {
-                            string code = (string)Session[SessionKey.normalEmail];
+                            string code = (string)Session[SessionKey.AuthenticatorCode];
                             TwoFactorAuthenticator twoFactorAuthenticator = new TwoFactorAuthenticator();
                             string key = _enrollmentBL.GetAuthenticatorKey(enrollmentDetail.UserId);
                             bool isValid = twoFactorAuthenticator.ValidateTwoFactorPIN(key, code);
@@ -222,7 +222,7 @@ namespace LDAPAuth.Controllers
         private void StoreAnswers()
         {
             foreach (string key in Request.Form.AllKeys.Where(k => k != null && (k.StartsWith(SessionKey.Question) || k.StartsWith(SessionKey.AttributeQuestion)
-                || k.StartsWith(SessionKey.AttributeAnswer) || k == SessionKey.normalEmail || k == SessionKey.Otp)))
+                || k.StartsWith(SessionKey.AttributeAnswer) || k == SessionKey.AuthenticatorCode || k == SessionKey.Otp)))
                 Session[key] = Request.Form[key];
         }
 

@@ -77,7 +77,7 @@ namespace LDAPAuth.Helper
         public const string Question = "Question";
         public const string AttributeQuestion = "AttributeQuestion";
         public const string AttributeAnswer = "AttributeAnswer";
-        public const string normalEmail = "AuthenticatorCode";
+        public const string AuthenticatorCode = "AuthenticatorCode";
         public const string Otp = "Otp";
     }
 
