@@ -94,13 +94,13 @@ namespace EmailService
             }
         }
 
-        private void SchedulerCallback(object c)
+        private void SchedulerCallback(object state)
         {
             FileLogger.WriteToFile("======Call back method executed====");
 
             #region SMTP settings Validation
-            var req1 = dbHelper.GetSmtpSettings();
-            if (req1.IsSuccess)
+            SmtpSettings smtpSettings = dbHelper.GetSmtpSettings();
+            if (smtpSettings.IsSuccess)
             {
                 var passwordExpiryConfig = dbHelper.GetPasswordExpiryConfig();
 
@@ -108,7 +108,6 @@ namespace EmailService
                 {
                     // The subject from the expiry config overrides any subject in the stored SMTP
                     // settings before the helper is built.
-                    SmtpSettings smtpSettings = req1;
                     smtpSettings.EmailSubject = passwordExpiryConfig.Subject;
 
                     //Sets SMTP Setting configuration
@@ -119,7 +118,7 @@ namespace EmailService
                     // One timestamp for the whole run so every user is measured against the same
                     // instant.
                     var lastUpdatedExpiredDate = DateTime.Now;
-                    string subject = string.Empty;
+                    string body = string.Empty;
                     // Any exception stops the service, but the helper is still disposed and the
                     // next run scheduled.
                     try
@@ -138,7 +137,7 @@ namespace EmailService
 
                             //Reminder of password expiry
                             remainingExpiryDays =
-                                user.PasswordExpiredDate.HasValue ? (TimeSpan?)(user.PasswordExpiredDate.GetValueOrDefault() - lastExpireDate) : null;
+                                user.PasswordExpiredDate.HasValue ? user.PasswordExpiredDate.GetValueOrDefault() - lastExpireDate : null;
                             if (remainingExpiryDays.HasValue)
                             {
                                 reminderDiff = (TimeSpan)remainingExpiryDays;
@@ -158,12 +157,12 @@ namespace EmailService
                                 string dayOrDays = remainingDays <= 1 ? "Day" : "Days";
                                 // The literal word "Subject" in the template is replaced with the
                                 // count, e.g. "3 Days" or "1 Day".
-                                subject = passwordExpiryConfig.EmailBeforePasswordExpire.Replace("Subject", string.Format("{0} {1}",
+                                body = passwordExpiryConfig.EmailBeforePasswordExpire.Replace("Subject", string.Format("{0} {1}",
                                     remainingDays, dayOrDays));
                             }
                             // A failed send is not logged and does not stop the loop; only an
                             // exception does.
-                            if (emailHelper.SendEmail(user, subject).IsSuccess)
+                            if (emailHelper.SendEmail(user, body).IsSuccess)
                             {
                                 //Email Notification
                                 FileLogger.WriteToFile("Email send successfully to " + user.Email);

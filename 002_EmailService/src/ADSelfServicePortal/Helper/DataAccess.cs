@@ -17,10 +17,7 @@ namespace ADSelfServicePortal.Helper
         {
             // CloseConnection ties the connection to the reader, so the caller must close or
             // dispose the reader to release it.
-            SqlDataReader sdr = SetSqlCommand(sql, @params).ExecuteReader(CommandBehavior.CloseConnection);
-
-
-            return sdr;
+            return SetSqlCommand(sql, @params).ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         private static SqlCommand SetSqlCommand(string sql, Hashtable hsh)
@@ -37,7 +34,7 @@ namespace ADSelfServicePortal.Helper
 
             if (hsh != null && hsh.Count > 0)
             {
-                string str = "";
+                string separator = "";
 
                 foreach (string key in hsh.Keys)
                 {
@@ -45,14 +42,14 @@ namespace ADSelfServicePortal.Helper
                     {
                         // A null value is written as empty quotes, so "Id" with 5 gives
                         // "procId='5'" and later keys add ", key='value'".
-                        ADSelfServicePortal.Helper.DataAccess.sql = ADSelfServicePortal.Helper.DataAccess.sql + str + key + "='" + hsh[key]?.ToString() + "'";
+                        ADSelfServicePortal.Helper.DataAccess.sql = ADSelfServicePortal.Helper.DataAccess.sql + separator + key + "='" + hsh[key]?.ToString() + "'";
                     }
                     catch
                     {
-                        ADSelfServicePortal.Helper.DataAccess.sql = ADSelfServicePortal.Helper.DataAccess.sql + str + key + " = 'error'";
+                        ADSelfServicePortal.Helper.DataAccess.sql = ADSelfServicePortal.Helper.DataAccess.sql + separator + key + " = 'error'";
                     }
 
-                    str = ", ";
+                    separator = ", ";
                     // Keys are used as parameter names as given, so callers supply any "@" prefix
                     // the procedure expects.
                     cmd.Parameters.Add(new SqlParameter(key, hsh[key]));
@@ -72,13 +69,13 @@ namespace ADSelfServicePortal.Helper
 
         public static void ExecuteDataCommand(string sql, Hashtable hsh)
         {
-            SqlCommand obj = SetSqlCommand(sql, hsh);
-            obj.ExecuteNonQuery();
+            SqlCommand cmd = SetSqlCommand(sql, hsh);
+            cmd.ExecuteNonQuery();
             // Runs only if the command succeeds; an exception leaves the connection open until
             // collected.
-            obj.Connection.Close();
-            obj.Connection.Dispose();
-            obj.Dispose();
+            cmd.Connection.Close();
+            cmd.Connection.Dispose();
+            cmd.Dispose();
         }
     }
 }

@@ -26,7 +26,7 @@ namespace EmailService.DAL
 
                 // If the procedure returns no row, IsSuccess stays false and every other field
                 // keeps its default.
-                using (SqlDataReader sqlDataReader = (SqlDataReader)DataAccess.GetDataReader(ConstantValues.SpGetSmtpSettings, hashtable))
+                using (SqlDataReader sqlDataReader = DataAccess.GetDataReader(ConstantValues.SpGetSmtpSettings, hashtable))
                 {
                     if (sqlDataReader.Read())
                     {
@@ -60,7 +60,7 @@ namespace EmailService.DAL
                 Hashtable hashtable = new Hashtable();
                 // Only users for the local domain controller type are requested.
                 hashtable.Add(CommonKeys.DcTypeParam, DomainControllerType.LocalDc);
-                sqlDataReader = (SqlDataReader)DataAccess.GetDataReader(ConstantValues.SpGetEnrolledUserList, hashtable);
+                sqlDataReader = DataAccess.GetDataReader(ConstantValues.SpGetEnrolledUserList, hashtable);
                 while (sqlDataReader.Read())
                 {
                     email = sqlDataReader[CommonKeys.EmailField].ToString();
@@ -95,7 +95,7 @@ namespace EmailService.DAL
             try
             {
                 Hashtable hashtable = new Hashtable();
-                SqlDataReader sqlDataReader = (SqlDataReader)DataAccess.GetDataReader(ConstantValues.SpGetPasswordExpiryConfig, hashtable);
+                SqlDataReader sqlDataReader = DataAccess.GetDataReader(ConstantValues.SpGetPasswordExpiryConfig, hashtable);
                 string json = null;
                 // Only the first row is used; any further rows are ignored.
                 if (sqlDataReader.Read())
